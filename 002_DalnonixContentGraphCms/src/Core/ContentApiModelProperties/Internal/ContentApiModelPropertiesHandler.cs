@@ -1,0 +1,24 @@
+using EPiServer.ServiceLocation;
+using System.Collections.Generic;
+using EPiServer.ContentApi.Core.Serialization.Models;
+
+namespace Dalnonix.ContentGraph.Cms.Core.ContentApiModelProperties.Internal;
+
+[ServiceConfiguration(typeof(ContentApiModelPropertiesHandler), Lifecycle = ServiceInstanceScope.Transient)]
+public class ContentApiModelPropertiesHandler
+{
+    private readonly IEnumerable<IContentApiModelProperty> _contentApiModelProperties;
+
+    public ContentApiModelPropertiesHandler(IEnumerable<IContentApiModelProperty> contentApiModelProperties)
+    {
+        _contentApiModelProperties = contentApiModelProperties;
+    }
+
+    public void SetValues(ContentApiModel contentApiModel)
+    {
+        foreach (var contentApiModelProperty in _contentApiModelProperties)
+        {
+            contentApiModel.Properties[contentApiModelProperty.Name] = contentApiModelProperty.GetValue(contentApiModel);
+        }
+    }
+}

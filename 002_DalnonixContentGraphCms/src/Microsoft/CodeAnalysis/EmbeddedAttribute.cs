@@ -1,0 +1,7 @@
+namespace Microsoft.CodeAnalysis
+{
+    internal sealed class EmbeddedAttribute : global::System.Attribute
+    {
+
+    }
+}

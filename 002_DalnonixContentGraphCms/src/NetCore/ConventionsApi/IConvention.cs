@@ -1,0 +1,18 @@
+/*
+ * Declares a hook that receives a ConventionRepository to configure, and an enum of indexing
+ * levels from stored only to searchable.
+ */
+namespace Dalnonix.ContentGraph.Cms.NetCore.ConventionsApi
+{
+    public interface IConvention
+    {
+        void Configure(ConventionRepository conventionRepository);
+    }
+
+    public enum IndexingType
+    {
+        OnlyStored,
+        Queryable,
+        Searchable
+    }
+}

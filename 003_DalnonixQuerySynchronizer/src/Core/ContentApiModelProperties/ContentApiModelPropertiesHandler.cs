@@ -1,0 +1,25 @@
+using System.Collections.Generic;
+using EPiServer.ContentApi.Core.Serialization.Models;
+using EPiServer.ServiceLocation;
+
+namespace Dalnonix.Query.Synchronizer.Core.ContentApiModelProperties
+{
+    [ServiceConfiguration(typeof(ContentApiModelPropertiesHandler), Lifecycle = ServiceInstanceScope.Singleton)]
+    public class ContentApiModelPropertiesHandler
+    {
+        private readonly IEnumerable<IContentApiModelProperty> _contentApiModelProperties;
+
+        public ContentApiModelPropertiesHandler(IEnumerable<IContentApiModelProperty> contentApiModelProperties)
+        {
+            _contentApiModelProperties = contentApiModelProperties;
+        }
+
+        public void SetValues(ContentApiModel contentApiModel)
+        {
+            foreach (var property in _contentApiModelProperties)
+            {
+                contentApiModel.Properties[property.Name] = property.GetValue(contentApiModel);
+            }
+        }
+    }
+}

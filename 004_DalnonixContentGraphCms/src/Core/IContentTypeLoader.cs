@@ -1,0 +1,9 @@
+using EPiServer.DataAbstraction;
+
+namespace Dalnonix.ContentGraph.Cms.Core
+{
+    public interface IContentTypeLoader
+    {
+        ContentType[] GetContentTypes();
+    }
+}

@@ -1,0 +1,9 @@
+using System.Collections.Generic;
+
+namespace Dalnonix.ContentGraph.Cms.Core
+{
+    public interface ISiteLanguagesLoader
+    {
+        IEnumerable<string> GetSiteLanguages();
+    }
+}

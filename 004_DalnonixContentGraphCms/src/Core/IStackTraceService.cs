@@ -1,0 +1,7 @@
+namespace Dalnonix.ContentGraph.Cms.Core
+{
+    public interface IStackTraceService
+    {
+        bool IsChangedFromUI();
+    }
+}
