@@ -6,6 +6,7 @@
 using System;
 using System.Text.Encodings.Web;
 using System.Text.Json;
+using System.Text.Json.Serialization;
 
 namespace Dalnonix.Query.Base.Internal.Helpers
 {

@@ -1,0 +1,12 @@
+/*
+ * Outcome of a call to the service. ResponseMapper parses an HTTP status name into it
+ * case-insensitively, so "OK" gives Ok and a name with no member gives Error.
+ */
+namespace Dalnonix.Query.Base.Api.Responses
+{
+    public enum Result
+    {
+        Ok,
+        Error
+    }
+}

@@ -1,0 +1,26 @@
+/*
+ * The calls of the service client that the module makes through its interface.
+ */
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Threading;
+using System.Threading.Tasks;
+
+namespace Dalnonix.Query.Base
+{
+    public interface IClient
+    {
+        Task<Response> SendContentTypeAsync(string contentTypes, CancellationToken cancellationToken = default);
+        Task<ValueResponse<Extract>> ExtractAsync(Stream stream, TimeSpan? cache = null, CancellationToken cancellationToken = default);
+        Task<ValueResponse<string>> GetJournalDataAsync(string journalId, CancellationToken cancellationToken = default);
+        Task<ValueResponse<string>> PushIndexingJobResult(IndexingJobResultModel indexingJobResult, CancellationToken cancellationToken = default);
+        Task<ValueResponse<IndexingJobResultModel>> GetIndexingJobResult(Id indexingJobId, CancellationToken cancellationToken = default);
+        Task<Response> CloseIndexByLanguageAsync(string languageId, CancellationToken cancellationToken = default);
+        Task SendLoggingAsync(Logging logging, CancellationToken cancellationToken = default);
+        Task<ValueResponse<StreamResponse>> StreamAsync(StreamOperation operation, CancellationToken cancellationToken = default);
+        Task<ValueResponse<StreamResponse>> StreamAsync(IEnumerable<StreamOperation> operations, CancellationToken cancellationToken = default);
+    }
+}
