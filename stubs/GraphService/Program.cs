@@ -1,0 +1,183 @@
+/*
+ * Stand-in for the remote graph service (no package serves it). A minimal ASP.NET Core program on
+ * localhost (GraphService:Urls) that checks the client's "epi-single" key or "epi-hmac" signature
+ * (401 otherwise) and does the work in memory: stores content types, applies bulk NDJSON
+ * index/delete lines to documents keyed by id and language, records journals and indexing job
+ * results, clears on account reset, extracts text from media and answers GraphQL queries whose
+ * root field names a content type (or "Content" for all) from the stored documents.
+ */
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Text;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using System.Threading.Tasks;
+using EPiServer.Turnstile.Contracts.Hmac;
+using GraphQLParser.AST;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.Configuration;
+
+public static class GraphService
+{
+    public static Task Main(string[] args) => Build(args).RunAsync();
+
+    public static WebApplication Build(string[] args)
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
+        var settings = builder.Configuration.GetSection("GraphService");
+        builder.WebHost.UseUrls(settings["Urls"]);
+        var app = builder.Build();
+        var store = new Store();
+
+        app.Use(async (context, next) =>
+        {
+            context.Request.EnableBuffering();
+            using var body = new MemoryStream();
+            await context.Request.Body.CopyToAsync(body);
+            context.Request.Body.Position = 0;
+            if (!Authorized(context.Request, body.ToArray(), settings["AppKey"], settings["Secret"]))
+            {
+                context.Response.StatusCode = StatusCodes.Status401Unauthorized;
+                return;
+            }
+            await next();
+        });
+
+        app.MapPost("/contenttype", async (HttpRequest request) =>
+        {
+            store.ContentTypes.Enqueue(await new StreamReader(request.Body).ReadToEndAsync());
+            return Results.Ok();
+        });
+        app.MapPost("/_stream", async (HttpRequest request) =>
+        {
+            var lines = (await new StreamReader(request.Body).ReadToEndAsync()).Split('\n', StringSplitOptions.RemoveEmptyEntries);
+            var journalId = Guid.NewGuid().ToString("N");
+            var applied = new JsonArray();
+            for (var i = 0; i < lines.Length; i++)
+            {
+                var action = JsonNode.Parse(lines[i]).AsObject().First();
+                var key = $"{action.Value["_id"]}|{action.Value["language_routing"]}";
+                if (action.Key == "index")
+                {
+                    store.Documents[key] = JsonNode.Parse(lines[++i]);
+                }
+                else
+                {
+                    store.Documents.TryRemove(key, out _);
+                }
+                applied.Add(new JsonObject { ["action"] = action.Key, ["id"] = action.Value["_id"]?.ToString() });
+            }
+            store.Journals[journalId] = new JsonObject { ["journalId"] = journalId, ["status"] = "Completed", ["items"] = applied };
+            return Results.Text(new JsonObject { ["JournalId"] = journalId }.ToJsonString(), "application/json");
+        });
+        app.MapGet("/journal/stream/{id}", (string id) =>
+            store.Journals.TryGetValue(id, out var journal) ? Results.Text(journal.ToJsonString(), "application/json") : Results.NotFound());
+        app.MapPost("/journal/indexing", async (HttpRequest request) =>
+        {
+            var result = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+            store.Jobs[result["Id"].ToString()] = result;
+            return Results.Ok(result["Id"].ToString());
+        });
+        app.MapGet("/journal/indexing/{id}", (string id) =>
+            store.Jobs.TryGetValue(id, out var job) ? Results.Text(job.ToJsonString(), "application/json") : Results.NotFound());
+        app.MapDelete("/account", (string language_routing) =>
+        {
+            foreach (var key in store.Documents.Keys.Where(k => language_routing == null || k.EndsWith("|" + language_routing)))
+            {
+                store.Documents.TryRemove(key, out _);
+            }
+            if (language_routing == null)
+            {
+                store.ContentTypes.Clear();
+                store.Journals.Clear();
+                store.Jobs.Clear();
+            }
+            return Results.Ok();
+        });
+        app.MapPut("/account", () => Results.Ok());
+        app.MapPost("/extract", async (HttpRequest request) =>
+        {
+            var data = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())["Data"]?.GetValue<string>();
+            return data == null ? Results.BadRequest("no data") : Results.Text(new JsonObject { ["Content"] = Encoding.UTF8.GetString(Convert.FromBase64String(data)) }.ToJsonString(), "application/json");
+        });
+        app.MapPost("/clientlog", async (HttpRequest request) =>
+        {
+            store.Logs.Enqueue(await new StreamReader(request.Body).ReadToEndAsync());
+            return Results.Ok();
+        });
+        app.MapPost("/content/v2", async (HttpRequest request) =>
+        {
+            var query = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())["query"]?.GetValue<string>();
+            GraphQLDocument document;
+            try { document = GraphQLParser.Parser.Parse(query ?? ""); }
+            catch (Exception ex) { return Results.BadRequest(new { errors = new[] { new { message = ex.Message } } }); }
+            var data = new JsonObject();
+            foreach (var field in document.Definitions.OfType<GraphQLOperationDefinition>().SelectMany(o => o.SelectionSet.Selections).OfType<GraphQLField>())
+            {
+                data[field.Name.StringValue] = store.Answer(field);
+            }
+            return Results.Text(new JsonObject { ["data"] = data }.ToJsonString(), "application/json");
+        });
+        return app;
+    }
+
+    private static bool Authorized(HttpRequest request, byte[] body, string appKey, string secret)
+    {
+        var header = request.Headers.Authorization.ToString();
+        if (header == $"epi-single {appKey}")
+        {
+            return true;
+        }
+        var parts = header.StartsWith("epi-hmac ") ? header["epi-hmac ".Length..].Split(':') : Array.Empty<string>();
+        if (parts.Length != 4 || parts[0] != appKey || !long.TryParse(parts[1], out var timestamp))
+        {
+            return false;
+        }
+        var message = new DefaultHmacMessageBuilder().AddApplicationKey(appKey)
+            .AddTarget(request.Path + request.QueryString).AddMethod(request.Method).AddBody(body).ToMessage();
+        return new DefaultHmacDeclarationFactory(new Sha256HmacAlgorithm(Convert.FromBase64String(secret)))
+            .Sign(message, timestamp, parts[2]) == parts[3];
+    }
+
+    private sealed class Store
+    {
+        public ConcurrentQueue<string> ContentTypes { get; } = new();
+        public ConcurrentDictionary<string, JsonNode> Documents { get; } = new();
+        public ConcurrentDictionary<string, JsonObject> Journals { get; } = new();
+        public ConcurrentDictionary<string, JsonNode> Jobs { get; } = new();
+        public ConcurrentQueue<string> Logs { get; } = new();
+
+        /// <summary>The root field selects the documents of that content type, "items" their fields and "total" their count.</summary>
+        public JsonObject Answer(GraphQLField field)
+        {
+            var typeName = field.Name.StringValue;
+            var documents = Documents.Values.Where(d => typeName == "Content" || (d["ContentType"] as JsonArray)?.Any(t => t?.ToString() == typeName) == true).ToList();
+            var result = new JsonObject();
+            foreach (var part in field.SelectionSet?.Selections.OfType<GraphQLField>() ?? Enumerable.Empty<GraphQLField>())
+            {
+                result[part.Name.StringValue] = part.Name.StringValue == "total"
+                    ? documents.Count
+                    : new JsonArray(documents.Select(d => (JsonNode)Select(d, part)).ToArray());
+            }
+            return result;
+        }
+
+        private static JsonNode Select(JsonNode document, GraphQLField field)
+        {
+            if (field.SelectionSet == null || document is not JsonObject source)
+            {
+                return document?.DeepClone();
+            }
+            var selected = new JsonObject();
+            foreach (var part in field.SelectionSet.Selections.OfType<GraphQLField>())
+            {
+                selected[part.Name.StringValue] = Select(source[part.Name.StringValue], part);
+            }
+            return selected;
+        }
+    }
+}
