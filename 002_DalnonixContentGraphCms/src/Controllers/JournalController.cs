@@ -3,7 +3,7 @@ using EPiServer.Shell.Modules;
 using Microsoft.AspNetCore.Mvc;
 
 using Dalnonix.ContentGraph.Cms.NetCore.Extensions.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.Controllers;
 
@@ -23,15 +23,15 @@ internal sealed class JournalController : Controller
     [ActionName("Stream")]
     public async Task<string?> GetJournalEvents(string journalId, CancellationToken cancellationToken)
     {
-        Core.Api.Responses.ValueResponse<string> journalData = await _client.GetJournalDataAsync(journalId, cancellationToken);
-        return (journalData.Result == Core.Api.Responses.Result.Ok) ? journalData.Value : journalData.Error?.Message;
+        Query.Base.Api.Responses.ValueResponse<string> journalData = await _client.GetJournalDataAsync(journalId, cancellationToken);
+        return (journalData.Result == Query.Base.Api.Responses.Result.Ok) ? journalData.Value : journalData.Error?.Message;
     }
 
     [HttpGet]
     [ResponseCache(Location = ResponseCacheLocation.None, NoStore = true)]
     public async Task<ActionResult> Status(string jobId, CancellationToken cancellationToken)
     {
-        Core.Api.Responses.ValueResponse<Core.Api.Models.IndexingJobResultModel> indexingJobResult = await _client.GetIndexingJobResult(jobId, cancellationToken);
+        Query.Base.Api.Responses.ValueResponse<Query.Base.Api.Models.IndexingJobResultModel> indexingJobResult = await _client.GetIndexingJobResult(jobId, cancellationToken);
         ViewBag.JobResult = indexingJobResult.Value;
         ViewBag.JobId = jobId;
         ViewBag.RootPath = _protectedModuleOptions.GetRootPath();

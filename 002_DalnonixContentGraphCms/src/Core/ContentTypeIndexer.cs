@@ -4,8 +4,8 @@ using Microsoft.Extensions.Options;
 using Dalnonix.ContentGraph.Cms.Configuration;
 using System;
 using System.Threading.Tasks;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.Core
 {

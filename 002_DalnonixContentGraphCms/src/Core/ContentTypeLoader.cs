@@ -2,7 +2,7 @@ using System.Linq;
 using EPiServer.DataAbstraction;
 using EPiServer.Logging;
 using EPiServer.ServiceLocation;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using System.Text.RegularExpressions;
 
 namespace Dalnonix.ContentGraph.Cms.Core

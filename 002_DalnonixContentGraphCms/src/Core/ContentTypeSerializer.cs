@@ -13,7 +13,7 @@ using Dalnonix.ContentGraph.Cms.Api.Contracts.Resolvers;
 using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.Models;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Interfaces;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -13,7 +13,7 @@ using Microsoft.Extensions.Options;
 using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.Models;
 using Dalnonix.ContentGraph.Cms.NetCore.Core;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using System;
 using System.Collections.Generic;
 using System.Linq;

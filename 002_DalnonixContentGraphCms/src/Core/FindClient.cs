@@ -1,6 +1,6 @@
 using EPiServer.ServiceLocation;
 using Dalnonix.ContentGraph.Cms.Configuration;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace Dalnonix.ContentGraph.Cms.Core

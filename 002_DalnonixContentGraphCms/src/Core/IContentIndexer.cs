@@ -10,7 +10,7 @@ using EPiServer.Core;
 using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.Models.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Core;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Responses;
 using System.Collections.Generic;
 using System.Threading;
 using System.Threading.Tasks;

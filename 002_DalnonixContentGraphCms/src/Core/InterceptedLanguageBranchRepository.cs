@@ -3,7 +3,7 @@ using System.Globalization;
 using System.Threading;
 using EPiServer.DataAbstraction;
 using EPiServer.ServiceLocation;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.Core
 {

@@ -1,7 +1,7 @@
 using System.Threading;
 using EPiServer.Logging;
 using Dalnonix.ContentGraph.Cms.Configuration;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.Core
 {

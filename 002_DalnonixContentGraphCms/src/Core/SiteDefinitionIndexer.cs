@@ -3,9 +3,9 @@ using System.Text.Json.Serialization;
 using System.Threading.Tasks;
 using EPiServer.DataAbstraction.Internal;
 using EPiServer.ServiceLocation;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.Core
 {

@@ -7,7 +7,7 @@ using Microsoft.Extensions.Options;
 using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.NetCore;
 using Dalnonix.ContentGraph.Cms.NetCore.ProxyUtils;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.Services
 {

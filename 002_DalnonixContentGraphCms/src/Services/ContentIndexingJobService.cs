@@ -13,9 +13,9 @@ using EPiServer.ServiceLocation;
 using EPiServer.Web;
 using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.Core;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
 using Microsoft.Extensions.Options;
 
 namespace Dalnonix.ContentGraph.Cms.Services

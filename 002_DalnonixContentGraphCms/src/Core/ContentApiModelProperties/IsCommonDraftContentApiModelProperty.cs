@@ -2,7 +2,7 @@ using EPiServer.ContentApi.Core.Serialization.Models;
 using EPiServer.Core;
 using EPiServer.ServiceLocation;
 using Dalnonix.ContentGraph.Cms.NetCore.Extensions;
-using Dalnonix.ContentGraph.Core.Internal.Helpers;
+using Dalnonix.Query.Base.Internal.Helpers;
 
 namespace Dalnonix.ContentGraph.Cms.Core.ContentApiModelProperties
 {

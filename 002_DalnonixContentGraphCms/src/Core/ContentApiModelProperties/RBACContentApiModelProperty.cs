@@ -5,7 +5,7 @@ using EPiServer.Security;
 using EPiServer.ServiceLocation;
 using System.Collections.Generic;
 using System.Linq;
-using Dalnonix.ContentGraph.Core.Internal.Helpers;
+using Dalnonix.Query.Base.Internal.Helpers;
 using Dalnonix.ContentGraph.Cms.NetCore.Extensions;
 
 namespace Dalnonix.ContentGraph.Cms.Core.ContentApiModelProperties

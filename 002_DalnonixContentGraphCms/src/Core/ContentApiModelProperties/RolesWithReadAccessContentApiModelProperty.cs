@@ -2,7 +2,7 @@ using System.Collections.Generic;
 using System.Linq;
 using EPiServer.ContentApi.Core.Serialization.Models;
 using Dalnonix.ContentGraph.Cms.NetCore.Extensions;
-using Dalnonix.ContentGraph.Core.Internal.Helpers;
+using Dalnonix.Query.Base.Internal.Helpers;
 using EPiServer.DataAbstraction;
 using EPiServer.Logging;
 using EPiServer.Security;

@@ -3,8 +3,8 @@ using System.Threading;
 using System.Threading.Tasks;
 using EPiServer.ServiceLocation;
 using EPiServer.Logging;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Api.Responses;
 using Microsoft.Extensions.Options;
 using Dalnonix.ContentGraph.Cms.Configuration;
 

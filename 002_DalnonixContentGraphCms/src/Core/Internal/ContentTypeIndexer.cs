@@ -6,7 +6,7 @@
  * each log the outcome and report a step status with a response. Exceptions other than
  * cancellation by the caller's token are also forwarded to the logging sender and rethrown.
  */
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
 using Dalnonix.ContentGraph.Cms.Job.ContentSynchronization;
 using Dalnonix.ContentGraph.Cms.Models.Internal;
@@ -19,7 +19,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps;
-using Responses = Dalnonix.ContentGraph.Core.Api.Responses;
+using Responses = Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal
 {

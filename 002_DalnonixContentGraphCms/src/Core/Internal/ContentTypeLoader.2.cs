@@ -3,7 +3,7 @@ using System.Text.RegularExpressions;
 using EPiServer.DataAbstraction;
 using EPiServer.Logging;
 using EPiServer.ServiceLocation;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal
 {

@@ -43,7 +43,7 @@ using Microsoft.Extensions.Logging;
 using Dalnonix.ContentGraph.Cms.Core.ContentApiModelProperties;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Interfaces;
 using Dalnonix.ContentGraph.Cms.NetCore.ConventionsApi.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal
 {

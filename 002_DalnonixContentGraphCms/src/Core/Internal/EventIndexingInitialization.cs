@@ -25,7 +25,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.Core;
 using Dalnonix.ContentGraph.Cms.Core.EventIndexing.Internal;

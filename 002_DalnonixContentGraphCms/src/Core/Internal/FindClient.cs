@@ -1,5 +1,5 @@
 using EPiServer.ServiceLocation;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal
 {

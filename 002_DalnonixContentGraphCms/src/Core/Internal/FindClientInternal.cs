@@ -9,9 +9,9 @@
 using EPiServer.ServiceLocation;
 using Microsoft.Extensions.DependencyInjection;
 using Dalnonix.ContentGraph.Cms.NetCore.Job;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
 using System;
 using System.Collections.Generic;
 using System.IO;

@@ -1,4 +1,4 @@
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Responses;
 using System.Threading;
 using System.Threading.Tasks;
 

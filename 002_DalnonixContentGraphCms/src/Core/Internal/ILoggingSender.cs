@@ -2,7 +2,7 @@
  * Sends a log entry to the GraphQL service. The stack trace defaults to empty and the level to
  * Information.
  */
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal
 {

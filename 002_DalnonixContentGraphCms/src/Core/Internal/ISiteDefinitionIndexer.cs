@@ -2,8 +2,8 @@
  * Declares an asynchronous indexing call that returns a stream response wrapped in a value
  * response and can be cancelled.
  */
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal;
 

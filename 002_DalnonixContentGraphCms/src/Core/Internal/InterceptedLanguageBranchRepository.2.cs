@@ -4,7 +4,7 @@ using System.Globalization;
 using EPiServer.DataAbstraction;
 using EPiServer.ServiceLocation;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal
 {

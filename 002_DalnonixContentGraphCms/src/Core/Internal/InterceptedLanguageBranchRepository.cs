@@ -9,8 +9,8 @@
 using EPiServer.DataAbstraction;
 using EPiServer.ServiceLocation;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Internal;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Internal;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -10,8 +10,8 @@ using EPiServer.Framework;
 using EPiServer.Framework.Initialization;
 using EPiServer.ServiceLocation;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Internal;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Internal;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal
 {

@@ -1,7 +1,7 @@
 using System;
 using Microsoft.Extensions.Options;
 using Dalnonix.ContentGraph.Cms.Configuration;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal
 {

@@ -2,7 +2,7 @@
  * Forwards a log entry to the index client when AllowSendingLog is set, and drops it otherwise.
  */
 using System.Threading;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using Dalnonix.ContentGraph.Cms.Configuration;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal

@@ -18,7 +18,7 @@ using Dalnonix.ContentGraph.Cms.NetCore.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Preview;
 using Dalnonix.ContentGraph.Cms.NetCore.ProxyUtils.Internal;
 using Dalnonix.ContentGraph.Cms.Services.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using IGraphLink = Dalnonix.ContentGraph.Cms.NetCore.Core.IGraphLink;
 using AncestorGraphLink = Dalnonix.ContentGraph.Cms.NetCore.Core.AncestorGraphLink;
 

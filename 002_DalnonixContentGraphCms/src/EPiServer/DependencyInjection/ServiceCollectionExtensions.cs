@@ -61,14 +61,14 @@ using Dalnonix.ContentGraph.Cms.NetCore.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Preview;
 using EPiServer.Security;
 using EPiServer.Core;
-using Dalnonix.ContentGraph.Core.Serializer;
+using Dalnonix.Query.Base.Serializer;
 using Dalnonix.ContentGraph.Cms.NetCore.Workarounds;
 using Dalnonix.ContentGraph.Cms.NetCore.Client;
 using Dalnonix.ContentGraph.Cms.NetCore.DependencyInjection;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Connection;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Connection;
 using System.Net.Http.Json;
-using Dalnonix.ContentGraph.Core.Internal;
+using Dalnonix.Query.Base.Internal;
 using Dalnonix.ContentGraph.CmsCore;
 using Dalnonix.ContentGraph.Cms.Configuration.Internal;
 using EPiServer.DataAbstraction.Activities;
@@ -222,7 +222,7 @@ namespace EPiServer.DependencyInjection
             services.AddGraphHttpClient();
             // Plain AddSingleton, so if ISerializer was registered earlier, this later
             // registration is the one resolved for a single instance.
-            services.AddSingleton<ISerializer, Dalnonix.ContentGraph.Core.Serializer.CustomSerializer>();
+            services.AddSingleton<ISerializer, Dalnonix.Query.Base.Serializer.CustomSerializer>();
 
             // Authentication scheme for proxy endpoints
             if (!string.IsNullOrEmpty(authenticationScheme))

@@ -8,7 +8,7 @@
 using System;
 using System.Threading;
 using Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.Job.ContentSynchronization
 {

@@ -16,8 +16,8 @@ using EPiServer.Core;
 using EPiServer.DataAbstraction;
 using EPiServer.Shell;
 using Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.Job.ContentSynchronization
 {

@@ -17,8 +17,8 @@ using Dalnonix.ContentGraph.Cms.Core.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Services.Api;
 using Dalnonix.ContentGraph.Cms.Services.Internal;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
 using Dalnonix.ContentGraph.Json;
 
 namespace Dalnonix.ContentGraph.Cms.Job.ContentSynchronization;

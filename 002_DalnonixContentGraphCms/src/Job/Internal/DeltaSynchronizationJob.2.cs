@@ -125,8 +125,8 @@ namespace Dalnonix.ContentGraph.Cms.Job.Internal
 
                 if (DeltaSynchronizationJobService.HasErrorFromRequest(deleteOperations))
                 {
-                    var message = HttpUtility.HtmlEncode(deleteOperations.OfType<ContentGraph.Core.Api.Responses.ValueResponse<ContentGraph.Core.Api.Models.StreamResponse>>()
-                        .FirstOrDefault(t => t.Result == ContentGraph.Core.Api.Responses.Result.Failure)?.Error?.Message ?? "");
+                    var message = HttpUtility.HtmlEncode(deleteOperations.OfType<Query.Base.Api.Responses.ValueResponse<Query.Base.Api.Models.StreamResponse>>()
+                        .FirstOrDefault(t => t.Result == Query.Base.Api.Responses.Result.Failure)?.Error?.Message ?? "");
                     throw new Exception("There's an issue during contents are being indexed: " + message + ". (see log for more information)");
                 }
 
@@ -157,8 +157,8 @@ namespace Dalnonix.ContentGraph.Cms.Job.Internal
 
                 if (hasIndexingError)
                 {
-                    var allErrors = indexingOperations.OfType<ContentGraph.Core.Api.Responses.ValueResponse<ContentGraph.Core.Api.Models.StreamResponse>>()
-                        .Where(t => t.Result == ContentGraph.Core.Api.Responses.Result.Failure)
+                    var allErrors = indexingOperations.OfType<Query.Base.Api.Responses.ValueResponse<Query.Base.Api.Models.StreamResponse>>()
+                        .Where(t => t.Result == Query.Base.Api.Responses.Result.Failure)
                         .Select(i => HttpUtility.HtmlEncode(i.Error?.Message) ?? "");
                     throw new Exception("There's an issue during contents are being indexed: " + String.Join(", ", allErrors) + " (see log for more information)");
                 }

@@ -22,8 +22,8 @@ using Dalnonix.ContentGraph.Cms.Job.ContentSynchronization;
 using Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
 using Dalnonix.ContentGraph.Cms.Services.Internal;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.Job.Internal
 {

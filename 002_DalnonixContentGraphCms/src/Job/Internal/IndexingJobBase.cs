@@ -7,7 +7,7 @@
 using EPiServer.Scheduler;
 using Dalnonix.ContentGraph.Cms.NetCore.Core;
 using Dalnonix.ContentGraph.Cms.NetCore.Models.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using System;
 using System.Collections.Generic;
 using System.Linq;

@@ -31,9 +31,9 @@ using Dalnonix.ContentGraph.Cms.NetCore.Extensions.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Models.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Services;
 using Dalnonix.ContentGraph.Cms.Services.Internal;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
-using Dalnonix.ContentGraph.Core.Connection;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
+using Dalnonix.Query.Base.Connection;
 
 namespace Dalnonix.ContentGraph.Cms.Job.Internal;
 /// <summary>

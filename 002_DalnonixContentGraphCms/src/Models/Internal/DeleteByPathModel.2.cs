@@ -4,7 +4,7 @@
  * path.
  */
 using System;
-using Dalnonix.ContentGraph.Core.Internal.Helpers;
+using Dalnonix.Query.Base.Internal.Helpers;
 
 namespace Dalnonix.ContentGraph.Cms.Models.Internal
 {

@@ -6,7 +6,7 @@
 using System;
 using EPiServer.Core;
 using Dalnonix.ContentGraph.Cms.Core.Internal;
-using Dalnonix.ContentGraph.Core.Internal.Helpers;
+using Dalnonix.Query.Base.Internal.Helpers;
 
 namespace Dalnonix.ContentGraph.Cms.Models.Internal
 {

@@ -24,14 +24,14 @@ using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Extensions.DependencyInjection;
 using Dalnonix.ContentGraph.Cms.Job.ContentSynchronization;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Models.Internal;
-using Dalnonix.ContentGraph.Core.Api.Responses;
-using Dalnonix.ContentGraph.Core.Connection;
-using Dalnonix.ContentGraph.Core.Internal;
-using Dalnonix.ContentGraph.Core.Internal.Helpers;
-using Dalnonix.ContentGraph.Core.Serializer;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Models.Internal;
+using Dalnonix.Query.Base.Api.Responses;
+using Dalnonix.Query.Base.Connection;
+using Dalnonix.Query.Base.Internal;
+using Dalnonix.Query.Base.Internal.Helpers;
+using Dalnonix.Query.Base.Serializer;
 using System.IO;
 using System.IO.Compression;
 using System.IO.Hashing;
@@ -285,7 +285,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Client
             {
                 var request = new HttpRequestMessage(HttpMethod.Post, ContentTypeEndpoint)
                 {
-                    Content = new Dalnonix.ContentGraph.Core.Internal.JsonContent(contentTypes)
+                    Content = new Dalnonix.Query.Base.Internal.JsonContent(contentTypes)
                 };
 
                 // The new-slot header is set before AddJobIdHeaders, so a job-bound request

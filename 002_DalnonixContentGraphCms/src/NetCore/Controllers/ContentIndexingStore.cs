@@ -6,7 +6,7 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json.Linq;
 using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.Core.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using System;
 using System.Linq;
 using System.Threading.Tasks;

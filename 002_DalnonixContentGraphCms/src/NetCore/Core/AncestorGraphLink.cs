@@ -1,7 +1,7 @@
 /*
  * Declares a link named Ancestors from the Ancestors field to ContentLink.GuidValue.
  */
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core
 {

@@ -1,9 +1,9 @@
 using EPiServer.Core;
 using EPiServer.Framework.Blobs;
 using Microsoft.Extensions.FileProviders;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
 using System;
 using System.Threading;
 using System.Threading.Tasks;

@@ -1,4 +1,4 @@
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core
 {

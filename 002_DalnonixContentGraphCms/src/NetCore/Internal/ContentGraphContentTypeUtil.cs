@@ -5,7 +5,7 @@
 using Newtonsoft.Json;
 using Dalnonix.ContentGraph.Cms.Core.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Responses;
 using System;
 using System.Linq;
 using System.Net.Http;

@@ -1,5 +1,5 @@
 using System.Collections.Generic;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Models
 {

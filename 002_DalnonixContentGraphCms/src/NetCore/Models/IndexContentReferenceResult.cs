@@ -2,7 +2,7 @@
  * Groups the outcome of indexing content references: failed and over-size content IDs plus service
  * responses, each starting as an empty list.
  */
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Models
 {

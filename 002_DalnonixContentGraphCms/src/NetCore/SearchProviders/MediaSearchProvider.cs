@@ -11,7 +11,7 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
 using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.NetCore.SearchProviders.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using System;
 
 

@@ -6,8 +6,8 @@
  * it only when the mutation's data field reads Done and otherwise throws.
  */
 using Newtonsoft.Json;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Connection;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Connection;
 using Dalnonix.ContentGraph.Cms.Core.Internal;
 using System;
 using System.Collections.Generic;

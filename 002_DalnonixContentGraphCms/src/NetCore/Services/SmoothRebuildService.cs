@@ -12,7 +12,7 @@ using Dalnonix.ContentGraph.Cms.NetCore.Core.Extensions;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.GraphQL.DynamicSchema;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Models.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using System;
 using System.Threading;
 using System.Threading.Tasks;
@@ -177,7 +177,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Services
             // A failure whose error status is 404 falls through and is recorded as a successful
             // reset; any other failure returns early with its message and leaves ResetBy and
             // ResetAt untouched.
-            if (response.Error?.Status != 404 && response.Result == Dalnonix.ContentGraph.Core.Api.Responses.Result.Failure)
+            if (response.Error?.Status != 404 && response.Result == Dalnonix.Query.Base.Api.Responses.Result.Failure)
             {
                 return (true, response.Error?.Message ?? "Unspecified error occured");   
             }

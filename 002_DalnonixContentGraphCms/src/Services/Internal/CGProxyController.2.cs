@@ -8,7 +8,7 @@ using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.NetCore.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.ProxyUtils;
 using Dalnonix.ContentGraph.Cms.NetCore.ProxyUtils.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using Microsoft.Extensions.Options;
 using Microsoft.AspNetCore.Authorization;
 

@@ -4,7 +4,7 @@ using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.NetCore.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.ProxyUtils;
 using Dalnonix.ContentGraph.Cms.NetCore.ProxyUtils.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using System.Text;
 
 using Microsoft.Extensions.Options;

@@ -9,17 +9,17 @@ using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.Core;
 using Dalnonix.ContentGraph.Cms.Core.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Extensions.Internal;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
-using Dalnonix.ContentGraph.Core.Connection;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
+using Dalnonix.Query.Base.Connection;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Response = Dalnonix.ContentGraph.Core.Api.Responses.Response;
+using Response = Dalnonix.Query.Base.Api.Responses.Response;
 
 namespace Dalnonix.ContentGraph.Cms.Services.Internal {
     public class ContentIndexingJobService : IContentIndexingJobService

@@ -26,11 +26,11 @@ using Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps;
 using Dalnonix.ContentGraph.Cms.NetCore.ContentStats;
 using Dalnonix.ContentGraph.Cms.NetCore.Core;
 using Dalnonix.ContentGraph.Cms.NetCore.Extensions.Internal;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Models.Internal;
-using Dalnonix.ContentGraph.Core.Api.Responses;
-using Dalnonix.ContentGraph.Core.Internal;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Models.Internal;
+using Dalnonix.Query.Base.Api.Responses;
+using Dalnonix.Query.Base.Internal;
 
 namespace Dalnonix.ContentGraph.Cms.Services.Internal
 {

@@ -29,7 +29,7 @@ using Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps;
 using Dalnonix.ContentGraph.Cms.NetCore.Extensions.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Models.Internal;
 using Dalnonix.ContentGraph.Cms.Services;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Responses;
 using Microsoft.Extensions.Options;
 
 namespace Dalnonix.ContentGraph.Cms.Services.Internal

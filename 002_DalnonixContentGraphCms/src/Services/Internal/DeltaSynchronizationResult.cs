@@ -1,7 +1,7 @@
 /*
  * Returns the last processed ID together with the responses as one value.
  */
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.Services.Internal;
 

@@ -3,9 +3,9 @@
  * poll its status and fetch journals by id.
  */
 using EPiServer.Core;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Models.Internal;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Models.Internal;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.Services.Internal;
 

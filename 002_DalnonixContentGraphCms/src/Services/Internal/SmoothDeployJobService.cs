@@ -31,10 +31,10 @@ using Dalnonix.ContentGraph.Cms.Models.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Extensions.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Models.Internal;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
-using Dalnonix.ContentGraph.Core.Connection;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
+using Dalnonix.Query.Base.Connection;
 namespace Dalnonix.ContentGraph.Cms.Services.Internal
 {
     internal class SmoothDeployJobService

@@ -11,8 +11,8 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps
 {

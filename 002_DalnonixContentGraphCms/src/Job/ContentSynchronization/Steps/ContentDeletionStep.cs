@@ -9,7 +9,7 @@ using System.Collections.Concurrent;
 using System.Globalization;
 using System.Linq;
 using System.Text;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps
 {

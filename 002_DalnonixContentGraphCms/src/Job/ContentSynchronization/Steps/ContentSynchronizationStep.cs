@@ -12,8 +12,8 @@ using System.Text;
 using System.Web;
 using EPiServer.Core;
 using EPiServer.ServiceLocation;
-using Dalnonix.ContentGraph.Core.Api.Responses;
-using Dalnonix.ContentGraph.Core.Batch.Result;
+using Dalnonix.Query.Base.Api.Responses;
+using Dalnonix.Query.Base.Batch.Result;
 
 namespace Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps
 {

@@ -6,7 +6,7 @@
  */
 using EPiServer.DataAbstraction;
 using EPiServer.ServiceLocation;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Responses;
 using System.Text;
 using System.Web;
 

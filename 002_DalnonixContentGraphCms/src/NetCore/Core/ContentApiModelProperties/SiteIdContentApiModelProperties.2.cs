@@ -5,7 +5,7 @@ using EPiServer.ServiceLocation;
 using EPiServer.Web;
 using Dalnonix.ContentGraph.Cms.Core.ContentApiModelProperties.Internal;
 using Dalnonix.ContentGraph.Cms.Core.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core.ContentApiModelProperties;
 

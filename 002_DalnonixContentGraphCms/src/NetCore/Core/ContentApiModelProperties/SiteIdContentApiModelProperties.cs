@@ -51,7 +51,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.ContentApiModelProperties
                 // exception is swallowed so the item is still serialized with an empty SiteId.
                 var message = $"Failed to get SiteId for content {contentApiModel?.Name}";
                 _logger?.Error(message, e);
-                _loggingSender?.Send(Dalnonix.ContentGraph.Core.LoggingType.Exception, message, e.StackTrace, Dalnonix.ContentGraph.Core.LoggingLevel.Error);
+                _loggingSender?.Send(Dalnonix.Query.Base.LoggingType.Exception, message, e.StackTrace, Dalnonix.Query.Base.LoggingLevel.Error);
                 return string.Empty;
             }
         }

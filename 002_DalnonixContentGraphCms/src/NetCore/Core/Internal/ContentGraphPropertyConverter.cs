@@ -23,7 +23,7 @@ using Dalnonix.ContentGraph.Cms.Core.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.ConventionsApi;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.ContentDelivery.Internal.Core.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.CustomContentPropertyModels.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
 {

@@ -4,7 +4,7 @@ using System.Linq;
 using EPiServer.DataAbstraction;
 using EPiServer.Logging;
 using Dalnonix.ContentGraph.Cms.Core.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
 {

@@ -129,10 +129,10 @@ internal sealed class ContentTypesValidator : IContentTypesValidator
             propValidationInfos.OrderBy(i => i.PropertyTypeName)
                 .Select(i => i.ContentTypeName + " (type " + i.PropertyTypeName + ")"));
         _logSender.Send(
-            Dalnonix.ContentGraph.Core.LoggingType.Index,
+            Dalnonix.Query.Base.LoggingType.Index,
             $"Properties with same name \"{propertyName}\" are in types: " + contentTypesString,
             "",
-            Dalnonix.ContentGraph.Core.LoggingLevel.Warning);
+            Dalnonix.Query.Base.LoggingLevel.Warning);
     }
 
     private void WriteLogsToIndexingContext(string propertyName, List<PropertyValidationInfo> propValidationInfos)

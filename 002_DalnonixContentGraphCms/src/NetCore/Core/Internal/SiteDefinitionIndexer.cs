@@ -10,9 +10,9 @@ using System.Text.Json.Serialization;
 using System.Threading;
 using System.Threading.Tasks;
 using EPiServer.ServiceLocation;
-using Dalnonix.ContentGraph.Core;
-using Dalnonix.ContentGraph.Core.Api.Models;
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base;
+using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Responses;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal

@@ -7,7 +7,7 @@
 #nullable disable
 using System;
 using Dalnonix.ContentGraph.Cms.Configuration;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using EPiServer;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;

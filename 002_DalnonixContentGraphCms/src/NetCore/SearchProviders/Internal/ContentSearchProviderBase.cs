@@ -26,7 +26,7 @@ using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.NetCore.Internal;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 using System;
 using System.Collections.Generic;
 using System.Globalization;

@@ -9,7 +9,7 @@ using EPiServer.Web.Routing;
 using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Options;
 using Dalnonix.ContentGraph.Cms.Configuration;
-using Dalnonix.ContentGraph.Core;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.SearchProviders.Internal
 {
