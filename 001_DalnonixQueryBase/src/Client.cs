@@ -9,6 +9,7 @@
  */
 using EPiServer.Turnstile.Contracts.Hmac;
 using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Models.Internal;
 using Dalnonix.Query.Base.Api.Responses;
 using Dalnonix.Query.Base.Connection;
 using Dalnonix.Query.Base.Internal;
@@ -266,6 +267,25 @@ namespace Dalnonix.Query.Base
                 Result = responseMessage.ToFindResult(Result.Ok),
                 Value = result,
                 Error = responseMessage.ToFindResult(Result.Ok) != Result.Error ? null : new ResponseError
+                {
+                    Status = (int)responseMessage.StatusCode,
+                    Message = await responseMessage.Content.ReadAsStringAsync()
+                }
+            };
+        }
+
+        public async Task<ValueResponse<IndexingJobStatusModel>> GetIndexingJobStatusAsync(Id indexingJobId, CancellationToken cancellationToken = default)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Get, $"{JounalServiceEndpoint}/indexing/{indexingJobId}/status");
+
+            var responseMessage = await HttpClient.SendAsync(request, cancellationToken);
+            var result = responseMessage.ToFindResult(Result.Ok);
+
+            return new ValueResponse<IndexingJobStatusModel>
+            {
+                Result = result,
+                Value = result == Result.Error ? null : await Serializer.DeserializeAsync<IndexingJobStatusModel>(await responseMessage.Content.ReadAsStreamAsync(), cancellationToken),
+                Error = result != Result.Error ? null : new ResponseError
                 {
                     Status = (int)responseMessage.StatusCode,
                     Message = await responseMessage.Content.ReadAsStringAsync()

@@ -2,6 +2,7 @@
  * The calls of the service client that the module makes through its interface.
  */
 using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Models.Internal;
 using Dalnonix.Query.Base.Api.Responses;
 using System;
 using System.Collections.Generic;
@@ -18,6 +19,7 @@ namespace Dalnonix.Query.Base
         Task<ValueResponse<string>> GetJournalDataAsync(string journalId, CancellationToken cancellationToken = default);
         Task<ValueResponse<string>> PushIndexingJobResult(IndexingJobResultModel indexingJobResult, CancellationToken cancellationToken = default);
         Task<ValueResponse<IndexingJobResultModel>> GetIndexingJobResult(Id indexingJobId, CancellationToken cancellationToken = default);
+        Task<ValueResponse<IndexingJobStatusModel>> GetIndexingJobStatusAsync(Id indexingJobId, CancellationToken cancellationToken = default);
         Task<Response> CloseIndexByLanguageAsync(string languageId, CancellationToken cancellationToken = default);
         Task SendLoggingAsync(Logging logging, CancellationToken cancellationToken = default);
         Task<ValueResponse<StreamResponse>> StreamAsync(StreamOperation operation, CancellationToken cancellationToken = default);

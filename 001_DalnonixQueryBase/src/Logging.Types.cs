@@ -6,12 +6,21 @@ namespace Dalnonix.Query.Base
     public enum LoggingType
     {
         Index,
-        Exception
+        Exception,
+        Error,
+        Sync,
+        DataSync,
+        Job,
+        MediaExtract,
+        MissingValues,
+        ContentGraphCmsFramework
     }
 
     public enum LoggingLevel
     {
+        Information,
         Warning,
-        Error
+        Error,
+        Critical
     }
 }

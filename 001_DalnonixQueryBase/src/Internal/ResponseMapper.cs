@@ -1,5 +1,6 @@
 /*
- * Maps HTTP responses to Result values. 201 and 204 return the result the caller chose. Any other
+ * Maps HTTP responses to Result values. ToGraphResult gives OK for any 2xx status, else Error.
+ * ToFindResult: 201 and 204 return the result the caller chose. Any other
  * status becomes its enum name and is parsed case-insensitively as a Result, so 200 ("OK") gives
  * Ok and a name with no Result member gives Error.
  */
@@ -31,6 +32,12 @@ namespace Dalnonix.Query.Base.Internal
             }
 
             return noContentResult;
+        }
+
+        /// <summary>Any 2xx status is OK, every other status Error.</summary>
+        internal static Result ToGraphResult(this HttpResponseMessage responseMessage)
+        {
+            return responseMessage.IsSuccessStatusCode ? Result.OK : Result.Error;
         }
     }
 }

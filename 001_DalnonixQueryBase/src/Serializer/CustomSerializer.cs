@@ -17,13 +17,15 @@ namespace Dalnonix.Query.Base.Serializer
     {
         private readonly JsonSerializerOptions _jsonSerializerOptions;
 
+        public static JsonSerializerOptions JsonSerializerOptions { get; } = new JsonSerializerOptions
+        {
+            IgnoreNullValues = true,
+            Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
+        };
+
         public CustomSerializer()
         {
-            _jsonSerializerOptions = new JsonSerializerOptions
-            {
-                IgnoreNullValues = true,
-                Encoder = JavaScriptEncoder.UnsafeRelaxedJsonEscaping
-            };
+            _jsonSerializerOptions = JsonSerializerOptions;
         }
 
         public async Task<T> DeserializeAsync<T>(Stream stream, CancellationToken cancellationToken = default)

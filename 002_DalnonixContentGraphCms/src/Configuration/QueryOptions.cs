@@ -74,6 +74,11 @@ namespace Dalnonix.ContentGraph.Cms.Configuration
         public ContentVersionSyncMode ContentVersionSyncMode { get; set; } = ContentVersionSyncMode.DraftAndPublishedOnly;
 
         /// <summary>
+        /// Whether drafts are synchronized, as ContentVersionSyncMode says.
+        /// </summary>
+        public bool AllowSyncDraftContent => Dalnonix.ContentGraph.Cms.NetCore.Extensions.Internal.ContentVersionSyncModeExtension.IsSyncDraft(ContentVersionSyncMode);
+
+        /// <summary>
         /// Maximum size of bulk document, if, e.g. number of content to send hits this limit, then a new bulk document is created. Adjustment will be required to play well with Cloudflare's free BOT protection.
         /// </summary>
         public int MaxBulkDocumentSizeBytes { get; set; } = 25 * 1024 * 1024; // 26,214,400 bytes

@@ -20,7 +20,11 @@ using System.Globalization;
 using System.Linq;
 using System.Reflection;
 using System.Text;
+using System.Threading;
 using System.Threading.Tasks;
+using Dalnonix.ContentGraph.Cms.NetCore.Core;
+using Dalnonix.ContentGraph.Cms.Core.Internal;
+using Dalnonix.ContentGraph.Cms.Models.Internal;
 
 namespace Dalnonix.ContentGraph.Cms.Core
 {
@@ -383,6 +387,50 @@ namespace Dalnonix.ContentGraph.Cms.Core
                 return new Response { Result = Result.Fail };
             }
         }
+
+        public ContentIndexingScope IndexingScope { get; private set; }
+
+        public async Task<Response> IndexAsync(ContentReference contentReference, bool throughEventHub = true, CancellationToken cancellationToken = default)
+        {
+            return await IndexAsync(_contentRepository.TryGet(contentReference, out IContent content) ? content : null, throughEventHub);
+        }
+
+        public async Task<IEnumerable<Response>> IndexAsync(IEnumerable<ContentReference> contentReferences, bool throughEventHub = true, CancellationToken cancellationToken = default)
+        {
+            using (IndexingScope = new ContentIndexingScope(true))
+            {
+                var contents = contentReferences.Select(r => _contentRepository.TryGet(r, out IContent content) ? content : null).Where(c => c != null).ToList();
+                return await IndexAsync(contents, throughEventHub);
+            }
+        }
+
+        public Task<Response> DeleteAsync(IEnumerable<DeleteItemModel> deleteItems, CancellationToken cancellationToken = default) => DeleteAsync(deleteItems);
+
+        public Task<Response> DeleteAsync(DeleteByPathModel deleteItem) => DeleteAsync(new[] { deleteItem });
+
+        /// <summary>
+        /// Deletes every document that a path model selects: the stored versions of the content
+        /// with that GUID and work id or language, or, for content no longer stored, the ids its
+        /// supported statuses would have.
+        /// </summary>
+        public Task<Response> DeleteAsync(IEnumerable<DeleteByPathModel> deleteItems, CancellationToken cancellationToken = default)
+        {
+            return DeleteAsync(deleteItems.SelectMany(item =>
+            {
+                var versions = _contentRepository.TryGet(item.ContentGuid, out IContent content)
+                    ? _contentVersionRepository.List(content.ContentLink).Select(v => (v.ContentLink.WorkID, v.LanguageBranch, v.Status))
+                    : _supportedVersionStatus.Select(s => (item.WorkId ?? 0, item.Language ?? CultureInfo.InvariantCulture.ToString(), s));
+                return versions
+                    .Where(v => item.WorkId.HasValue ? v.Item1 == item.WorkId : item.Language == null || v.Item2 == item.Language)
+                    .Select(v => new DeleteItemModel(item.ContentGuid, v.Item1, v.Item2, v.Item3, item.HardDeleted));
+            }).ToList());
+        }
+
+        [Obsolete("BufferedIndexAsync is deprecated and will be removed in future versions. Please use IndexAsync instead.")]
+        public Task BufferedIndexAsync(ContentReference contentReference, CancellationToken cancellationToken = default) => IndexAsync(contentReference, true, cancellationToken);
+
+        [Obsolete("BufferedIndexAsync is deprecated and will be removed in future versions. Please use IndexAsync instead.")]
+        public Task BufferedIndexAsync(IEnumerable<ContentReference> contentReferences, CancellationToken cancellationToken = default) => IndexAsync(contentReferences, true, cancellationToken);
 
         private Task<Response> CreateSynchronizationDisabledResponse()
         {

@@ -16,7 +16,7 @@ using EPiServer.DataAbstraction;
 using EPiServer.ServiceLocation;
 using EPiServer.Logging;
 using EPiServer.Web;
-using Episerver.Turnstile.Contracts.Hmac;
+using EPiServer.Turnstile.Contracts.Hmac;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Serialization;

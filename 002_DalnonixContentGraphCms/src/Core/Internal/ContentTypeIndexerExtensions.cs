@@ -4,6 +4,8 @@
  * on the indexer's logger whose body the LoggerMessage source generator fills in. Routine stages
  * log at Information, cancellation and an empty run at Warning, and failure at Error.
  */
+using Microsoft.Extensions.Logging;
+
 namespace Dalnonix.ContentGraph.Cms.Core.Internal;
 
 internal static partial class ContentTypeIndexerExtensions

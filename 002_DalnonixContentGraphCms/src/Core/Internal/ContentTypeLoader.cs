@@ -7,7 +7,11 @@
  * is reported to the log, the logging sender and the running indexing job. GetDescendants filters
  * the same cached list.
  */
+using EPiServer.DataAbstraction;
+using EPiServer.Framework.Cache;
+using EPiServer.ServiceLocation;
 using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Logging;
 using Dalnonix.ContentGraph.Cms.NetCore.ConventionsApi;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal;

@@ -1,6 +1,8 @@
 /*
  * Internal holder for the current EventIndexingContext, which can be both read and replaced.
  */
+using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
+
 namespace Dalnonix.ContentGraph.Cms.Core.Internal;
 
 internal interface IEventIndexingContextAccessor

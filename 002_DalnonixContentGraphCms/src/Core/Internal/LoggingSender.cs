@@ -18,7 +18,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
             _options = options;
         }
 
-        public void Send(LoggingType type, string message, string stackTrace = "", LoggingLevel level = LoggingLevel.high )
+        public void Send(LoggingType type, string message, string stackTrace = "", LoggingLevel level = LoggingLevel.Information )
         {
             if ( !_options.AllowSendingLog )
             {

@@ -18,6 +18,7 @@ using EPiServer.Shell;
 using Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps;
 using Dalnonix.Query.Base.Api.Models;
 using Dalnonix.Query.Base.Api.Responses;
+using Dalnonix.Query.Base.Api.Models.Internal;
 
 namespace Dalnonix.ContentGraph.Cms.Job.ContentSynchronization
 {

@@ -10,6 +10,7 @@ using Dalnonix.Query.Base;
 using System;
 using System.Linq;
 using System.Threading.Tasks;
+using Dalnonix.ContentGraph.Cms.Core;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Controllers;
 

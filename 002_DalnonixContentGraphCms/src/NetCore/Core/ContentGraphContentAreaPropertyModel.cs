@@ -18,6 +18,7 @@ using System.Globalization;
 using System.Linq;
 using System.Security.Principal;
 using System.Text.Json.Serialization;
+using Dalnonix.ContentGraph.Cms.Core.Internal;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core
 {

@@ -11,6 +11,7 @@ using Dalnonix.ContentGraph.Cms.Core;
 using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
+using Dalnonix.ContentGraph.Cms.Core.Internal;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core
 {

@@ -35,6 +35,7 @@ using Dalnonix.Query.Base;
 using Dalnonix.Query.Base.Api.Models;
 using Dalnonix.Query.Base.Api.Responses;
 using Dalnonix.Query.Base.Connection;
+using Dalnonix.Query.Base.Api.Models.Internal;
 namespace Dalnonix.ContentGraph.Cms.Services.Internal
 {
     internal class SmoothDeployJobService

@@ -13,6 +13,7 @@ using System.Linq;
 using System.Text;
 using Dalnonix.Query.Base.Api.Models;
 using Dalnonix.Query.Base.Api.Responses;
+using Dalnonix.Query.Base.Api.Models.Internal;
 
 namespace Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps
 {

@@ -3,6 +3,7 @@
  * and writes the value of the current async flow.
  */
 using System.Threading;
+using Dalnonix.ContentGraph.Cms.Core.Internal;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
 {

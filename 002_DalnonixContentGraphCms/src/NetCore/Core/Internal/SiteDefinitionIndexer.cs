@@ -14,6 +14,7 @@ using Dalnonix.Query.Base;
 using Dalnonix.Query.Base.Api.Models;
 using Dalnonix.Query.Base.Api.Responses;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
+using Dalnonix.ContentGraph.Cms.Core.Internal;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
 {

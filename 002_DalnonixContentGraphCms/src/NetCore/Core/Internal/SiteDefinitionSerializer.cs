@@ -23,6 +23,7 @@ using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Internal;
 using Newtonsoft.Json;
 using ServiceConfigurationAttribute = EPiServer.ServiceLocation.ServiceConfigurationAttribute;
+using Dalnonix.ContentGraph.Cms.Core.Internal;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
 {

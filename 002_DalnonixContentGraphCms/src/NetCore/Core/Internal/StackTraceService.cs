@@ -1,6 +1,7 @@
 using EPiServer.ServiceLocation;
 using System.Diagnostics;
 using System.Linq;
+using Dalnonix.ContentGraph.Cms.Core;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
 

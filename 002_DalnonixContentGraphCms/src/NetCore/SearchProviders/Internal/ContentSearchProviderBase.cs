@@ -141,7 +141,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.SearchProviders.Internal
         /// repository loads, access checks and result building run only when the caller enumerates
         /// the result.
         /// </summary>
-        public virtual IEnumerable<SearchResult> Search(Query query)
+        public virtual IEnumerable<SearchResult> Search(EPiServer.Shell.Search.Query query)
         {
             ParseContentIdAndUnescapeSpecialChars(query.SearchQuery, out var convertedInt, out var newQuery);
 
@@ -265,7 +265,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.SearchProviders.Internal
         /// ["2"], where 2 is a readable wastebasket, give true, but ["2", "5"] with 5 a page give
         /// false.
         /// </summary>
-        private bool IsRecycleBinSearch(Query query)
+        private bool IsRecycleBinSearch(EPiServer.Shell.Search.Query query)
         {
             var roots = query.SearchRoots?
                 .Where(r => !string.IsNullOrWhiteSpace(r))

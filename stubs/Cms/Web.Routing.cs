@@ -1,0 +1,37 @@
+// Stand-in for the CMS host program: the EPiServer.Web.Routing types that the module calls.
+using System.Globalization;
+using EPiServer.Core;
+using EPiServer.Web;
+
+namespace EPiServer.Web.Routing;
+
+public class UrlResolverArguments
+{
+    public ContextMode ContextMode { get; set; } = ContextMode.Default;
+    public bool ForceCanonical { get; set; }
+    public bool ForceAbsolute { get; set; }
+}
+
+public interface IUrlResolver
+{
+    string GetUrl(ContentReference contentLink, string language, UrlResolverArguments urlResolverArguments);
+}
+
+public class EditUrlArguments
+{
+    public CultureInfo Language { get; set; }
+    public bool ForceEditHost { get; set; }
+    public bool ForceHost { get; set; }
+}
+
+/// <summary>URLs of the edit interface for content.</summary>
+public class EditUrlResolver
+{
+    public const string EditPath = "/episerver/cms";
+
+    public virtual Uri GetEditViewUrl(ContentReference contentLink, EditUrlArguments arguments) =>
+        new($"{EditPath}/#context=epi.cms.contentdata:///{contentLink}" + (arguments?.Language == null ? string.Empty : "&language=" + arguments.Language.Name), UriKind.Relative);
+
+    public virtual string GetFullUrlToPath(SiteDefinition siteDefinition, string path) =>
+        siteDefinition?.SiteUrl == null ? path : new Uri(siteDefinition.SiteUrl, path).ToString();
+}

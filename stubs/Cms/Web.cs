@@ -1,0 +1,125 @@
+// Stand-in for the CMS host program: the EPiServer.Web types that the module calls.
+using System.Globalization;
+using EPiServer.Core;
+
+namespace EPiServer.Web;
+
+public enum ContextMode { Undefined, Default, Edit, Preview }
+
+public static class ContextModeExtensions
+{
+    public static bool EditOrPreview(this ContextMode mode) => mode is ContextMode.Edit or ContextMode.Preview;
+}
+
+public class HostDefinition
+{
+    public string Name { get; set; }
+    public CultureInfo Language { get; set; }
+    public HostDefinitionType Type { get; set; }
+}
+
+public enum HostDefinitionType { Undefined, Edit, Primary, RedirectPermanent, RedirectTemporary }
+
+/// <summary>A site: its name, address, start page, hosts and languages.</summary>
+public class SiteDefinition
+{
+    public static SiteDefinition Current { get; set; } = new();
+    public static SiteDefinition Empty => new();
+
+    public Guid Id { get; set; }
+    public string Name { get; set; }
+    public Uri SiteUrl { get; set; }
+    public ContentReference StartPage { get; set; } = ContentReference.EmptyReference;
+    public ContentReference RootPage { get; set; } = ContentReference.RootPage;
+    public ContentReference SiteAssetsRoot { get; set; } = ContentReference.EmptyReference;
+    public ContentReference GlobalAssetsRoot { get; set; } = ContentReference.GlobalBlockFolder;
+    public ContentReference WasteBasket { get; set; } = ContentReference.WasteBasket;
+    public IList<HostDefinition> Hosts { get; set; } = new List<HostDefinition>();
+    public IList<CultureInfo> Languages { get; set; } = new List<CultureInfo>();
+    public DateTime Saved { get; set; }
+}
+
+public class SystemDefinition
+{
+    public static SystemDefinition Current { get; set; } = new();
+    public ContentReference RootPage { get; set; } = ContentReference.RootPage;
+    public ContentReference GlobalAssetsRoot { get; set; } = ContentReference.GlobalBlockFolder;
+    public ContentReference ContentAssetsRoot { get; set; } = ContentReference.EmptyReference;
+    public ContentReference WasteBasket { get; set; } = ContentReference.WasteBasket;
+}
+
+public interface ISiteDefinitionRepository
+{
+    IEnumerable<SiteDefinition> List();
+    SiteDefinition Get(Guid id);
+    void Save(SiteDefinition siteDefinition);
+    void Delete(Guid id);
+}
+
+public interface ISiteDefinitionResolver
+{
+    SiteDefinition GetByContent(ContentReference contentLink, bool fallbackToWildcard);
+    SiteDefinition GetByContent(ContentReference contentLink, bool fallbackToWildcard, bool fallbackToEmpty);
+}
+
+public class SiteDefinitionEventArgs : EventArgs
+{
+    public SiteDefinitionEventArgs(SiteDefinition site) { Site = site; }
+    public SiteDefinition Site { get; }
+}
+
+public interface ISiteDefinitionEvents
+{
+    event EventHandler<SiteDefinitionEventArgs> SiteCreated;
+    event EventHandler<SiteDefinitionEventArgs> SiteUpdated;
+    event EventHandler<SiteDefinitionEventArgs> SiteDeleted;
+}
+
+public class PermanentLinkMap
+{
+    public PermanentLinkMap(Guid guid, ContentReference contentReference)
+    {
+        Guid = guid;
+        ContentReference = contentReference;
+    }
+
+    public Guid Guid { get; }
+    public ContentReference ContentReference { get; }
+    public string PermanentLinkUrl => $"~/link/{Guid:N}.aspx";
+}
+
+public interface IPermanentLinkMapper
+{
+    PermanentLinkMap Find(Guid guid);
+    PermanentLinkMap Find(ContentReference contentReference);
+    IEnumerable<PermanentLinkMap> Find(IEnumerable<ContentReference> contentReferences);
+    PermanentLinkMap Find(UrlBuilder url);
+}
+
+/// <summary>A URL whose path and query can be read and changed.</summary>
+public class UrlBuilder
+{
+    private readonly UriBuilder _builder;
+
+    public UrlBuilder(string url) { _builder = new UriBuilder(new Uri(new Uri("http://localhost/"), url ?? string.Empty)); IsRelative = url == null || !Uri.IsWellFormedUriString(url, UriKind.Absolute); }
+    public UrlBuilder(Uri uri) : this(uri.ToString()) { }
+
+    public bool IsRelative { get; }
+    public string Path { get => _builder.Path; set => _builder.Path = value; }
+    public string Query { get => _builder.Query; set => _builder.Query = value; }
+    public string Host { get => _builder.Host; set => _builder.Host = value; }
+    public System.Collections.Specialized.NameValueCollection QueryCollection => System.Web.HttpUtility.ParseQueryString(_builder.Query);
+    public override string ToString() => IsRelative ? _builder.Uri.PathAndQuery : _builder.Uri.ToString();
+}
+
+public interface ITemplateResolver
+{
+    bool HasTemplate(IContentData content, string category);
+}
+
+/// <summary>The CMS module that sets up the web part of the site; other modules name it as a dependency.</summary>
+public class InitializationModule : EPiServer.Framework.IInitializableModule
+{
+    public void Initialize(EPiServer.Framework.Initialization.InitializationEngine context) { }
+    public void Uninitialize(EPiServer.Framework.Initialization.InitializationEngine context) { }
+}
