@@ -36,6 +36,10 @@ namespace Dalnonix.Query.Base
         private const string AccountEndpoint = "account";
         private const string LoggingEndpoint = "clientlog";
         private const string StreamingServiceEndpoint = "_stream";
+        private const string ContentSourceEndpoint = "api/content/v3/sources";
+        private const string DocEndpoint = "_doc";
+        private const string GraphQLEndpoint = "content/v2";
+        private const string NewDeploymentHeader = "cg-deploy-new";
 
         /// <summary>
         /// Posts the content-type JSON unchanged, after rejecting null or empty input, and keeps
@@ -291,6 +295,106 @@ namespace Dalnonix.Query.Base
                     Message = await responseMessage.Content.ReadAsStringAsync()
                 }
             };
+        }
+
+        public async Task<Response> SendContentTypeToNewDeploymentAsync(string contentTypes, CancellationToken cancellationToken = default)
+        {
+            ObjectExtensions.ValidateNotNullOrEmptyArgument(contentTypes, nameof(contentTypes));
+
+            var request = new HttpRequestMessage(HttpMethod.Post, ContentTypeEndpoint)
+            {
+                Content = new JsonContent(contentTypes)
+            };
+            request.Headers.Add(NewDeploymentHeader, "true");
+            var response = await HttpClient.SendAsync(request, cancellationToken);
+
+            return new Response
+            {
+                Result = response.ToFindResult(Result.Ok)
+            };
+        }
+
+        /// <summary>False only when the service answers 404 for the source.</summary>
+        public async Task<bool> CheckExistingSourceAsync(string source = "default", CancellationToken cancellationToken = default)
+        {
+            var response = await HttpClient.GetAsync($"{ContentSourceEndpoint}?id={source}", cancellationToken);
+            return response.StatusCode != HttpStatusCode.NotFound;
+        }
+
+        /// <summary>Resets a source: its content types and data are deleted.</summary>
+        public async Task<Response> PurgeContentTypeAndDataAsync(string source = "default", CancellationToken cancellationToken = default)
+        {
+            var response = await HttpClient.DeleteAsync($"{ContentSourceEndpoint}?id={source}&mode=reset", cancellationToken);
+            var result = response.ToFindResult(Result.Ok);
+
+            return new Response
+            {
+                Result = result,
+                Error = result != Result.Error ? null : new ResponseError
+                {
+                    Status = (int)response.StatusCode,
+                    Message = await response.Content.ReadAsStringAsync()
+                }
+            };
+        }
+
+        /// <summary>Posts one document to _doc/{Id} with its language routing and optional hash version and version.</summary>
+        public async Task<Response> SendDocAsync(SendDocOptions options, CancellationToken cancellationToken = default)
+        {
+            ObjectExtensions.ValidateNotNullOrEmptyArgument(options.DocContent, "options.DocContent");
+
+            var hashVersion = options.HashVersion != null ? $"&hashVersion={Uri.EscapeDataString(options.HashVersion)}" : null;
+            var version = string.IsNullOrEmpty(options.Version) ? null : "&version=" + options.Version;
+            var request = new HttpRequestMessage(HttpMethod.Post, $"{DocEndpoint}/{options.Id}?language_routing={options.LanguageRouting}{hashVersion}{version}")
+            {
+                Content = new JsonContent(options.DocContent)
+            };
+            var response = await HttpClient.SendAsync(request, cancellationToken);
+            var result = response.ToFindResult(Result.Ok);
+
+            return new Response
+            {
+                Result = result,
+                Error = result != Result.Error ? null : new ResponseError
+                {
+                    Status = (int)response.StatusCode,
+                    Message = await response.Content.ReadAsStringAsync()
+                }
+            };
+        }
+
+        /// <summary>
+        /// Posts a GraphQL query with its variables and returns the response text; an unreachable
+        /// service gives an empty string.
+        /// </summary>
+        public async Task<string> QueryAsync(string query, object variables, Dictionary<string, string> customHeaders = null, Dictionary<string, string> queryStringParams = null, CancellationToken cancellationToken = default)
+        {
+            var queryString = queryStringParams != null && queryStringParams.Any()
+                ? "?" + string.Join("&", queryStringParams.Select(p => Uri.EscapeDataString(p.Key) + "=" + Uri.EscapeDataString(p.Value)))
+                : string.Empty;
+            var request = new HttpRequestMessage(HttpMethod.Post, $"{GraphQLEndpoint}{queryString}")
+            {
+                Content = new JsonContent(System.Text.Json.JsonSerializer.Serialize(new { query, variables }))
+            };
+            foreach (var header in customHeaders ?? new Dictionary<string, string>())
+            {
+                request.Headers.Add(header.Key, header.Value);
+            }
+
+            try
+            {
+                var response = await HttpClient.SendAsync(request, cancellationToken);
+                return await response.Content.ReadAsStringAsync();
+            }
+            catch (HttpRequestException)
+            {
+                return string.Empty;
+            }
+        }
+
+        public string Query(string query, object variables, Dictionary<string, string> customHeaders = null, Dictionary<string, string> queryStringParams = null, CancellationToken cancellationToken = default)
+        {
+            return QueryAsync(query, variables, customHeaders, queryStringParams, cancellationToken).GetAwaiter().GetResult();
         }
 
         public async Task<Response> CloseIndexByLanguageAsync(string languageId, CancellationToken cancellationToken = default)

@@ -15,6 +15,12 @@ namespace Dalnonix.Query.Base
     public interface IClient
     {
         Task<Response> SendContentTypeAsync(string contentTypes, CancellationToken cancellationToken = default);
+        Task<Response> SendContentTypeToNewDeploymentAsync(string contentTypes, CancellationToken cancellationToken = default);
+        Task<bool> CheckExistingSourceAsync(string source = "default", CancellationToken cancellationToken = default);
+        Task<Response> PurgeContentTypeAndDataAsync(string source = "default", CancellationToken cancellationToken = default);
+        Task<Response> SendDocAsync(SendDocOptions options, CancellationToken cancellationToken = default);
+        Task<string> QueryAsync(string query, object variables, Dictionary<string, string> customHeaders = null, Dictionary<string, string> queryStringParams = null, CancellationToken cancellationToken = default);
+        string Query(string query, object variables, Dictionary<string, string> customHeaders = null, Dictionary<string, string> queryStringParams = null, CancellationToken cancellationToken = default);
         Task<ValueResponse<Extract>> ExtractAsync(Stream stream, TimeSpan? cache = null, CancellationToken cancellationToken = default);
         Task<ValueResponse<string>> GetJournalDataAsync(string journalId, CancellationToken cancellationToken = default);
         Task<ValueResponse<string>> PushIndexingJobResult(IndexingJobResultModel indexingJobResult, CancellationToken cancellationToken = default);

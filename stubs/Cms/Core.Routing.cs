@@ -11,7 +11,7 @@ public class UrlGeneratorContext
     public CultureInfo Language { get; set; }
     public ContextMode ContextMode { get; set; }
     public Url Url { get; set; }
-    public string Host { get; set; }
+    public HostDefinition Host { get; set; }
 }
 
 public class UrlGeneratorEventArgs : EventArgs

@@ -69,6 +69,12 @@ public enum VersionStatus { NotCreated, Rejected, CheckedOut, CheckedIn, Previou
 public interface IContentData
 {
     PropertyDataCollection Property { get; }
+    int ContentTypeID { get; set; }
+}
+
+public interface IRoutable
+{
+    string RouteSegment { get; set; }
 }
 
 public interface IContent : IContentData
@@ -77,7 +83,6 @@ public interface IContent : IContentData
     ContentReference ContentLink { get; set; }
     ContentReference ParentLink { get; set; }
     Guid ContentGuid { get; set; }
-    int ContentTypeID { get; set; }
     bool IsDeleted { get; set; }
 }
 
@@ -119,6 +124,7 @@ public interface IReadOnly
 public interface IContentMedia : IContent
 {
     Blob BinaryData { get; set; }
+    Uri BinaryDataContainer { get; }
     string MimeType { get; }
 }
 
@@ -170,11 +176,13 @@ internal static class BackingFieldExtensions
         property.DeclaringType!.GetField($"<{property.Name}>k__BackingField", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
 }
 
-public class PageData : ContentData
+public class PageData : ContentData, IRoutable
 {
     public PageReference PageLink => new(ContentLink);
     public string ExternalURL { get; set; }
     public string URLSegment { get; set; }
+    public string RouteSegment { get => URLSegment; set => URLSegment = value; }
+    public int SortIndex { get; set; }
 }
 
 public class BlockData : ContentData { }
@@ -182,6 +190,7 @@ public class BlockData : ContentData { }
 public class MediaData : ContentData, IContentMedia
 {
     public Blob BinaryData { get; set; }
+    public Uri BinaryDataContainer => new($"epi.fx.blob://default/{ContentGuid:N}");
     public virtual string MimeType => BinaryData == null ? null : "application/octet-stream";
     public Blob Thumbnail { get; set; }
 }
@@ -255,6 +264,7 @@ public class PropertyDate : PropertyData<DateTime>
 
 public class PropertyXhtmlString : PropertyData<XhtmlString>
 {
+    public XhtmlString XhtmlString { get => Value as XhtmlString; set => Value = value; }
     public PropertyXhtmlString() { }
     public PropertyXhtmlString(string value) { Value = new XhtmlString(value); }
     public override PropertyDataType Type => PropertyDataType.LongString;
@@ -319,6 +329,13 @@ public class PropertyDataCollection : IEnumerable<PropertyData>
     public bool Contains(string name) => this[name] != null;
     public bool Remove(string name) => _properties.RemoveAll(p => p.Name == name) > 0;
     public PropertyData Get(string name) => this[name];
+    public IEnumerable<string> Keys => _properties.Select(p => p.Name).ToList();
+    public void Set(string name, PropertyData property)
+    {
+        property.Name = name;
+        var index = _properties.FindIndex(p => string.Equals(p.Name, name, StringComparison.OrdinalIgnoreCase));
+        if (index < 0) _properties.Add(property); else _properties[index] = property;
+    }
     public PropertyDataCollection Copy()
     {
         var copy = new PropertyDataCollection();
@@ -329,8 +346,38 @@ public class PropertyDataCollection : IEnumerable<PropertyData>
     System.Collections.IEnumerator System.Collections.IEnumerable.GetEnumerator() => GetEnumerator();
 }
 
-public class PropertyCollection : PropertyDataCollection { }
-public class PropertyCollection<T> : PropertyCollection { }
+/// <summary>A list property: its items, of one type.</summary>
+public class PropertyCollection : PropertyData
+{
+    private readonly PropertyDataType _type;
+
+    public PropertyCollection() : this(PropertyDataType.LongString, null) { }
+    public PropertyCollection(PropertyDataType type, System.Collections.IEnumerable values)
+    {
+        _type = type;
+        Value = values?.Cast<object>().ToList();
+    }
+
+    public override object Value { get; set; }
+    public IList<object> ListValues => (Value as System.Collections.IEnumerable)?.Cast<object>().ToList();
+    public override PropertyDataType Type => _type;
+    public override Type PropertyValueType => typeof(IList<object>);
+    public override void ParseToSelf(string value) => Value = value.Split(',').Cast<object>().ToList();
+    protected override void SetDefaultValue() => Value = null;
+    public override object CreateWritableClone()
+    {
+        var clone = (PropertyCollection)MemberwiseClone();
+        clone.Value = ListValues;
+        return clone;
+    }
+}
+
+public class PropertyCollection<T> : PropertyCollection
+{
+    public PropertyCollection() { }
+    public PropertyCollection(PropertyDataType type, IEnumerable<T> values) : base(type, values) { Value = values?.ToList(); }
+    public override Type PropertyValueType => typeof(IList<T>);
+}
 
 public class ContentArea : IReadOnly
 {
@@ -362,6 +409,7 @@ public class ContentAreaItem
     public IDictionary<string, object> RenderSettings { get; set; } = new Dictionary<string, object>();
     public IEnumerable<string> AllowedRoles { get; set; }
     public BlockData InlineBlock { get; set; }
+    public ContentAreaItem CreateWritableClone() => (ContentAreaItem)MemberwiseClone();
 }
 
 /// <summary>Rich text: the HTML text and the content fragments it embeds.</summary>
@@ -411,8 +459,8 @@ public class SaveContentEventArgs : ContentEventArgs
 
 public class ContentLanguageEventArgs : ContentEventArgs
 {
-    public ContentLanguageEventArgs(ContentReference contentLink, string languageBranch) : base(contentLink) { LanguageBranch = languageBranch; }
-    public string LanguageBranch { get; }
+    public ContentLanguageEventArgs(ContentReference contentLink, CultureInfo language) : base(contentLink) { Language = language; }
+    public CultureInfo Language { get; }
 }
 
 public class StatusTransition
@@ -427,6 +475,7 @@ public class ConvertedPageEventArgs : EventArgs
     public ContentReference PageLink { get; set; }
     public PageType FromPageType { get; set; }
     public PageType ToPageType { get; set; }
+    public bool Recursive { get; set; }
 }
 
 [Flags]
@@ -541,6 +590,7 @@ public class LanguageLoaderOption
     public CultureInfo Language { get; set; }
     public LanguageBehaviour FallbackBehaviour { get; set; }
     public static LanguageLoaderOption Specific(CultureInfo language) => new() { Language = language };
+    public static LanguageLoaderOption Fallback(CultureInfo language = null) => new() { Language = language, FallbackBehaviour = LanguageBehaviour.Fallback };
     public static LanguageLoaderOption FallbackWithMaster(CultureInfo language = null) => new() { Language = language, FallbackBehaviour = LanguageBehaviour.FallbackWithMaster };
 }
 
@@ -551,4 +601,18 @@ public class ContentNotFoundException : Exception
 {
     public ContentNotFoundException(ContentReference contentLink) : base($"Content with id {contentLink} was not found") { ContentLink = contentLink; }
     public ContentReference ContentLink { get; }
+}
+
+public class ContentProviderNotFoundException : Exception
+{
+    public ContentProviderNotFoundException(string providerName) : base($"No content provider named {providerName}") { }
+}
+
+public static class ContentExtensions
+{
+    public static bool IsMasterLanguageBranch(this IContent content) =>
+        content is not ILocalizable localizable || localizable.MasterLanguage == null || Equals(localizable.Language, localizable.MasterLanguage);
+
+    /// <summary>The model class of the content (the stand-in makes no proxies, so the runtime type).</summary>
+    public static Type GetOriginalType(this object content) => content.GetType();
 }

@@ -42,15 +42,23 @@ public interface IContentRepository : IContentLoader
     IEnumerable<ReferenceInformation> GetReferencesToContent(ContentReference contentLink, bool excludeDeleted);
 }
 
-/// <summary>A URL as the CMS stores it in properties.</summary>
+/// <summary>A URL whose parts can be read and changed; relative URLs keep only path and query.</summary>
 public class Url
 {
-    public Url(string url) { OriginalString = url; Uri = new Uri(url ?? string.Empty, UriKind.RelativeOrAbsolute); }
-    public string OriginalString { get; }
-    public Uri Uri { get; }
-    public string Host => Uri.IsAbsoluteUri ? Uri.Host : null;
-    public int Port => Uri.IsAbsoluteUri ? Uri.Port : 0;
-    public string Scheme => Uri.IsAbsoluteUri ? Uri.Scheme : null;
-    public bool IsPathRelative => !Uri.IsAbsoluteUri;
-    public override string ToString() => OriginalString;
+    private readonly UriBuilder _builder;
+
+    public Url(string url)
+    {
+        IsPathRelative = !Uri.IsWellFormedUriString(url ?? string.Empty, UriKind.Absolute);
+        _builder = new UriBuilder(new Uri(new Uri("http://localhost/"), url ?? string.Empty));
+    }
+
+    public bool IsPathRelative { get; private set; }
+    public string Host { get => IsPathRelative ? null : _builder.Host; set { _builder.Host = value; IsPathRelative = false; } }
+    public int Port { get => IsPathRelative ? 0 : _builder.Port; set => _builder.Port = value; }
+    public string Scheme { get => IsPathRelative ? null : _builder.Scheme; set => _builder.Scheme = value; }
+    public string Path { get => _builder.Path; set => _builder.Path = value; }
+    public string Query { get => _builder.Query; set => _builder.Query = value; }
+    public Uri Uri => IsPathRelative ? new Uri(_builder.Uri.PathAndQuery + _builder.Fragment, UriKind.Relative) : _builder.Uri;
+    public override string ToString() => Uri.ToString();
 }

@@ -24,3 +24,11 @@ public interface IConfigurableModule : IInitializableModule
 {
     void ConfigureContainer(ServiceConfigurationContext context);
 }
+
+public static class Validator
+{
+    public static void ThrowIfNull(string name, object value)
+    {
+        if (value == null) throw new ArgumentNullException(name);
+    }
+}

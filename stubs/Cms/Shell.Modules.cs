@@ -15,12 +15,6 @@ public class ModuleDetails
     public string Name { get; set; }
 }
 
-public static class ProtectedModuleOptionsExtensions
-{
-    /// <summary>The root path of the protected modules without "~/" and the trailing slash.</summary>
-    public static string GetRootPath(this ProtectedModuleOptions options) => options.RootPath.TrimStart('~', '/').TrimEnd('/');
-}
-
 public class ShellModule(string name, string routeBasePath, string resourceBasePath)
 {
     public string Name { get; } = name;

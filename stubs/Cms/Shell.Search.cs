@@ -29,8 +29,20 @@ public class SearchResult
     public string PreviewText { get; set; }
     public string IconCssClass { get; set; }
     public string Language { get; set; }
-    public object Metadata { get; set; }
-    public IList<string> ToolTipElements { get; } = new List<string>();
+    public IDictionary<string, string> Metadata { get; set; } = new Dictionary<string, string>();
+    public IList<ToolTipElement> ToolTipElements { get; } = new List<ToolTipElement>();
+}
+
+public class ToolTipElement
+{
+    public ToolTipElement(string label, string value)
+    {
+        Label = label;
+        Value = value;
+    }
+
+    public string Label { get; }
+    public string Value { get; }
 }
 
 public interface ISearchProvider

@@ -35,3 +35,8 @@ public class EditUrlResolver
     public virtual string GetFullUrlToPath(SiteDefinition siteDefinition, string path) =>
         siteDefinition?.SiteUrl == null ? path : new Uri(siteDefinition.SiteUrl, path).ToString();
 }
+
+public static class RoutingConstants
+{
+    public const string LanguageQueryParameter = "epslanguage";
+}

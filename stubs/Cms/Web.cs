@@ -14,11 +14,18 @@ public static class ContextModeExtensions
 public class HostDefinition
 {
     public string Name { get; set; }
+    public SiteDefinition Site { get; set; }
+    public Url Url => new((Name.Contains("://") ? Name : "http://" + Name) + "/");
     public CultureInfo Language { get; set; }
     public HostDefinitionType Type { get; set; }
 }
 
 public enum HostDefinitionType { Undefined, Edit, Primary, RedirectPermanent, RedirectTemporary }
+
+public static class HostDefinitionExtensions
+{
+    public static HostDefinition FirstOfType(this IEnumerable<HostDefinition> hosts, HostDefinitionType type) => hosts?.FirstOrDefault(h => h.Type == type);
+}
 
 /// <summary>A site: its name, address, start page, hosts and languages.</summary>
 public class SiteDefinition
@@ -96,20 +103,34 @@ public interface IPermanentLinkMapper
     PermanentLinkMap Find(UrlBuilder url);
 }
 
-/// <summary>A URL whose path and query can be read and changed.</summary>
+/// <summary>A URL being built: its parts and a query collection that changes it.</summary>
 public class UrlBuilder
 {
-    private readonly UriBuilder _builder;
+    private readonly Url _url;
 
-    public UrlBuilder(string url) { _builder = new UriBuilder(new Uri(new Uri("http://localhost/"), url ?? string.Empty)); IsRelative = url == null || !Uri.IsWellFormedUriString(url, UriKind.Absolute); }
+    public UrlBuilder(string url)
+    {
+        _url = new Url(url);
+        QueryCollection = System.Web.HttpUtility.ParseQueryString(_url.Query);
+    }
+
     public UrlBuilder(Uri uri) : this(uri.ToString()) { }
 
-    public bool IsRelative { get; }
-    public string Path { get => _builder.Path; set => _builder.Path = value; }
-    public string Query { get => _builder.Query; set => _builder.Query = value; }
-    public string Host { get => _builder.Host; set => _builder.Host = value; }
-    public System.Collections.Specialized.NameValueCollection QueryCollection => System.Web.HttpUtility.ParseQueryString(_builder.Query);
-    public override string ToString() => IsRelative ? _builder.Uri.PathAndQuery : _builder.Uri.ToString();
+    public System.Collections.Specialized.NameValueCollection QueryCollection { get; }
+    public string Path { get => _url.Path; set => _url.Path = value; }
+    public string Host { get => _url.Host; set => _url.Host = value; }
+    public int Port { get => _url.Port; set => _url.Port = value; }
+    public string Scheme { get => _url.Scheme; set => _url.Scheme = value; }
+    public bool IsPathRelative => _url.IsPathRelative;
+
+    public override string ToString()
+    {
+        _url.Query = QueryCollection.Count == 0 ? string.Empty : QueryCollection.ToString();
+        return _url.ToString();
+    }
+
+    public static explicit operator string(UrlBuilder builder) => builder?.ToString();
+    public static implicit operator Url(UrlBuilder builder) => builder == null ? null : new Url(builder.ToString());
 }
 
 public interface ITemplateResolver

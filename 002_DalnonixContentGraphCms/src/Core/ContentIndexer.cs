@@ -11,6 +11,7 @@ using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.Models;
 using Dalnonix.Query.Base;
 using Dalnonix.Query.Base.Api.Models;
+using Dalnonix.Query.Base.Api.Models.Internal;
 using Dalnonix.Query.Base.Api.Responses;
 using System;
 using System.Collections;
@@ -190,7 +191,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
                     }
                     else
                     {
-                        var results = Task.WhenAll(operations.Select(o => _client.SendDocAsync(o.Id, o.LanguageRouting, o.Document)).ToArray()).Result.Where(m => m.Result != Result.Success);
+                        var results = Task.WhenAll(operations.Select(o => _client.SendDocAsync(new SendDocOptions { Id = o.Id, LanguageRouting = o.LanguageRouting, DocContent = o.Document })).ToArray()).Result.Where(m => m.Result != Result.Success);
                         if (!results.Any())
                         {
 

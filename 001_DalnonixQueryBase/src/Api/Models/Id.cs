@@ -1,5 +1,5 @@
 /*
- * A document or job id; a string converts to it, and it prints and serializes as its value.
+ * A document or job id; a string or GUID converts to it, it converts to its string, and it prints and serializes as its value.
  */
 using System;
 using System.Text.Json;
@@ -18,6 +18,10 @@ namespace Dalnonix.Query.Base.Api.Models
         public string Value { get; }
 
         public static implicit operator Id(string value) => value == null ? null : new Id(value);
+
+        public static implicit operator Id(Guid value) => new Id(value.ToString());
+
+        public static implicit operator string(Id id) => id?.Value;
 
         public override string ToString() => Value;
 

@@ -30,6 +30,13 @@ namespace Dalnonix.Query.Base.Api.Models
         [JsonIgnore]
         public T Document { get; set; }
 
+        /// <summary>"new" sends the document to the new deployment of a smooth rebuild.</summary>
+        [JsonPropertyName("version")]
+        public string Version { get; set; }
+
+        [JsonPropertyName("hashVersion")]
+        public string HashVersion { get; set; }
+
         internal override object Body => Document;
 
         public override bool IsValid() => base.IsValid() && Document != null;
