@@ -6,6 +6,7 @@ namespace EPiServer.Cms.Shell;
 public class UIOptions
 {
     public string EditUrl { get; set; } = "/episerver/cms";
+    public bool UsePreviewTokens { get; set; }
 }
 
 public static class IContentExtensions

@@ -11,6 +11,8 @@ public class ContentApiOptions
     public bool IncludeNumericContentIdentifier { get; set; } = true;
     public bool EnablePreviewFeatures { get; set; }
     public RichTextFormat RichTextFormat { get; set; }
+    public bool IncludeEmptyContentProperties { get; set; }
+    public ContentApiOptions SetIncludeMasterLanguage(bool include) { IncludeMasterLanguage = include; return this; }
     public ContentApiOptions SetFlattenPropertyModel(bool flatten) { FlattenPropertyModel = flatten; return this; }
 }
 

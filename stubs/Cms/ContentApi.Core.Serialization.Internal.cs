@@ -57,8 +57,8 @@ internal sealed class SiteDefinitionConverter : ISiteDefinitionConverter
     {
         Id = siteDefinition.Id,
         Name = siteDefinition.Name,
-        Languages = siteDefinition.Languages.Select(l => new LanguageModel { Name = l.Name, DisplayName = l.NativeName }).ToList(),
-        Hosts = siteDefinition.Hosts.Select(h => new HostDefinitionModel { Name = h.Name, Type = h.Type.ToString(), Language = h.Language == null ? null : new LanguageModel { Name = h.Language.Name, DisplayName = h.Language.NativeName } }).ToList(),
+        Languages = siteDefinition.Languages.Select(l => new ContentLanguageModel { Name = l.Name, DisplayName = l.NativeName }).ToList(),
+        Hosts = siteDefinition.Hosts.Select(h => new HostDefinitionModel { Name = h.Name, Type = h.Type.ToString(), Language = h.Language == null ? null : new ContentLanguageModel { Name = h.Language.Name, DisplayName = h.Language.NativeName } }).ToList(),
         ContentRoots = new Dictionary<string, ContentModelReference>
         {
             ["StartPage"] = _referenceConverter.GetContentModelReference(siteDefinition.StartPage),
@@ -174,7 +174,7 @@ public class DefaultContentConverter : IContentConverter
         return properties;
     }
 
-    private static LanguageModel Language(CultureInfo culture) => culture == null ? null : new LanguageModel { Name = culture.Name, DisplayName = culture.NativeName };
+    private static ContentLanguageModel Language(CultureInfo culture) => culture == null ? null : new ContentLanguageModel { Name = culture.Name, DisplayName = culture.NativeName };
 }
 
 /// <summary>The stand-in's own property converter: a plain model holding the property's value.</summary>

@@ -13,6 +13,8 @@ public interface IContentApiModel
     IDictionary<string, object> Properties { get; set; }
 }
 
+public class ContentLanguageModel : LanguageModel { }
+
 public class LanguageModel
 {
     public string Name { get; set; }
@@ -25,9 +27,9 @@ public class ContentApiModel : IContentApiModel
 {
     public ContentModelReference ContentLink { get; set; }
     public string Name { get; set; }
-    public LanguageModel Language { get; set; }
-    public List<LanguageModel> ExistingLanguages { get; set; } = [];
-    public LanguageModel MasterLanguage { get; set; }
+    public ContentLanguageModel Language { get; set; }
+    public List<ContentLanguageModel> ExistingLanguages { get; set; } = [];
+    public ContentLanguageModel MasterLanguage { get; set; }
     public List<string> ContentType { get; set; } = [];
     public ContentModelReference ParentLink { get; set; }
     public string RouteSegment { get; set; }
@@ -78,7 +80,7 @@ public class PropertyModel<TValue, TType> : PropertyModel where TType : Property
         if (propertyData?.Value is TValue value) Value = value;
     }
 
-    protected TType PropertyDataProperty { get; }
+    public TType PropertyDataProperty { get; }
     protected ConverterContext ConverterContext { get; }
     public TValue Value { get; set; }
     public override object GetValue() => Value;
@@ -231,19 +233,21 @@ public class BlockPropertyModel : PropertyModel<IDictionary<string, object>, Pro
     }
 
     public IDictionary<string, object> Properties { get; set; }
+    public string PropertyItemType => PropertyDataProperty?.BlockType.Name;
 }
 
 public class GenericListPropertyModel<T> : PropertyModel
 {
-    public IList<T> Values { get; set; } = new List<T>();
-    public override object GetValue() => Values;
+    public IList<T> Value { get; set; } = new List<T>();
+    public IList<T> Values => Value;
+    public override object GetValue() => Value;
 }
 
 public class SiteDefinitionModel
 {
     public string Name { get; set; }
     public Guid Id { get; set; }
-    public IEnumerable<LanguageModel> Languages { get; set; } = [];
+    public IEnumerable<ContentLanguageModel> Languages { get; set; } = [];
     public IEnumerable<HostDefinitionModel> Hosts { get; set; } = [];
     public IDictionary<string, ContentModelReference> ContentRoots { get; set; } = new Dictionary<string, ContentModelReference>();
 }
@@ -252,7 +256,7 @@ public class HostDefinitionModel
 {
     public string Name { get; set; }
     public string Type { get; set; }
-    public LanguageModel Language { get; set; }
+    public ContentLanguageModel Language { get; set; }
 }
 
 /// <summary>Builds content references for models and expands them by loading and converting the content.</summary>
@@ -271,5 +275,13 @@ internal static class ContentModelReferenceFactory
             if (loader.TryGet(new ContentReference(reference.Id.Value), language, out IContent content))
                 yield return converter.Resolve(context).Convert(content, context);
         }
+    }
+}
+
+public class XhtmlPropertyModel : PropertyModel<string, PropertyXhtmlString>
+{
+    public XhtmlPropertyModel(PropertyXhtmlString propertyXhtmlString, ConverterContext converterContext) : base(propertyXhtmlString, converterContext)
+    {
+        Value = (propertyXhtmlString?.Value as XhtmlString)?.ToHtmlString();
     }
 }

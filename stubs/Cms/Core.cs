@@ -532,7 +532,7 @@ public class ContentVersion
 public class VersionFilter
 {
     public ContentReference ContentLink { get; set; }
-    public IEnumerable<string> Languages { get; set; }
+    public IEnumerable<CultureInfo> Languages { get; set; }
     public IEnumerable<VersionStatus> Statuses { get; set; }
 }
 
@@ -553,6 +553,7 @@ public interface IContentProvider
 
 public interface IContentProviderManager
 {
+    ContentProviderMap ProviderMap { get; }
     bool IsWastebasket(ContentReference contentLink);
     IContentProvider GetProvider(ContentReference contentLink);
 }
@@ -615,4 +616,52 @@ public static class ContentExtensions
 
     /// <summary>The model class of the content (the stand-in makes no proxies, so the runtime type).</summary>
     public static Type GetOriginalType(this object content) => content.GetType();
+}
+
+public enum PageShortcutType { Normal, Shortcut, External, Inactive, FetchData }
+
+public class PropertyLinkType : PropertyData<PageShortcutType>
+{
+    public PageShortcutType Link => Value is PageShortcutType type ? type : PageShortcutType.Normal;
+    public override PropertyDataType Type => PropertyDataType.Number;
+    public override void ParseToSelf(string value) => Value = Enum.Parse<PageShortcutType>(value);
+}
+
+/// <summary>Compares content references, with or without their version.</summary>
+public sealed class ContentReferenceComparer : IEqualityComparer<ContentReference>
+{
+    private readonly bool _ignoreVersion;
+    private ContentReferenceComparer(bool ignoreVersion) { _ignoreVersion = ignoreVersion; }
+
+    public static ContentReferenceComparer Default { get; } = new(false);
+    public static ContentReferenceComparer IgnoreVersion { get; } = new(true);
+
+    public bool Equals(ContentReference x, ContentReference y) => x is null ? y is null : _ignoreVersion ? x.CompareToIgnoreWorkID(y) : x.Equals(y);
+    public int GetHashCode(ContentReference obj) => _ignoreVersion ? HashCode.Combine(obj.ID, obj.ProviderName) : obj.GetHashCode();
+}
+
+/// <summary>Where content comes from; the stand-in has one provider over its repository.</summary>
+public class ContentProvider
+{
+    public ContentProvider(string name) { Name = name; }
+    public string Name { get; }
+    public string ProviderKey => Name;
+
+    public virtual IEnumerable<GetChildrenReferenceResult> GetChildrenReferences<T>(ContentReference contentLink, string languageId, int startIndex, int maxRows) where T : IContentData =>
+        ServiceLocation.ServiceLocator.Current.GetInstance<IContentLoader>().GetChildren<IContent>(contentLink)
+            .Select(c => new GetChildrenReferenceResult { ContentLink = c.ContentLink, ModelType = c.GetType() });
+}
+
+public class GetChildrenReferenceResult
+{
+    public ContentReference ContentLink { get; set; }
+    public Type ModelType { get; set; }
+    public bool IsLeafNode { get; set; }
+}
+
+public class ContentProviderMap
+{
+    private readonly Dictionary<string, ContentProvider> _providers = new() { [string.Empty] = new ContentProvider("default") };
+    public ContentProvider GetProvider(ContentReference contentLink) =>
+        _providers.TryGetValue(contentLink?.ProviderName ?? string.Empty, out var provider) ? provider : throw new ContentProviderNotFoundException(contentLink?.ProviderName);
 }

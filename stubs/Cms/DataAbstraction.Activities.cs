@@ -29,7 +29,10 @@ public class ContentActivity : Activity
     public CultureInfo Language { get; set; }
 }
 
-public class ContentPublishActivity : ContentActivity { }
+public class ContentPublishActivity : ContentActivity
+{
+    public VersionStatus? PreviousStatus { get; set; }
+}
 
 public class ContentMoveActivity : ContentActivity
 {

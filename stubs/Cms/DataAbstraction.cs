@@ -49,7 +49,10 @@ public class PropertyDefinitionType
 
 public enum PropertyDefinitionKind { Value, List }
 
-public class BlockPropertyDefinitionType : PropertyDefinitionType { }
+public class BlockPropertyDefinitionType : PropertyDefinitionType
+{
+    public Type BlockType { get; set; }
+}
 
 public class PropertyDefinition
 {
@@ -145,18 +148,62 @@ public class ReferenceInformation
 
 public interface IContentSoftLinkRepository
 {
-    IList<SoftLink> Load(ContentReference contentLink, bool reversed);
+    IList<SoftLink> Load(ContentReference contentLink, bool reversed = false);
 }
 
 public class SoftLink
 {
+    public PropertyDefinition OwnerPropertyDefinition { get; set; }
     public ContentReference OwnerContentLink { get; set; }
     public ContentReference ReferencedContentLink { get; set; }
 }
 
+public enum ProjectStatus { Active, InReview, DelayPublished, Published }
+
+public class Project
+{
+    public int ID { get; set; }
+    public string Name { get; set; }
+    public ProjectStatus Status { get; set; }
+}
+
 public class ProjectEventArgs : EventArgs
 {
-    public int ProjectId { get; set; }
+    public ProjectEventArgs(Project project) { Project = project; }
+    public Project Project { get; }
+}
+
+/// <summary>Events the CMS raises on its repositories; the stand-in's repositories raise them.</summary>
+public static class ProjectRepository
+{
+    public static event EventHandler<ProjectEventArgs> ProjectSaved;
+    internal static void OnProjectSaved(Project project) => ProjectSaved?.Invoke(null, new ProjectEventArgs(project));
+}
+
+public class RepositoryEventArgs : EventArgs
+{
+    public RepositoryEventArgs(object item) { Item = item; }
+    public object Item { get; }
+}
+
+public static class ContentTypeRepository
+{
+    public static event EventHandler<ContentTypeEventArgs> ContentTypeSaved;
+    public static event EventHandler<ContentTypeEventArgs> ContentTypeDeleted;
+    internal static void OnSaved(ContentType contentType) => ContentTypeSaved?.Invoke(null, new ContentTypeEventArgs(contentType));
+    internal static void OnDeleted(ContentType contentType) => ContentTypeDeleted?.Invoke(null, new ContentTypeEventArgs(contentType));
+}
+
+public static class PropertyDefinitionRepository
+{
+    public static event EventHandler<EventArgs> PropertyDefinitionSaved;
+    internal static void OnSaved(PropertyDefinition definition) => PropertyDefinitionSaved?.Invoke(null, new RepositoryEventArgs(definition));
+}
+
+public static class PageTypeConverter
+{
+    public static event EventHandler<ConvertedPageEventArgs> PagesConverted;
+    internal static void OnPagesConverted(ConvertedPageEventArgs args) => PagesConverted?.Invoke(null, args);
 }
 
 public interface IScheduledJobRepository

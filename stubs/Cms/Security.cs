@@ -94,7 +94,7 @@ public class VirtualRolePrincipal : ClaimsPrincipal
 public class PreviewToken
 {
     public ContentReference ContentReference { get; set; }
-    public DateTime Expires { get; set; }
+    public DateTimeOffset Expires { get; set; }
     public IIdentity User { get; set; }
 }
 
@@ -133,9 +133,9 @@ public abstract class PreviewTokenService : IPreviewTokenService
             return false;
         }
 
-        return TryProtectPreviewToken(new PreviewToken { ContentReference = contentLink, Expires = UtcNow.Add(lifetime).UtcDateTime, User = principal?.Identity }, out token);
+        return TryProtectPreviewToken(new PreviewToken { ContentReference = contentLink, Expires = UtcNow.Add(lifetime), User = principal?.Identity }, out token);
     }
 
     public bool TryValidateToken(string token, [MaybeNullWhen(false)] out PreviewToken previewToken) =>
-        TryUnprotectPreviewToken(token, out previewToken) && previewToken.Expires > UtcNow.UtcDateTime;
+        TryUnprotectPreviewToken(token, out previewToken) && previewToken.Expires > UtcNow;
 }

@@ -20,11 +20,25 @@ public class ServiceConfigurationAttribute : Attribute
 
 public enum ServiceInstanceScope { Default, Transient, Singleton, Scoped }
 
+/// <summary>The container as the CMS hands it out: services by type.</summary>
+public interface IServiceLocator : IServiceProvider
+{
+    T GetInstance<T>();
+    bool TryGetExistingInstance<T>(out T instance);
+}
+
 public static class ServiceLocator
 {
-    public static IServiceProvider Current { get; private set; }
+    public static IServiceLocator Current { get; private set; }
 
-    public static void SetServiceProvider(IServiceProvider serviceProvider) => Current = serviceProvider;
+    public static void SetServiceProvider(IServiceProvider serviceProvider) => Current = new Locator(serviceProvider);
+
+    private sealed class Locator(IServiceProvider provider) : IServiceLocator
+    {
+        public object GetService(Type serviceType) => provider.GetService(serviceType);
+        public T GetInstance<T>() => provider.GetInstance<T>();
+        public bool TryGetExistingInstance<T>(out T instance) => provider.TryGetExistingInstance(out instance);
+    }
 }
 
 public static class ServiceProviderExtensions

@@ -40,3 +40,13 @@ public static class RoutingConstants
 {
     public const string LanguageQueryParameter = "epslanguage";
 }
+
+public static class PreviewUrlExtensions
+{
+    /// <summary>The URL of the content in preview mode; with tokens, the version is named in the query.</summary>
+    public static string PreviewUrl(this IContent content, IUrlResolver urlResolver, ITemplateResolver templateResolver, bool usePreviewTokens)
+    {
+        var url = urlResolver.GetUrl(content.ContentLink, (content as ILocalizable)?.Language?.Name, new UrlResolverArguments { ContextMode = ContextMode.Preview });
+        return usePreviewTokens && url != null ? url + (url.Contains('?') ? "&" : "?") + "epieditmode=false&id=" + content.ContentLink : url;
+    }
+}

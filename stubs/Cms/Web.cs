@@ -144,3 +144,8 @@ public class InitializationModule : EPiServer.Framework.IInitializableModule
     public void Initialize(EPiServer.Framework.Initialization.InitializationEngine context) { }
     public void Uninitialize(EPiServer.Framework.Initialization.InitializationEngine context) { }
 }
+
+public static class VirtualPathUtilityEx
+{
+    public static string AppendTrailingSlash(string path) => string.IsNullOrEmpty(path) || path.EndsWith('/') ? path : path + "/";
+}

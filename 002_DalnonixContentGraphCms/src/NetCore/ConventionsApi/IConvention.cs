@@ -1,6 +1,6 @@
 /*
  * Declares a hook that receives a ConventionRepository to configure, and an enum of indexing
- * levels from stored only to searchable.
+ * levels from stored only (not searchable) to searchable.
  */
 namespace Dalnonix.ContentGraph.Cms.NetCore.ConventionsApi
 {
@@ -13,6 +13,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.ConventionsApi
     {
         OnlyStored,
         Queryable,
-        Searchable
+        Searchable,
+        NotSearchable = OnlyStored
     }
 }

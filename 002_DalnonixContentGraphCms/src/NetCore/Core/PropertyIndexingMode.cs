@@ -1,11 +1,12 @@
 /*
- * Two property indexing modes: Default, or OutputOnly.
+ * Property indexing modes: Default, OutputOnly, or Ignored.
  */
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core
 {
   public enum PropertyIndexingMode
   {
     Default,
-    OutputOnly
+    OutputOnly,
+    Ignored
   }
 }

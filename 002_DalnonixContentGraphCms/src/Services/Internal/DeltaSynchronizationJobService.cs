@@ -139,7 +139,7 @@ namespace Dalnonix.ContentGraph.Cms.Services.Internal
                 // flag are set.
                 if (!_queryOption.Value.SyncReferencingContents || !activity.IncludeReferencedContent) continue;
 
-                var referencedContents = _referenceResolver.GetReferencing(activity.ContentLink);
+                var referencedContents = _referenceResolver.GetReferencing(activity.ContentLink, 3);
                 foreach (var referencedContent in referencedContents)
                 {
                     if (activity.IncludeAllVersions)

@@ -681,7 +681,7 @@ namespace Dalnonix.ContentGraph.Cms.Services.Internal
             // Finds content that references this item using the Descendant option. Each of those
             // items is then expanded into every version the sync mode keeps, so a single change
             // can re-index many versions.
-            var descendantReferences = _referenceResolver.GetReferencing(contentLink, ReferenceOptions.Descendant, false);
+            var descendantReferences = _referenceResolver.GetReferencing(contentLink, 3, false);
 
             //no maximum count is specified, as there's imposed limit for delta sync scenario.
             return descendantReferences.SelectMany(m => _contentVersionRepository.GetContentVersions(m, _queryOption.Value.ContentVersionSyncMode)).ToList();

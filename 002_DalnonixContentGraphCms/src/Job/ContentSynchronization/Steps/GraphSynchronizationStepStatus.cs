@@ -1,5 +1,7 @@
 /*
- * States of a synchronization step: not started, running, completed, failed or canceled.
+ * States of a synchronization step: not started, running, completed, failed or canceled, or
+ * completed with a warning or with errors. InProgress is Running; Succeeded and Finished are
+ * Completed.
  */
 namespace Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps
 {
@@ -9,6 +11,11 @@ namespace Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps
         Running,
         Completed,
         Failed,
-        Canceled
+        Canceled,
+        Warning,
+        FinishedWithErrors,
+        InProgress = Running,
+        Succeeded = Completed,
+        Finished = Completed
     }
 }
