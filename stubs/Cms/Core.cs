@@ -436,7 +436,7 @@ public class ContentEventArgs : EventArgs
     public ContentReference TargetLink { get; set; }
     public bool CancelAction { get; set; }
     public string CancelReason { get; set; }
-    public IDictionary<string, object> Items { get; } = new Dictionary<string, object>();
+    public System.Collections.IDictionary Items { get; } = new System.Collections.Hashtable();
 }
 
 public class MoveContentEventArgs : ContentEventArgs

@@ -261,7 +261,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
                 {
                     properties.Add(property.Name, propertyValue);
                 }
-            }, "Properties");
+            }, new[] { "Properties" });
             return properties;
         }
 
@@ -488,7 +488,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
                         return contentClone;
                     }
                 }
-                contentClone.Property.Set("Content", new PropertyLongString(extractResult.Value?.Text));
+                contentClone.Property.Set("Content", new PropertyLongString(extractResult.Value?.Content));
                 return contentClone;
             }
             catch (Exception ex)

@@ -1,6 +1,6 @@
 /*
  * The result of an indexing job that the client pushes to the journal and reads back by job id:
- * the job id and the stream responses of its batches.
+ * the job id and the journal ids of its batches.
  */
 using System.Collections.Generic;
 using Dalnonix.Query.Base.Api.Responses;
@@ -10,6 +10,11 @@ namespace Dalnonix.Query.Base.Api.Models
     public class IndexingJobResultModel
     {
         public Id Id { get; set; }
-        public IEnumerable<ValueResponse<StreamResponse>> Details { get; set; }
+        public IEnumerable<IndexingJobResultItem> Details { get; set; }
+    }
+
+    public class IndexingJobResultItem
+    {
+        public string JournalId { get; set; }
     }
 }

@@ -13,6 +13,7 @@ using EPiServer.ServiceLocation;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Dalnonix.ContentGraph.Cms.NetCore.ConventionsApi;
+using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal;
 

@@ -370,7 +370,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
         {
             return contentVersions.Select(v => new DeleteItemModel(
                 contentGuid: _contentRepository.Get<IContent>(v.ContentLink).ContentGuid,
-                workId: v.ContentLink.WorkID,
+                workID: v.ContentLink.WorkID,
                 language: v.LanguageBranch,
                 status: v.Status
             ));

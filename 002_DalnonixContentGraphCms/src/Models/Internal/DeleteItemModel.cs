@@ -5,6 +5,7 @@
 using System;
 using EPiServer.Core;
 using Dalnonix.ContentGraph.Cms.Core.Internal;
+using Dalnonix.ContentGraph.Cms.Core;
 
 namespace Dalnonix.ContentGraph.Cms.Models.Internal;
 

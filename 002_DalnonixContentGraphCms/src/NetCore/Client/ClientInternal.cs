@@ -443,7 +443,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Client
             // and is escaped. For Id 42, LanguageRouting en, HashVersion "1 2" and Version 3 the
             // path is _doc/42?language_routing=en&hashVersion=1%202&version=3. A null or empty
             // Version, or a null HashVersion, drops its fragment.
-            var str1 = options.Version.IsNullOrEmpty() ? null : "&version=" + options.Version;
+            var str1 = string.IsNullOrEmpty(options.Version) ? null : "&version=" + options.Version;
             var str2 = options.HashVersion != null ? $"&hashVersion={Uri.EscapeDataString(options.HashVersion)}" : null;
             var requested_uri = $"{DocServiceEndpoint}/{options.Id}?language_routing={options.LanguageRouting}{str2}{str1}";
             var request = new HttpRequestMessage(HttpMethod.Post, requested_uri)
@@ -988,7 +988,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Client
             }
 
             // Each operation is checked with IsValid before anything is serialized or sent.
-            operationsArray.ValidateSubItems(nameof(operations), x => x.IsValid());
+            operationsArray.ValidateNotNullOrEmptyArguments(nameof(operations), x => x.IsValid());
 
             var contentStream = await operationsArray.ToStreamAsync(_serializer, cancellationToken);
             // The collection initializer on Headers calls Headers.Add, so the SentTime header

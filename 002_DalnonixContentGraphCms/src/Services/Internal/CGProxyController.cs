@@ -41,7 +41,7 @@ internal sealed class CGProxyController : Controller
         {
             query = await streamReader.ReadToEndAsync();
         }
-        string result = await _client.QueryAsync(query, new object(), _userInfoResolver.UserName.GetCustomRequestHeaders(_userInfoResolver.Roles, _queryOptions.IncludeExpiredContentInEditorSearch), null, cancellationToken);
+        string result = await _client.QueryAsync(query, new object(), GetAuthRequestHeaders.GetCustomRequestHeaders(_userInfoResolver.UserName, _userInfoResolver.Roles, _queryOptions.IncludeExpiredContentInEditorSearch), null, cancellationToken);
         base.Response.ContentType = "application/json";
         await base.HttpContext.Response.Body.WriteAsync(Encoding.UTF8.GetBytes(result), cancellationToken);
     }

@@ -255,7 +255,7 @@ namespace Dalnonix.ContentGraph.Cms.Services.Internal
                         // also drops any pending modification of those items, so they are not
                         // indexed again.
                         case ContentDeletedItemsActivity { DeletedIdentities: var deletedIdentities }:
-                            deleteContentActions.AddRange(deletedIdentities.Select(contentGuid => new DeleteContentActionModel(activity.ID, contentGuid, HardDeleted: true)));
+                            deleteContentActions.AddRange(deletedIdentities.Select(contentGuid => new DeleteContentActionModel(activity.ID, contentGuid, hardDeleted: true)));
                             foreach (var keyValue in modifiedContentActions.Where(kv => deletedIdentities.Contains(kv.Value.ContentGuid)).ToList())
                             {
                                 modifiedContentActions.Remove(keyValue.Key);
@@ -263,13 +263,13 @@ namespace Dalnonix.ContentGraph.Cms.Services.Internal
                             break;
                         case ContentDeleteLanguageActivity deleteLanguageActivity:
                             // Removing a language yields a hard delete limited to that language.
-                            deleteContentActions.Add(new(activity.ID, deleteLanguageActivity.ContentGuid, Language: deleteLanguageActivity.Language, HardDeleted: true));
+                            deleteContentActions.Add(new(activity.ID, deleteLanguageActivity.ContentGuid, language: deleteLanguageActivity.Language, hardDeleted: true));
                             break;
                         case ContentDeleteVersionActivity deleteVersionActivity:
                             // Deleting a version cancels a pending modification for that exact
                             // reference and adds a hard delete for its WorkID.
                             modifiedContentActions.Remove(deleteVersionActivity.ContentLink);
-                            deleteContentActions.Add(new(activity.ID, deleteVersionActivity.ContentGuid, deleteVersionActivity.ContentLink.WorkID, HardDeleted: true));
+                            deleteContentActions.Add(new(activity.ID, deleteVersionActivity.ContentGuid, deleteVersionActivity.ContentLink.WorkID, hardDeleted: true));
                             break;
                         case ContentDeleteActivity:
                             // continue skips the rest of the loop body for this activity; only the

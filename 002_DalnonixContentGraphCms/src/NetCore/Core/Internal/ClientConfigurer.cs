@@ -13,6 +13,7 @@ using Dalnonix.Query.Base.Connection;
 using System;
 using System.Net.Http;
 using EPiServer.Turnstile.Contracts.Hmac;
+using Dalnonix.ContentGraph.Cms.NetCore.Client;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
 {

@@ -25,6 +25,7 @@ using System.Reflection;
 using Cms.Configuration;
 using Cms.Core.Internal;
 using Extensions.Internal;
+using Dalnonix.ContentGraph.Cms.NetCore.Extensions.Internal;
 
 public class ContentApiModelTransformer
 {
