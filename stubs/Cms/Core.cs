@@ -1,6 +1,7 @@
 // Stand-in for the CMS host program: the EPiServer.Core types that the module calls.
 using System.Globalization;
 using EPiServer.Core.Html.StringParsing;
+using EPiServer.Data.Entity;
 using EPiServer.DataAbstraction;
 using EPiServer.Framework.Blobs;
 
@@ -113,12 +114,6 @@ public interface IChangeTrackable
     DateTime Saved { get; set; }
     string CreatedBy { get; set; }
     string ChangedBy { get; set; }
-}
-
-public interface IReadOnly
-{
-    bool IsReadOnly { get; }
-    object CreateWritableClone();
 }
 
 public interface IContentMedia : IContent

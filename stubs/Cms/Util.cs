@@ -1,5 +1,6 @@
 // Stand-in for the CMS host program: the EPiServer.Util types that the module calls.
 using EPiServer.Core;
+using EPiServer.Data.Entity;
 using EPiServer.PlugIn;
 using EPiServer.Scheduler;
 using EPiServer.Security;
