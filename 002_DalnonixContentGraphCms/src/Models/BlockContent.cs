@@ -10,8 +10,6 @@ using System.Linq.Expressions;
 using System.Reflection;
 using EPiServer.Core;
 using Dalnonix.ContentGraph.Cms.Core.Internal;
-using Dalnonix.ContentGraph.Cms.NetCore.Configuration;
-using Dalnonix.ContentGraph.Cms.Property;
 
 namespace Dalnonix.ContentGraph.Cms.Models
 {

@@ -2,7 +2,6 @@
  * Registers a shell module that supplies a SynchronizeMenuModel, built from the module and the
  * client resource service, as its view model instead of the base implementation's.
  */
-using EPiServer.Cms.UI.Admin;
 using EPiServer.Framework.Web.Resources;
 using EPiServer.Shell.Modules;
 using EPiServer.Shell.Navigation;

@@ -10,11 +10,9 @@
  */
 using EPiServer.ContentApi.Core.Configuration;
 using EPiServer.ContentApi.Core.Serialization.Models;
-using EPiServer.ContentLanguages;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
 using EPiServer.Framework.Localization;
-using EPiServer.Globalization;
 using EPiServer.ServiceLocation;
 using EPiServer.SpecializedProperties;
 using Microsoft.Extensions.DependencyInjection;
@@ -42,7 +40,6 @@ using EPiServer.ContentApi.Core.Serialization.RichText;
 using Microsoft.Extensions.Logging;
 using Dalnonix.ContentGraph.Cms.Core.ContentApiModelProperties;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Interfaces;
-using Dalnonix.ContentGraph.Cms.NetCore.ConventionsApi.Internal;
 using Dalnonix.Query.Base;
 
 namespace Dalnonix.ContentGraph.Cms.Core.Internal

@@ -9,7 +9,6 @@ using EPiServer.ContentApi.Core.Serialization;
 using EPiServer.ContentApi.Core.Serialization.Models;
 using EPiServer.ServiceLocation;
 using Dalnonix.ContentGraph.Cms.Core.ContentApiModelProperties;
-using Dalnonix.ContentGraph.Cms.Core.Extensions;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
 using System;
 using System.Collections.Generic;

@@ -12,14 +12,11 @@ using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
 using Dalnonix.ContentGraph.Cms.Core;
-using Dalnonix.ContentGraph.Cms.Core.EventNotifications;
 using Dalnonix.ContentGraph.Cms.Core.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
-using Dalnonix.ContentGraph.Cms.NetCore.Services.Api;
 using Dalnonix.ContentGraph.Cms.Services.Internal;
 using Dalnonix.Query.Base.Api.Models;
 using Dalnonix.Query.Base.Api.Responses;
-using Dalnonix.ContentGraph.Json;
 
 namespace Dalnonix.ContentGraph.Cms.Job.ContentSynchronization;
 internal static class SynchronizationEndpointSourceExtensions

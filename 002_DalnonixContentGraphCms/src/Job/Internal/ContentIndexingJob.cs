@@ -14,7 +14,6 @@ using System.Threading;
 using System.Threading.Tasks;
 using EPiServer.DataAbstraction;
 using EPiServer.DataAbstraction.Activities;
-using EPiServer.DataAbstraction.Activities.Internal;
 using EPiServer.PlugIn;
 using EPiServer.Scheduler;
 using EPiServer.ServiceLocation;

@@ -8,7 +8,6 @@
  */
 using EPiServer;
 using EPiServer.Cms.Shell;
-using EPiServer.Cms.Shell.Service.Internal;
 using EPiServer.Cms.Shell.UI.Internal;
 using EPiServer.Core;
 using EPiServer.Editor;

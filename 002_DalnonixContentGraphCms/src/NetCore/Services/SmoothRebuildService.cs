@@ -9,7 +9,6 @@
 using Microsoft.Extensions.Options;
 using Dalnonix.ContentGraph.Cms.Configuration;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Extensions;
-using Dalnonix.ContentGraph.Cms.NetCore.Core.GraphQL.DynamicSchema;
 using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Models.Internal;
 using Dalnonix.Query.Base;

@@ -11,7 +11,6 @@ using EPiServer.DataAbstraction;
 using EPiServer.Framework.Localization;
 using EPiServer.Shell.Modules;
 using EPiServer.Shell.Navigation;
-using EPiServer.Shell.Navigation.Internal;
 using Dalnonix.ContentGraph.Cms.Job.Internal;
 using Dalnonix.ContentGraph.Cms.NetCore.Extensions.Internal;
 

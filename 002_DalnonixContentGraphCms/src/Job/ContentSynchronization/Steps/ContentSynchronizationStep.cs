@@ -13,7 +13,6 @@ using System.Web;
 using EPiServer.Core;
 using EPiServer.ServiceLocation;
 using Dalnonix.Query.Base.Api.Responses;
-using Dalnonix.Query.Base.Batch.Result;
 
 namespace Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.Steps
 {

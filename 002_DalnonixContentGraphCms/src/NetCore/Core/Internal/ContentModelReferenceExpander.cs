@@ -9,7 +9,6 @@
 using System.Globalization;
 using EPiServer;
 using EPiServer.Core;
-using EPiServer.ContentApi.Core.Configuration.Internal;
 using EPiServer.ContentApi.Core.Serialization;
 using EPiServer.ContentApi.Core.Serialization.Models;
 using EPiServer.ServiceLocation;

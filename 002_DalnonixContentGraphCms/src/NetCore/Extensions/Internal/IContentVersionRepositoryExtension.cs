@@ -10,7 +10,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using EPiServer.Core;
-using EPiServer.Core.Internal;
 using EPiServer.DataAbstraction;
 using Dalnonix.ContentGraph.Cms.Configuration;
 

@@ -18,7 +18,6 @@ using EPiServer.Security;
 using EPiServer.ServiceLocation;
 using EPiServer.Shell;
 using EPiServer.Shell.Search;
-using EPiServer.Shell.Web.Mvc.Html;
 using EPiServer.Web;
 using EPiServer.Web.Routing;
 using Microsoft.AspNetCore.Http;
