@@ -112,6 +112,7 @@ public class ContentTypeResolver
 /// <summary>Converts content to its API model: the standard fields, then each property through its converter.</summary>
 public class DefaultContentConverter : IContentConverter
 {
+    private readonly IContentTypeRepository _contentTypeRepository;
     private readonly IContentModelReferenceConverter _contentModelService;
     private readonly ContentLoaderService _contentLoaderService;
     private readonly IPropertyConverterResolver _propertyConverterResolver;
@@ -121,6 +122,7 @@ public class DefaultContentConverter : IContentConverter
 
     public DefaultContentConverter(IContentTypeRepository contentTypeRepository, ReflectionService reflectionService, IContentModelReferenceConverter contentModelService, IContentVersionRepository contentVersionRepository, ContentLoaderService contentLoaderService, UrlResolverService urlResolverService, IPropertyConverterResolver propertyConverterResolver, ContentTypeResolver contentTypeResolver)
     {
+        _contentTypeRepository = contentTypeRepository;
         _contentModelService = contentModelService;
         _contentLoaderService = contentLoaderService;
         _propertyConverterResolver = propertyConverterResolver;
@@ -161,17 +163,30 @@ public class DefaultContentConverter : IContentConverter
     protected virtual IDictionary<string, object> ExtractCustomProperties(IContent content, ConverterContext contentMappingContext)
     {
         var properties = new Dictionary<string, object>();
-        foreach (var property in content.Property)
+        var contentType = GetContentTypeById(content.ContentTypeID);
+        foreach (var property in content.Property.Where(p => !p.IsMetaData))
         {
+            if (ShouldPropertyBeIgnored(contentType, property, contentMappingContext)) continue;
             var model = _propertyConverterResolver.Resolve(property)?.Convert(property, contentMappingContext);
-            if (model == null) continue;
             if (model is Models.IExpandableProperty expandable && contentMappingContext.ShouldExpand(property.Name))
             {
                 expandable.Expand(contentMappingContext.Language);
             }
-            properties[property.Name] = model;
+            AddToPropertyMap(properties, property.Name, model);
         }
         return properties;
+    }
+
+    protected ContentType GetContentTypeById(int contentTypeId) => _contentTypeRepository.Load(contentTypeId);
+
+    /// <summary>A property is left out when the request selects other properties, or when its type no longer defines it.</summary>
+    protected bool ShouldPropertyBeIgnored(ContentType contentType, PropertyData property, ConverterContext converterContext) =>
+        converterContext.SelectedProperties.Any() && !converterContext.SelectedProperties.Contains(property.Name, StringComparer.OrdinalIgnoreCase)
+        || contentType != null && contentType.PropertyDefinitions.Count > 0 && !contentType.PropertyDefinitions.Any(d => d.Name == property.Name);
+
+    protected void AddToPropertyMap(IDictionary<string, object> properties, string name, IPropertyModel model)
+    {
+        if (model != null) properties[name] = model;
     }
 
     private static ContentLanguageModel Language(CultureInfo culture) => culture == null ? null : new ContentLanguageModel { Name = culture.Name, DisplayName = culture.NativeName };

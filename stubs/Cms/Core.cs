@@ -200,6 +200,8 @@ public abstract class PropertyData : IReadOnly
     public int PropertyDefinitionID { get; set; }
     public bool IsLanguageSpecific { get; set; }
     public bool IsModified { get; set; }
+    /// <summary>True for the built-in properties that hold content metadata rather than editor data.</summary>
+    public bool IsMetaData { get; set; }
     public bool IsReadOnly { get; private set; }
     public virtual bool IsNull => Value == null;
     public abstract object Value { get; set; }

@@ -62,3 +62,20 @@ public class Url
     public Uri Uri => IsPathRelative ? new Uri(_builder.Uri.PathAndQuery + _builder.Fragment, UriKind.Relative) : _builder.Uri;
     public override string ToString() => Uri.ToString();
 }
+
+public static class ReflectionHelper
+{
+    /// <summary>The generic types among the base classes and interfaces of a type, nearest base first.</summary>
+    public static IEnumerable<Type> GetParentGenericTypes(this Type type)
+    {
+        for (var current = type?.BaseType; current != null; current = current.BaseType)
+        {
+            if (current.IsGenericType) yield return current;
+        }
+
+        foreach (var contract in type?.GetInterfaces() ?? [])
+        {
+            if (contract.IsGenericType) yield return contract;
+        }
+    }
+}

@@ -65,6 +65,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Client
         /// response; an absent header yields an empty string.
         /// </summary>
         internal const string ResponseCorrelationId = "X-Correlation-ID";
+        internal const string ClientName = "Dalnonix.Graph.Core.GraphClient.Client";
         /// <summary>
         /// Header set to "true" by the content-type, close-index and language-update calls when the
         /// caller asks to target the new deployment slot.

@@ -64,7 +64,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
                 // The 150-second timeout covers the whole request, including any work done in the
                 // added handlers.
                 client.Timeout = TimeSpan.FromSeconds(150);
-                client.DefaultRequestHeaders.Add("User-Agent", ClientInternal.USER_AGENT);
+                client.DefaultRequestHeaders.Add("User-Agent", ClientInternal.UserAgent);
                 client.DefaultRequestHeaders.Add("Authorization", "epi-single " + _graphOptions.AppKey);
             });
         }
