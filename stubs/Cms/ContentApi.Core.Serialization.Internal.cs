@@ -149,7 +149,7 @@ public class DefaultContentConverter : IContentConverter
             ContentType = _contentTypeResolver.Resolve(content),
             Language = Language(localizable?.Language),
             MasterLanguage = Language(localizable?.MasterLanguage),
-            ExistingLanguages = localizable?.ExistingLanguages.Select(Language).ToList() ?? [],
+            ExistingLanguages = localizable?.ExistingLanguages.Select(Language).Cast<LanguageModel>().ToList() ?? [],
             Url = _contentModelService.GetContentModelReference(content)?.Url,
             Status = versionable?.Status.ToString(),
             StartPublish = versionable?.StartPublish,
@@ -202,5 +202,24 @@ internal sealed class DefaultPropertyConverter : IPropertyConverter, IPropertyCo
     private sealed class ValuePropertyModel : PropertyModel<object, PropertyData>
     {
         public ValuePropertyModel(PropertyData propertyData) : base(propertyData) { Value = propertyData.Value; }
+    }
+}
+
+/// <summary>Fills the master language of a model from the content it was made from.</summary>
+public class ExpandMasterLanguageModelFilter : IContentApiModelFilter
+{
+    private readonly IContentLoader _contentLoader;
+
+    public ExpandMasterLanguageModelFilter(IContentLoader contentLoader) { _contentLoader = contentLoader; }
+
+    public Type HandledContentApiModel => typeof(ContentApiModel);
+
+    public void Filter(ContentApiModel contentApiModel, ConverterContext converterContext)
+    {
+        if (contentApiModel.MasterLanguage != null || contentApiModel.ContentLink?.Id is not int id) return;
+        if (_contentLoader.TryGet(new ContentReference(id), out IContent content) && content is ILocalizable { MasterLanguage: { } master })
+        {
+            contentApiModel.MasterLanguage = new ContentLanguageModel { Name = master.Name, DisplayName = master.NativeName };
+        }
     }
 }

@@ -27,9 +27,9 @@ public class ContentApiModel : IContentApiModel
 {
     public ContentModelReference ContentLink { get; set; }
     public string Name { get; set; }
-    public ContentLanguageModel Language { get; set; }
-    public List<ContentLanguageModel> ExistingLanguages { get; set; } = [];
-    public ContentLanguageModel MasterLanguage { get; set; }
+    public LanguageModel Language { get; set; }
+    public List<LanguageModel> ExistingLanguages { get; set; } = [];
+    public LanguageModel MasterLanguage { get; set; }
     public List<string> ContentType { get; set; } = [];
     public ContentModelReference ParentLink { get; set; }
     public string RouteSegment { get; set; }

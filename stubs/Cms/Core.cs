@@ -211,7 +211,8 @@ public abstract class PropertyData : IReadOnly
     public abstract void ParseToSelf(string value);
     protected abstract void SetDefaultValue();
     public void MakeReadOnly() => IsReadOnly = true;
-    public virtual object CreateWritableClone() => MemberwiseClone();
+    public virtual PropertyData CreateWritableClone() => (PropertyData)MemberwiseClone();
+    object IReadOnly.CreateWritableClone() => CreateWritableClone();
     public virtual PropertyData Copy() => (PropertyData)MemberwiseClone();
     public override string ToString() => Value?.ToString() ?? string.Empty;
 }
@@ -361,7 +362,7 @@ public class PropertyCollection : PropertyData
     public override Type PropertyValueType => typeof(IList<object>);
     public override void ParseToSelf(string value) => Value = value.Split(',').Cast<object>().ToList();
     protected override void SetDefaultValue() => Value = null;
-    public override object CreateWritableClone()
+    public override PropertyData CreateWritableClone()
     {
         var clone = (PropertyCollection)MemberwiseClone();
         clone.Value = ListValues;
@@ -611,8 +612,6 @@ public static class ContentExtensions
     public static bool IsMasterLanguageBranch(this IContent content) =>
         content is not ILocalizable localizable || localizable.MasterLanguage == null || Equals(localizable.Language, localizable.MasterLanguage);
 
-    /// <summary>The model class of the content (the stand-in makes no proxies, so the runtime type).</summary>
-    public static Type GetOriginalType(this object content) => content.GetType();
 }
 
 public enum PageShortcutType { Normal, Shortcut, External, Inactive, FetchData }

@@ -63,6 +63,12 @@ public class Url
     public override string ToString() => Uri.ToString();
 }
 
+public static class RuntimeModelExtensions
+{
+    /// <summary>The model class of an object (the stand-in makes no proxies, so the runtime type).</summary>
+    public static Type GetOriginalType(this object model) => model.GetType();
+}
+
 public static class ReflectionHelper
 {
     /// <summary>The generic types among the base classes and interfaces of a type, nearest base first.</summary>

@@ -424,7 +424,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
         {
             // Includes system content types, so their model classes can also match the configured
             // types.
-            var loadedContentModelTypes = _contentTypeLoader.GetContentTypes(excludeSystem: false).Select(x => x.ModelType);
+            var loadedContentModelTypes = _contentTypeLoader.GetContentTypes().Select(x => x.ModelType);
 
             // The Select is lazy: each configured type's properties are computed while the loop
             // below enumerates it. Types added earlier in that loop are therefore already in the
@@ -541,7 +541,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
             };
 
             // Run all filters to have them fill our dummy instance with all values that will be present.
-            var converterContext = _contentSerializer.CreateConverterContext();
+            var converterContext = _contentSerializer.CreateConverterContext(null);
             foreach (var filter in _contentSerializer.ContentApiModelFilters)
             {
                 filter.Filter(contentApiModel, converterContext);
@@ -671,7 +671,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
                 {
                     CacheCustomPropertyType(serializationContext, type);
                 }
-            }, nameof(ContentApiModel.Properties));
+            }, new[] { nameof(ContentApiModel.Properties) });
 
             return result;
         }
@@ -715,7 +715,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
 
                     // The transformer context carries this property name as the path that nested
                     // field contexts build on when searchability is checked.
-                    var parentContext = _propertyTransformer.CreateContext(contentApiModel: null!, PropertyContainerType.POCO, contentType, null!, prop.Key);
+                    var parentContext = _propertyTransformer.CreateContext(parentContext: null!, PropertyContainerType.POCO, contentType, null!, prop.Key);
 
                     if (AddCustomBlockPropertyType(serializationContext, blockTypeName, firstBlock, blockSkipped, parentContext))
                     {
@@ -730,7 +730,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
                     propertyMetaData.Type = GetBlockTypeName(serializationContext, contentType, prop.Key, block);
                     var blockSkipped = _propertyUtil.IsSkipped(contentType, prop.Key);
 
-                    var parentContext = _propertyTransformer.CreateContext(contentApiModel: null!, PropertyContainerType.POCO, contentType, null!, prop.Key);
+                    var parentContext = _propertyTransformer.CreateContext(parentContext: null!, PropertyContainerType.POCO, contentType, null!, prop.Key);
                     if (AddCustomBlockPropertyType(serializationContext, propertyMetaData.Type, block, blockSkipped, parentContext))
                     {
                         properties.Add(propertyMetaData);
@@ -960,7 +960,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
         private bool AddCustomBlockPropertyType(ContentTypeSerializationContext serializationContext, string blockPropertyTypeName, BlockPropertyModel block, bool isSkipped, PropertyTransformerContext parentContext)
         {
             // Extract block content type metadata since the properties on the json model dont have attributes (we have no way to decide, e.g. if its searchable or not by just exmaining the json model)
-            var blockContentType = _contentTypeLoader.GetContentTypes(excludeSystem: false).FirstOrDefault(t => t.Name == block.PropertyItemType);
+            var blockContentType = _contentTypeLoader.GetContentTypes().FirstOrDefault(t => t.Name == block.PropertyItemType);
 
             if (blockContentType == null || !_contentTypeNameValidator.IsContentTypeNameValid(block.PropertyItemType))
             {
@@ -976,12 +976,12 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
 
             foreach (var p in ((IDictionary<string, object>)block.Properties).Where(p => IsPropertyIncluded(blockContentType, p)))
             {
-                var context = _propertyTransformer.CreateContext(parentContext, PropertyContainerType.POCO, blockContentType, propertyDefinition: null!, contextPath: p.Key);
+                var context = _propertyTransformer.CreateContext(parentContext, PropertyContainerType.POCO, blockContentType, propertyType: null!, propertyKey: p.Key);
                 var propertyValueMetadata = new PropertyValueTypeMetadata
                 {
                     Name = p.Key,
                     Type = "String",
-                    Searchable = !isSkipped && _propertyUtil.IsSearchable(blockContentType, p.Key, context, targetField: null),
+                    Searchable = !isSkipped && _propertyUtil.IsSearchable(blockContentType, p.Key, context, propertyValue: null),
                     Index = !_propertyUtil.IsSkipped(blockContentType, p.Key)
                 };
 

@@ -372,7 +372,8 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
                 contentGuid: _contentRepository.Get<IContent>(v.ContentLink).ContentGuid,
                 workID: v.ContentLink.WorkID,
                 language: v.LanguageBranch,
-                status: v.Status
+                status: v.Status,
+                hardDeleted: null
             ));
         }
 

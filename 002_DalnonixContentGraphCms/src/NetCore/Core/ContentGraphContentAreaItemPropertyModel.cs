@@ -129,7 +129,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core
                   converterContext,
                   content?.ContentLink!,
                   string.Empty,
-                  propertyNamingStrategy: "*",
+                  fieldsToExpand: "*",
                   converterContext.CurrentDeepLevels,
                   converterContext.AllowedDeepLevels,
                   converterContext.SyncContentVersionMode);
@@ -154,7 +154,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core
                     converterContext,
                     Value?.ContentLink?.ToContentReference(),
                     string.Empty,
-                    propertyNamingStrategy: "*",
+                    fieldsToExpand: "*",
                     converterContext.CurrentDeepLevels,
                     converterContext.AllowedDeepLevels,
                     converterContext.SyncContentVersionMode);

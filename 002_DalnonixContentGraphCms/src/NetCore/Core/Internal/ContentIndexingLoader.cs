@@ -46,7 +46,7 @@ public class ContentIndexingLoader : IContentIndexingLoader
 
         // Deleted content types are excluded, so content whose type was deleted is never returned.
         // The set is rebuilt on every call.
-        var contentTypeIds = _contentTypeLoader.GetContentTypes(addDeletedTypes: false).Select(t => t.ID).ToHashSet();
+        var contentTypeIds = _contentTypeLoader.GetContentTypes().Select(t => t.ID).ToHashSet();
 
         bool isSyncDraft = _queryOption.Value.ContentVersionSyncMode.IsSyncDraft();
 

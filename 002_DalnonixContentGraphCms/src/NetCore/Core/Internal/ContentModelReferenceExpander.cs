@@ -106,8 +106,8 @@ internal class ContentModelReferenceExpander : IContentModelReferenceExpander
             propertyModel,
             cgConverterContext,
             content.ContentLink,
-            name: string.Empty,
-            expand: "*",
+            fieldsToSelect: string.Empty,
+            fieldsToExpand: "*",
             cgConverterContext.CurrentDeepLevels,
             cgConverterContext.AllowedDeepLevels,
             _cgOptions.Value.ContentVersionSyncMode);

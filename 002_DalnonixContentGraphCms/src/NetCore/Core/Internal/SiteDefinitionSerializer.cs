@@ -115,9 +115,9 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
                 // Transformation starts at depth 0, with no property context and an empty stack of
                 // content references.
                 var newTypeModelObject = _modelTransformer.ConvertPropertyToDictionary(
-                    indexingScope: indexingScope,
+                    scope: indexingScope,
                     context: null,
-                    model: model,
+                    value: model,
                     depth: 0,
                     new Stack<ContentReference>());
 
