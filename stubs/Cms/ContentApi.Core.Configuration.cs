@@ -16,4 +16,4 @@ public class ContentApiOptions
     public ContentApiOptions SetFlattenPropertyModel(bool flatten) { FlattenPropertyModel = flatten; return this; }
 }
 
-public enum RichTextFormat { Html, Xhtml, Structured, Mixed, MixedHtml, GraphQL, SOLR }
+public enum RichTextFormat { Html, Xhtml, Structured, Mixed, MixedHtml, GraphQL, SOLR, StructuredData = Structured, HtmlAndStructuredData = Mixed }
