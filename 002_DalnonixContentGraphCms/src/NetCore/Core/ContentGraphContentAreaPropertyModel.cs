@@ -2,6 +2,7 @@ using EPiServer;
 using EPiServer.Cms.Shell;
 using EPiServer.ContentApi.Core.Configuration;
 using EPiServer.ContentApi.Core.Serialization;
+using EPiServer.ContentApi.Core.Serialization.Internal;
 using EPiServer.ContentApi.Core.Serialization.Models;
 using EPiServer.Core;
 using EPiServer.Core.Html.StringParsing;
@@ -18,6 +19,9 @@ using System.Linq;
 using System.Security.Principal;
 using System.Text.Json.Serialization;
 using Dalnonix.ContentGraph.Cms.Core.Internal;
+using Dalnonix.ContentGraph.Cms.NetCore.ConventionsApi;
+using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
+using EPiServer.DataAbstraction;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core
 {
@@ -33,6 +37,11 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core
         private readonly IEnumerable<IContentApiModelFilter> _contentApiModelFilters;
         private readonly IOptions<QueryOptions> _cgOptions;
         private readonly IContentGraphConverterContextFactory _cgConverterContextFactory;
+        private readonly IContentVersionRepository _contentVersionRepo;
+        private readonly IContentConverterResolver _contentConverterResolver;
+        private readonly ConventionRepository _conventionRepository;
+        private readonly IContentTypeRepository _contentTypeRepository;
+        private readonly PersonalizedContentValidator _personalizedContentValidator;
 
         readonly IPrincipal anonymousPrincipal = new GenericPrincipal(new GenericIdentity("Anonymous"), new string[0]);
         [JsonConstructor]
@@ -80,31 +89,52 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core
         /// <summary>
         /// Extracts expanded content from a <see cref="PropertyContentArea"/>
         /// </summary>
+        /// <summary>
+        /// The form the property converter builds: the services for expanding through the Content
+        /// Graph converter context factory. Access is checked with the host's principal accessor
+        /// and access evaluator, as the other constructors do.
+        /// </summary>
+        public ContentGraphContentAreaPropertyModel(
+            PropertyContentArea propertyContentArea,
+            ConverterContext converterContext,
+            IContentLoader contentLoader,
+            IContentVersionRepository contentVersionRepo,
+            IContentConverterResolver contentConverterResolver,
+            IContentGraphConverterContextFactory cgConverterContextFactory,
+            IEnumerable<IContentApiModelFilter> contentApiModelFilters,
+            IOptions<QueryOptions> cgOptions,
+            ContentGraphBlockPropertyConverter blockPropertyConverter,
+            ContentTypeResolver contentTypeResolver,
+            IRequestEvaluator requestEvaluator,
+            ConventionRepository conventionRepository,
+            IContentTypeRepository contentTypeRepository,
+            PersonalizedContentValidator personalizedContentValidator)
+            : this(propertyContentArea, converterContext, contentLoader, ServiceLocator.Current.GetInstance<IContentConverterProvider>(),
+                ServiceLocator.Current.GetInstance<IPrincipalAccessor>(), ServiceLocator.Current.GetInstance<IContentAccessEvaluator>(),
+                cgConverterContextFactory, contentApiModelFilters, cgOptions)
+        {
+            _contentVersionRepo = contentVersionRepo;
+            _contentConverterResolver = contentConverterResolver;
+            _conventionRepository = conventionRepository;
+            _contentTypeRepository = contentTypeRepository;
+            _personalizedContentValidator = personalizedContentValidator;
+            Value = GetValue(propertyContentArea.Value as ContentArea);
+        }
+
         protected override IEnumerable<ContentApiModel> ExtractExpandedValue(CultureInfo language)
         {
-            var select = string.Join(",", this.ConverterContext.SelectedProperties);
-            var cgConverterContext = this.ConverterContext as ContentGraphConverterContext;
-            var expandAll = cgConverterContext != null;
-            if (cgConverterContext == null)
+            // Only a Content Graph context within its allowed depth expands; each item gets a
+            // child context one level down from the factory.
+            if (ConverterContext is not ContentGraphConverterContext cgConverterContext
+                || cgConverterContext.CurrentDeepLevels > cgConverterContext.AllowedDeepLevels)
             {
-                // if it's null then we are in a preview requests, or we have bumped into a expansion levels
-                // of more than our current expandable levels, so it should be the level we want to start
-                // expanding at. E.g. We want to expand two levels, we we hit a deepLevel = 2 then start from 1.
-                cgConverterContext = _cgConverterContextFactory.CreateRootExpandableFieldConverterContext(
-                ConverterContext,
-                ConverterContext.ContentReference,
-                select,
-                string.Empty,
-                1,
-                _cgOptions.Value.AllowSyncDraftContent);
+                return Enumerable.Empty<ContentApiModel>();
             }
 
-            List<ContentApiModel> contentModels = new List<ContentApiModel>();
-            var contentIds = Value.Where(x => x.ContentLink != null).Select(x => new ContentReference(x.ContentLink.Id.Value));
+            var contents = _contentLoader.GetItems(ContentIds(), language)
+                .Where(x => _personalizedContentValidator.CanEmbed(x.ContentLink, ConverterContext.ContentReference)).ToList();
 
-            var contents = _contentLoader.GetItems(contentIds, language).ToList();
-
-            if (!cgConverterContext.AllowSyncDraftContent)
+            if (!_cgOptions.Value.AllowSyncDraftContent)
             {
                 var principal = cgConverterContext.ExcludePersonalizedContent
                     ? VirtualRolePrincipal.CreateWrapper(anonymousPrincipal)
@@ -113,20 +143,20 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core
                 contents = contents.Where(x => _accessEvaluator.HasAccess(x, principal, AccessLevel.Read)).ToList();
             }
 
-            if (cgConverterContext.DeepLevels < ContentGraphConverterContext.MaxDeepLevels)
-            {
-                contentModels = contents.Select(x =>
-                             {
-                                 var newContext = _cgConverterContextFactory.CreateExpandableFieldConverterContext(cgConverterContext, x.ContentLink, select, expandAll ? "*" : string.Empty, _cgOptions.Value.AllowSyncDraftContent);
-
-                                 return ExpandedContentPropertyModel.ExpandProperty(x, newContext, cgConverterContext, _contentConverterProvider, _contentApiModelFilters);
-                             })
-
-                             .Where(x => x != null).ToList();
-            }
-
-            return contentModels;
+            return contents.Select(x => ExpandedContentPropertyModel.ExpandProperty(
+                    _contentLoader,
+                    _contentVersionRepo,
+                    x,
+                    _cgConverterContextFactory.CreateExpandableFieldConverterContext(this, cgConverterContext, x.ContentLink, string.Empty, "*",
+                        cgConverterContext.CurrentDeepLevels, cgConverterContext.AllowedDeepLevels, _cgOptions.Value.ContentVersionSyncMode),
+                    _contentConverterResolver,
+                    _contentApiModelFilters,
+                    _conventionRepository,
+                    _contentTypeRepository))
+                .Where(x => x != null).ToList();
         }
+
+        private IEnumerable<ContentReference> ContentIds() => Value.Where(x => x.ContentLink?.Id != null).Select(x => new ContentReference(x.ContentLink.Id.Value));
 
         private IEnumerable<ContentAreaItemModel> GetValue(ContentArea contentArea)
         {

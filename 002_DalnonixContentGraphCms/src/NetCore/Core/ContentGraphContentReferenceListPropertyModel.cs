@@ -12,6 +12,9 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.Linq;
 using Dalnonix.ContentGraph.Cms.Core.Internal;
+using Dalnonix.ContentGraph.Cms.NetCore.ConventionsApi;
+using Dalnonix.ContentGraph.Cms.NetCore.Core.Internal;
+using EPiServer.DataAbstraction;
 
 namespace Dalnonix.ContentGraph.Cms.NetCore.Core
 {
@@ -26,6 +29,11 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core
         private readonly IEnumerable<IContentApiModelFilter> _contentApiModelFilters;
         private readonly IOptions<QueryOptions> _cgOptions;
         private readonly IContentGraphConverterContextFactory _cgConverterContextFactory;
+        private readonly IContentVersionRepository _contentVersionRepo;
+        private readonly IContentConverterResolver _contentConverterResolver;
+        private readonly ConventionRepository _conventionRepository;
+        private readonly IContentTypeRepository _contentTypeRepository;
+        private readonly PersonalizedContentValidator _personalizedContentValidator;
 
         public ContentGraphContentReferenceListPropertyModel(
             PropertyContentReferenceList propertyContentReferenceList,
@@ -57,49 +65,59 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core
             _cgConverterContextFactory = cgConverterContextFactory;
         }
 
+        /// <summary>
+        /// The form the property converter builds: the services for expanding through the Content
+        /// Graph converter context factory.
+        /// </summary>
+        public ContentGraphContentReferenceListPropertyModel(
+            PropertyContentReferenceList propertyContentReferenceList,
+            ConverterContext converterContext,
+            IContentLoader contentLoader,
+            IContentVersionRepository contentVersionRepo,
+            IContentConverterResolver contentConverterResolver,
+            IContentGraphConverterContextFactory cgConverterContextFactory,
+            IEnumerable<IContentApiModelFilter> contentApiModelFilters,
+            IRequestEvaluator requestEvaluator,
+            IOptions<QueryOptions> cgOptions,
+            ConventionRepository conventionRepository,
+            IContentTypeRepository contentTypeRepository,
+            PersonalizedContentValidator personalizedContentValidator)
+            : this(propertyContentReferenceList, converterContext, contentLoader, ServiceLocator.Current.GetInstance<IContentConverterProvider>(),
+                cgConverterContextFactory, contentApiModelFilters, cgOptions)
+        {
+            _contentVersionRepo = contentVersionRepo;
+            _contentConverterResolver = contentConverterResolver;
+            _conventionRepository = conventionRepository;
+            _contentTypeRepository = contentTypeRepository;
+            _personalizedContentValidator = personalizedContentValidator;
+        }
+
         protected override IEnumerable<ContentApiModel> ExtractExpandedValue(CultureInfo language)
         {
-            var select = string.Join(",", this.ConverterContext.SelectedProperties);
-            var cgConverterContext = this.ConverterContext as ContentGraphConverterContext;
-            var expandAll = cgConverterContext != null;
-            if (cgConverterContext == null)
+            // Only a Content Graph context within its allowed depth expands; each item gets a
+            // child context one level down from the factory.
+            if (ConverterContext is not ContentGraphConverterContext cgConverterContext
+                || cgConverterContext.CurrentDeepLevels > cgConverterContext.AllowedDeepLevels)
             {
-                // if it's null then we are in a preview requests, or we have bumped into a expansion levels
-                // of more than our current expandable levels, so it should be the level we want to start
-                // expanding at. E.g. We want to expand two levels, we we hit a deepLevel = 2 then start from 1.
-                cgConverterContext = _cgConverterContextFactory.CreateRootExpandableFieldConverterContext(
-                    ConverterContext,
-                    ConverterContext.ContentReference,
-                    select,
-                    string.Empty,
-                    1,
-                    _cgOptions.Value.AllowSyncDraftContent);
+                return Enumerable.Empty<ContentApiModel>();
             }
-            List<ContentApiModel> contentModels = new List<ContentApiModel>();
 
-            var contentIds = Value.Where(x => x.Id.HasValue).Select(x => new ContentReference(x.Id.Value) { WorkID = x.WorkId.GetValueOrDefault() });
+            var contents = _contentLoader.GetItems(ContentIds(), language)
+                .Where(x => _personalizedContentValidator.CanEmbed(x.ContentLink, ConverterContext.ContentReference)).ToList();
 
-            List<IContent> contents = _contentLoader.GetItems(contentIds, language).ToList();
-
-            //Special logic to expand the fields when you expand at the second level
-            //Since this property is in the first level and we need to expand the content we need to know that we have to expand it
-            int expansionLevel = cgConverterContext.DeepLevels < ContentGraphConverterContext.MaxDeepLevels ? ContentGraphConverterContext.MaxDeepLevels : cgConverterContext.DeepLevels + 1;
-
-            if (cgConverterContext.DeepLevels < ContentGraphConverterContext.MaxDeepLevels)
-            {
-                contentModels = contents.Select(x =>
-                             {
-                                 var converterContext = _cgConverterContextFactory.CreateExpandableFieldConverterContext(
-                                     cgConverterContext,
-                                     x.ContentLink,
-                                     select,
-                                     expandAll ? "*" : string.Empty,
-                                     expansionLevel,
-                                     _cgOptions.Value.AllowSyncDraftContent);
-                                 return ExpandedContentPropertyModel.ExpandProperty(x, converterContext, cgConverterContext, _contentConverterProvider, _contentApiModelFilters);
-                             }).Where(x => x != null).ToList();
-            }
-            return contentModels;
+            return contents.Select(x => ExpandedContentPropertyModel.ExpandProperty(
+                    _contentLoader,
+                    _contentVersionRepo,
+                    x,
+                    _cgConverterContextFactory.CreateExpandableFieldConverterContext(this, cgConverterContext, x.ContentLink, string.Empty, "*",
+                        cgConverterContext.CurrentDeepLevels, cgConverterContext.AllowedDeepLevels, _cgOptions.Value.ContentVersionSyncMode),
+                    _contentConverterResolver,
+                    _contentApiModelFilters,
+                    _conventionRepository,
+                    _contentTypeRepository))
+                .Where(x => x != null).ToList();
         }
+
+        private IEnumerable<ContentReference> ContentIds() => Value.Where(x => x.Id.HasValue).Select(x => new ContentReference(x.Id.Value) { WorkID = x.WorkId.GetValueOrDefault() });
     }
 }
