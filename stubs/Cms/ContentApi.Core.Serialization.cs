@@ -85,21 +85,14 @@ public interface IPropertyConverterResolver
     IPropertyConverter Resolve(PropertyData propertyData);
 }
 
-/// <summary>Picks the first provider, by descending sort order, that answers for the content or property.</summary>
-internal sealed class ConverterResolver : IContentConverterResolver, IPropertyConverterResolver
+/// <summary>Picks the first provider, by descending sort order, that answers for the content or property. Providers are resolved at first use, since converters ask for the resolver themselves.</summary>
+internal sealed class ConverterResolver(IServiceProvider serviceProvider) : IContentConverterResolver, IPropertyConverterResolver
 {
-    private readonly IEnumerable<IContentConverterProvider> _contentProviders;
-    private readonly IEnumerable<IPropertyConverterProvider> _propertyProviders;
+    private IEnumerable<T> Providers<T>() => (IEnumerable<T>)serviceProvider.GetService(typeof(IEnumerable<T>)) ?? [];
 
-    public ConverterResolver(IEnumerable<IContentConverterProvider> contentProviders, IEnumerable<IPropertyConverterProvider> propertyProviders)
-    {
-        _contentProviders = contentProviders;
-        _propertyProviders = propertyProviders;
-    }
+    public IContentConverter Resolve(IContent content) => Providers<IContentConverterProvider>().OrderByDescending(p => p.SortOrder).Select(p => p.Resolve(content)).FirstOrDefault(c => c != null);
 
-    public IContentConverter Resolve(IContent content) => _contentProviders.OrderByDescending(p => p.SortOrder).Select(p => p.Resolve(content)).FirstOrDefault(c => c != null);
+    public IContentConverter Resolve(ConverterContext converterContext) => Resolve((IContent)null);
 
-    public IContentConverter Resolve(ConverterContext converterContext) => _contentProviders.OrderByDescending(p => p.SortOrder).Select(p => p.Resolve(null)).FirstOrDefault(c => c != null);
-
-    public IPropertyConverter Resolve(PropertyData propertyData) => _propertyProviders.OrderByDescending(p => p.SortOrder).Select(p => p.Resolve(propertyData)).FirstOrDefault(c => c != null);
+    public IPropertyConverter Resolve(PropertyData propertyData) => Providers<IPropertyConverterProvider>().OrderByDescending(p => p.SortOrder).Select(p => p.Resolve(propertyData)).FirstOrDefault(c => c != null);
 }
