@@ -99,6 +99,53 @@ public static class GraphService
             return Results.Ok();
         });
         app.MapPut("/account", () => Results.Ok());
+        app.MapGet("/journal/indexing/{id}/status", (string id) =>
+        {
+            if (!store.Jobs.TryGetValue(id, out var job)) return Results.NotFound();
+            var journals = (job["Details"] as JsonArray)?.Select(d => d?["JournalId"]?.ToString()).ToList() ?? [];
+            var failed = journals.Where(j => j == null || !store.Journals.ContainsKey(j)).ToList();
+            return Results.Text(new JsonObject
+            {
+                ["Status"] = failed.Count == 0 ? "Succeeded" : "Failed",
+                ["TotalJournalIds"] = journals.Count,
+                ["SucceededJournalIds"] = journals.Count - failed.Count,
+                ["FailedJournalIds"] = failed.Count,
+                ["QueuedJournalIds"] = 0,
+                ["FailingJournals"] = new JsonArray(failed.Select(j => (JsonNode)j).ToArray())
+            }.ToJsonString(), "application/json");
+        });
+        app.MapPost("/_doc/{id}", async (string id, string language_routing, HttpRequest request) =>
+        {
+            store.Documents[$"{id}|{language_routing}"] = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+            return Results.Ok();
+        });
+        app.MapPost("/_mget", async (HttpRequest request) =>
+        {
+            var ids = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())["ids"]?.AsArray().Select(i => i.ToString()).ToHashSet() ?? [];
+            var hashes = new JsonObject();
+            foreach (var (key, document) in store.Documents.Where(d => ids.Contains(d.Key.Split('|')[0])))
+            {
+                hashes[key.Split('|')[0]] = document["hashVersion"]?.ToString();
+            }
+            return Results.Text(new JsonObject { ["hashes"] = hashes }.ToJsonString(), "application/json");
+        });
+        app.MapGet("/api/content/v3/sources", () => store.Documents.IsEmpty && store.ContentTypes.IsEmpty ? Results.NotFound() : Results.Ok());
+        app.MapDelete("/api/content/v3/sources", () =>
+        {
+            store.Documents.Clear();
+            store.ContentTypes.Clear();
+            return Results.Ok();
+        });
+        app.MapDelete("/api/content/v2/data", () =>
+        {
+            store.Documents.Clear();
+            return Results.Ok();
+        });
+        app.MapPost("/api/content/v3/types", async (HttpRequest request) =>
+        {
+            store.ContentTypes.Enqueue(await new StreamReader(request.Body).ReadToEndAsync());
+            return Results.Ok();
+        });
         app.MapPost("/extract", async (HttpRequest request) =>
         {
             var data = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())["Data"]?.GetValue<string>();
@@ -155,7 +202,7 @@ public static class GraphService
         public JsonObject Answer(GraphQLField field)
         {
             var typeName = field.Name.StringValue;
-            var documents = Documents.Values.Where(d => typeName == "Content" || (d["ContentType"] as JsonArray)?.Any(t => t?.ToString() == typeName) == true).ToList();
+            var documents = Documents.Values.Where(d => typeName == "Content" || ((d["ContentType"] ?? d["ContentType___searchable"]) as JsonArray)?.Any(t => t?.ToString() == typeName) == true).ToList();
             var result = new JsonObject();
             foreach (var part in field.SelectionSet?.Selections.OfType<GraphQLField>() ?? Enumerable.Empty<GraphQLField>())
             {
@@ -175,7 +222,8 @@ public static class GraphService
             var selected = new JsonObject();
             foreach (var part in field.SelectionSet.Selections.OfType<GraphQLField>())
             {
-                selected[part.Name.StringValue] = Select(source[part.Name.StringValue], part);
+                // A field indexed as searchable is stored under its name with the "___searchable" suffix.
+                selected[part.Name.StringValue] = Select(source[part.Name.StringValue] ?? source[part.Name.StringValue + "___searchable"], part);
             }
             return selected;
         }

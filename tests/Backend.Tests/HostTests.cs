@@ -1,0 +1,70 @@
+// The module's jobs run from the host's start (host/Program.cs) against the graph-service
+// stand-in, both on this machine.
+using System;
+using System.Linq;
+using System.Net.Http;
+using System.Text.Json;
+using System.Threading.Tasks;
+using Microsoft.AspNetCore.Builder;
+using Xunit;
+
+namespace Backend.Tests;
+
+public sealed class HostFixture : IAsyncLifetime
+{
+    private const string AppKey = "local-app";
+    private const string Secret = "bG9jYWwtc2VjcmV0LWtleQ==";
+
+    public WebApplication Graph { get; private set; }
+    public WebApplication Host { get; private set; }
+    public HttpClient Http { get; } = new() { Timeout = TimeSpan.FromSeconds(60) };
+    public string GraphAddress => Graph.Urls.First() + "/";
+    public string HostAddress => Host.Urls.First() + "/";
+
+    public async Task InitializeAsync()
+    {
+        Graph = global::GraphService.Build(new[] { "--GraphService:Urls=http://127.0.0.1:0", $"--GraphService:AppKey={AppKey}", $"--GraphService:Secret={Secret}" });
+        await Graph.StartAsync();
+        Host = HostProgram.Build(new[]
+        {
+            "--Urls=http://127.0.0.1:0", $"--Dalnonix:ContentGraph:GatewayAddress={GraphAddress}",
+            $"--Dalnonix:ContentGraph:AppKey={AppKey}", $"--Dalnonix:ContentGraph:Secret={Secret}"
+        });
+        await Host.StartAsync();
+    }
+
+    /// <summary>The documents of a content type in the graph stand-in, by name, waiting for the event indexer's background work.</summary>
+    public async Task<string[]> NamesAsync(string contentType, Func<string[], bool> until = null)
+    {
+        for (var attempt = 0; ; attempt++)
+        {
+            var answer = new Dalnonix.Query.Base.GraphQLClient(GraphAddress + "content/v2", AppKey, Secret).Query($"{{ {contentType} {{ items {{ Name }} }} }}", null);
+            var names = JsonDocument.Parse(answer).RootElement.GetProperty("data").GetProperty(contentType).GetProperty("items").EnumerateArray()
+                .Select(i => i.GetProperty("Name").GetString()).ToArray();
+            if (until == null || until(names) || attempt == 50) return names;
+            await Task.Delay(200);
+        }
+    }
+
+    public async Task DisposeAsync()
+    {
+        await Host.StopAsync();
+        await Graph.StopAsync();
+    }
+}
+
+public class HostTests : IClassFixture<HostFixture>
+{
+    private readonly HostFixture _fixture;
+
+    public HostTests(HostFixture fixture) => _fixture = fixture;
+
+    [Fact]
+    public async Task Start_registers_the_module_and_publishing_the_content_file_sends_it_to_the_graph()
+    {
+        var names = await _fixture.NamesAsync("Content", n => n.Contains("News"));
+
+        Assert.Contains("News", names);
+        Assert.Contains("Nyheter", names);
+    }
+}
