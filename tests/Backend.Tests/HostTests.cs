@@ -67,4 +67,13 @@ public class HostTests : IClassFixture<HostFixture>
         Assert.Contains("News", names);
         Assert.Contains("Nyheter", names);
     }
+
+    [Fact]
+    public async Task The_content_indexing_job_sends_content_types_and_all_content()
+    {
+        var message = await (await _fixture.Http.PostAsync(_fixture.HostAddress + "host/jobs/ContentIndexingJob", null)).Content.ReadAsStringAsync();
+
+        Assert.DoesNotContain("failed", message, StringComparison.OrdinalIgnoreCase);
+        Assert.Contains("Teaser", await _fixture.NamesAsync("TeaserBlock"));
+    }
 }
