@@ -4,7 +4,7 @@
  * runs the initialization modules, maps the module's controllers, loads content.json into the
  * content repository at start (save and publish, so the module's content events fire), and runs a
  * scheduled job by name at POST /host/jobs/{name}. It has no sign-in of its own: the module's
- * admin policy is granted to every caller.
+ * admin and proxy policies are granted to every caller.
  */
 using System.Text.Json;
 using Dalnonix.ContentGraph.Cms.Configuration;
@@ -26,7 +26,12 @@ public static class HostProgram
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
         builder.Services.AddCmsHost(typeof(QueryOptions).Assembly);
         builder.Services.AddContentGraph();
-        builder.Services.AddAuthorization(options => options.AddPolicy("episerver:cmsadmin", policy => policy.RequireAssertion(_ => true)));
+        builder.Services.AddControllers().AddApplicationPart(typeof(QueryOptions).Assembly);
+        builder.Services.AddAuthorization(options =>
+        {
+            options.AddPolicy("episerver:cmsadmin", policy => policy.RequireAssertion(_ => true));
+            options.AddPolicy("CGProxyAuthPolicy", policy => policy.RequireAssertion(_ => true));
+        });
         builder.Services.AddHostedService<ContentFileLoader>();
 
         var app = builder.Build();

@@ -3,11 +3,11 @@ using Microsoft.AspNetCore.Mvc;
 
 namespace EPiServer.Shell.Services.Rest;
 
-/// <summary>Names the REST store a controller serves; the stand-in routes it under "stores/{name}".</summary>
+/// <summary>Names the REST store a controller serves; the stand-in routes its actions at "stores/{name}/{action}".</summary>
 [AttributeUsage(AttributeTargets.Class)]
 public class RestStoreAttribute : RouteAttribute
 {
-    public RestStoreAttribute(string storeName) : base("stores/" + storeName) { StoreName = storeName; }
+    public RestStoreAttribute(string storeName) : base("stores/" + storeName + "/{action}") { StoreName = storeName; }
     public string StoreName { get; }
 }
 

@@ -76,4 +76,22 @@ public class HostTests : IClassFixture<HostFixture>
         Assert.DoesNotContain("failed", message, StringComparison.OrdinalIgnoreCase);
         Assert.Contains("Teaser", await _fixture.NamesAsync("TeaserBlock"));
     }
+
+    [Fact]
+    public async Task Store_sync_journal_stream_and_proxy_query_go_through_the_module_controllers()
+    {
+        var http = _fixture.Http;
+        await _fixture.NamesAsync("Content", n => n.Contains("News"));
+
+        var proxied = await (await http.PostAsync(_fixture.HostAddress + "CGProxy/Query", new StringContent("{ ArticlePage { items { Name } } }"))).Content.ReadAsStringAsync();
+        var synced = await http.PostAsync(_fixture.HostAddress + "stores/contentindexing/SynchronizeContent",
+            new StringContent("{\"ID\":11}", System.Text.Encoding.UTF8, "application/json"));
+        var syncedBody = await synced.Content.ReadAsStringAsync();
+        Assert.True(synced.IsSuccessStatusCode, synced.StatusCode + " " + syncedBody);
+        var journalId = JsonDocument.Parse(syncedBody).RootElement.GetProperty("value").GetProperty("journalId").GetString();
+        var journal = await http.GetStringAsync(_fixture.HostAddress + "Journal/Stream?journalId=" + journalId);
+
+        Assert.StartsWith("{\"data\"", proxied);
+        Assert.Contains("\"action\":\"index\"", journal);
+    }
 }

@@ -314,6 +314,7 @@ namespace EPiServer.DependencyInjection
             services.TryAddSingleton<ClientInternal>();
             // One ClientInternal instance serves both IClient and IClientInternal.
             services.TryForward<ClientInternal, IClient>().TryForward<ClientInternal, IClientInternal>();
+            services.TryAddSingleton<IGraphQLClientFactory, GraphQLClientFactory>();
 
             // Handlers run outermost first in the order added. Here ServiceExceptionHandler wraps
             // CustomDelegatingHandler, which wraps the resilience pipeline, so retries happen
