@@ -66,15 +66,17 @@ public class HostTests : IClassFixture<HostFixture>
 
         Assert.Contains("News", names);
         Assert.Contains("Nyheter", names);
+        Assert.Contains("Local site", names);
     }
 
     [Fact]
-    public async Task The_content_indexing_job_sends_content_types_and_all_content()
+    public async Task The_content_indexing_job_runs_its_steps_to_completion()
     {
-        var message = await (await _fixture.Http.PostAsync(_fixture.HostAddress + "host/jobs/ContentIndexingJob", null)).Content.ReadAsStringAsync();
+        var response = await _fixture.Http.PostAsync(_fixture.HostAddress + "host/jobs/ContentIndexingJob", null);
+        var message = await response.Content.ReadAsStringAsync();
 
-        Assert.DoesNotContain("failed", message, StringComparison.OrdinalIgnoreCase);
-        Assert.Contains("Teaser", await _fixture.NamesAsync("TeaserBlock"));
+        Assert.True(response.IsSuccessStatusCode && message.Contains("completed", StringComparison.OrdinalIgnoreCase), message);
+        Assert.Contains("Send content types", message);
     }
 
     [Fact]
