@@ -12,8 +12,8 @@ namespace Backend.Tests;
 
 public sealed class HostFixture : IAsyncLifetime
 {
-    private const string AppKey = "local-app";
-    private const string Secret = "bG9jYWwtc2VjcmV0LWtleQ==";
+    public const string AppKey = "local-app";
+    public const string Secret = "bG9jYWwtc2VjcmV0LWtleQ==";
 
     public WebApplication Graph { get; private set; }
     public WebApplication Host { get; private set; }
@@ -70,13 +70,15 @@ public class HostTests : IClassFixture<HostFixture>
     }
 
     [Fact]
-    public async Task The_content_indexing_job_runs_its_steps_to_completion()
+    public async Task The_content_indexing_job_sends_the_pages_again_after_the_graph_data_is_purged()
     {
+        await new Dalnonix.Query.Base.Client(_fixture.GraphAddress, HostFixture.AppKey, HostFixture.Secret).PurgeContentTypeAndDataAsync();
         var response = await _fixture.Http.PostAsync(_fixture.HostAddress + "host/jobs/ContentIndexingJob", null);
         var message = await response.Content.ReadAsStringAsync();
 
         Assert.True(response.IsSuccessStatusCode && message.Contains("completed", StringComparison.OrdinalIgnoreCase), message);
-        Assert.Contains("Send content types", message);
+        var names = await _fixture.NamesAsync("Content", n => n.Distinct().Count() >= 4);
+        Assert.All(new[] { "Local site", "News", "Nyheter", "Start" }, name => Assert.Contains(name, names));
     }
 
     [Fact]
