@@ -141,16 +141,17 @@ public class DefaultContentConverter : IContentConverter
         var localizable = content as ILocalizable;
         var versionable = content as IVersionable;
         var changeTrackable = content as IChangeTrackable;
+        var contentLink = _contentModelService.GetContentModelReference(content);
         return new ContentApiModel
         {
-            ContentLink = _contentModelService.GetContentModelReference(content),
+            ContentLink = contentLink,
             Name = content.Name,
             ParentLink = _contentModelService.GetContentModelReference(content.ParentLink),
             ContentType = _contentTypeResolver.Resolve(content),
             Language = Language(localizable?.Language),
             MasterLanguage = Language(localizable?.MasterLanguage),
             ExistingLanguages = localizable?.ExistingLanguages.Select(Language).Cast<LanguageModel>().ToList() ?? [],
-            Url = _contentModelService.GetContentModelReference(content)?.Url,
+            Url = contentLink?.Url,
             Status = versionable?.Status.ToString(),
             StartPublish = versionable?.StartPublish,
             StopPublish = versionable?.StopPublish,

@@ -36,7 +36,7 @@ internal sealed class InMemoryContentStore(IActivityRepository activityRepositor
     {
         lock (_lock)
         {
-            var all = _versions.Where(v => v.ContentLink.ID == link.ID && !v.IsDeleted || link.WorkID != 0 && v.ContentLink.ID == link.ID).ToList();
+            var all = _versions.Where(v => v.ContentLink.ID == link.ID && (!v.IsDeleted || link.WorkID != 0)).ToList();
             if (link.WorkID != 0) return all.FirstOrDefault(v => v.ContentLink.WorkID == link.WorkID);
             var current = all.Where(v => v.Status == VersionStatus.Published).ToList();
             if (current.Count == 0) current = all.GroupBy(v => v.LanguageBranch).Select(g => g.Last()).ToList();
@@ -426,10 +426,10 @@ internal sealed class InMemoryContentStore(IActivityRepository activityRepositor
         var culture = language == null ? null : CultureInfo.GetCultureInfo(language);
         var content = Load<IContent>(contentLink, culture);
         if (content == null) return null;
-        var start = GetByContent(contentLink, true).StartPage;
+        var site = GetByContent(contentLink, true);
+        var start = site.StartPage;
         var chain = GetAncestors(contentLink).Reverse().Append(content).SkipWhile(c => !c.ContentLink.CompareToIgnoreWorkID(start)).Skip(1);
         var segments = chain.Select(c => Uri.EscapeDataString((c as IRoutable)?.RouteSegment ?? c.Name?.ToLowerInvariant().Replace(' ', '-') ?? c.ContentLink.ID.ToString()));
-        var site = GetByContent(contentLink, true);
         var context = new EPiServer.Core.Routing.UrlGeneratorContext
         {
             ContentLink = content.ContentLink,

@@ -46,8 +46,6 @@ public static class CmsHostServiceCollectionExtensions
         {
             services.AddSingleton(contract, provider => provider.GetRequiredService<InMemoryContentStore>());
         }
-        services.AddSingleton<IContentLoader>(provider => provider.GetRequiredService<InMemoryContentStore>());
-        services.AddSingleton<IContentTypeRepository>(provider => provider.GetRequiredService<InMemoryContentStore>());
 
         services.AddSingleton<IBlobFactory, BlobFactory>();
         services.AddSingleton<ISynchronizedObjectInstanceCache, SynchronizedObjectInstanceCache>();
