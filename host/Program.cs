@@ -24,8 +24,9 @@ public static class HostProgram
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
-        builder.Services.AddCmsHost(typeof(QueryOptions).Assembly);
+        // The module's own registrations come first, so IClient is its ClientInternal and not the older FindClient that the scan finds.
         builder.Services.AddContentGraph();
+        builder.Services.AddCmsHost(typeof(QueryOptions).Assembly);
         builder.Services.AddControllers().AddApplicationPart(typeof(QueryOptions).Assembly);
         builder.Services.AddAuthorization(options =>
         {

@@ -14,10 +14,12 @@ public class Activity
     public string ChangedBy { get; set; }
 }
 
+/// <summary>The change log's actions; the module's services name some in two forms, which stand for one action.</summary>
 public enum ContentActionType
 {
-    None, Create, Created, Save, CheckOut, CheckedOut, CheckIn, CheckedIn, RequestApproval, RequestedApproval,
-    Reject, Rejected, Publish, Published, DelayedPublish, Move, Moved, Delete, Deleted, DeleteLanguage, DeleteVersion, DeletedItems
+    None, Create, Save, CheckOut, CheckIn, RequestApproval, Reject, Publish, Schedule, Move, Delete, DeleteLanguage, DeleteVersion, DeletedItems,
+    Created = Create, CheckedOut = Save, CheckedIn = CheckIn, RequestedApproval = RequestApproval, Rejected = Reject, Published = Publish,
+    DelayedPublish = Schedule, Moved = Move, Deleted = Delete
 }
 
 public class ContentActivity : Activity

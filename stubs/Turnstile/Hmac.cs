@@ -48,7 +48,7 @@ namespace EPiServer.Turnstile.Contracts.Hmac
         /// <summary>An absolute URL is reduced to its path and query, so both ends sign the same target.</summary>
         public DefaultHmacMessageBuilder AddTarget(string target)
         {
-            _message.Target = Uri.TryCreate(target, UriKind.Absolute, out var uri) ? uri.PathAndQuery : target;
+            _message.Target = Uri.TryCreate(target, UriKind.Absolute, out var uri) && !uri.IsFile ? uri.PathAndQuery : target;
             return this;
         }
 

@@ -6,6 +6,7 @@ using System.Net.Http;
 using System.Text.Json;
 using System.Threading.Tasks;
 using Microsoft.AspNetCore.Builder;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace Backend.Tests;
@@ -97,5 +98,24 @@ public class HostTests : IClassFixture<HostFixture>
 
         Assert.StartsWith("{\"data\"", proxied);
         Assert.Contains("\"action\":\"index\"", journal);
+    }
+
+    [Fact]
+    public async Task The_delta_synchronization_job_sends_only_the_content_changed_since_the_full_job()
+    {
+        var http = _fixture.Http;
+        await http.PostAsync(_fixture.HostAddress + "host/jobs/ContentIndexingJob", null);
+        var repository = _fixture.Host.Services.GetRequiredService<EPiServer.IContentRepository>();
+        var start = (EPiServer.Core.PageData)repository.Get<EPiServer.Core.PageData>(new EPiServer.Core.ContentReference(10)).CreateWritableClone();
+        start.Name = "Home";
+        repository.Save(start, EPiServer.Core.SaveAction.Publish);
+        await _fixture.NamesAsync("Content", n => n.Contains("Home"));
+        await new Dalnonix.Query.Base.Client(_fixture.GraphAddress, HostFixture.AppKey, HostFixture.Secret).PurgeContentTypeAndDataAsync();
+
+        var message = await (await http.PostAsync(_fixture.HostAddress + "host/jobs/DeltaSynchronizationJob", null)).Content.ReadAsStringAsync();
+
+        Assert.Contains("completed", message, StringComparison.OrdinalIgnoreCase);
+        Assert.Equal(new[] { "Home" }, (await _fixture.NamesAsync("Content", n => n.Contains("Home"))).Distinct());
+        await http.PostAsync(_fixture.HostAddress + "host/jobs/ContentIndexingJob", null);
     }
 }

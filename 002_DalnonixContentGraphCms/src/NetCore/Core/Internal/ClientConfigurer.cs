@@ -33,9 +33,10 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
 
         public void Configure(string name, HttpClientFactoryOptions options)
         {
-            // Named options run for every client name, and returning early leaves other clients
-            // unconfigured by this class.
-            if (name == null || name != ClientInternal.ClientName)
+            // Named options run for every client name; the module's clients (the main one and its
+            // ".Extended" and ".MediaExtraction" forms) share its name as a prefix, and returning
+            // early leaves other clients unconfigured by this class.
+            if (name == null || !name.StartsWith(ClientInternal.ClientName, StringComparison.Ordinal))
             {
                 return;
             }
