@@ -1,7 +1,7 @@
 /*
  * The host: does the CMS's part for the module and no more. It registers the CMS stand-in and the
  * module (AddContentGraph, settings from appsettings.json pointing at the graph-service stand-in),
- * runs the initialization modules, maps the module's controllers, loads content.json into the
+ * runs the initialization modules, maps the module's controllers under /EPiServer/ContentGraph/ (where its links point), loads content.json into the
  * content repository at start (save and publish, so the module's content events fire), and runs a
  * scheduled job by name at POST /host/jobs/{name}. It has no sign-in of its own: the module's
  * admin and proxy policies are granted to every caller.
@@ -27,7 +27,7 @@ public static class HostProgram
         // The module's own registrations come first, so IClient is its ClientInternal and not the older FindClient that the scan finds.
         builder.Services.AddContentGraph();
         builder.Services.AddCmsHost(typeof(QueryOptions).Assembly);
-        builder.Services.AddControllers().AddApplicationPart(typeof(QueryOptions).Assembly);
+        builder.Services.AddControllersWithViews().AddApplicationPart(typeof(QueryOptions).Assembly);
         builder.Services.AddAuthorization(options =>
         {
             options.AddPolicy("episerver:cmsadmin", policy => policy.RequireAssertion(_ => true));
@@ -38,7 +38,7 @@ public static class HostProgram
         var app = builder.Build();
         app.UseAuthorization();
         app.MapControllers();
-        app.MapControllerRoute("module", "{controller}/{action=Index}/{id?}");
+        app.MapControllerRoute("module", "EPiServer/ContentGraph/{controller}/{action=Index}/{id?}");
         app.MapPost("/host/jobs/{name}", async (string name, IScheduledJobRepository jobs, IScheduledJobExecutor executor) =>
             jobs.List().FirstOrDefault(j => j.Name == name || j.TypeName.EndsWith("." + name)) is { } job
                 ? Results.Text(await executor.StartAsync(job))
@@ -81,14 +81,11 @@ internal sealed class ContentFileLoader(IContentRepository contentRepository, IC
         }
 
         var links = new Dictionary<string, ContentReference> { ["blocks"] = ContentReference.GlobalBlockFolder };
-        var items = root.GetProperty("content").EnumerateArray().ToList();
         // Items whose properties point at content not saved yet are saved again once it is.
-        foreach (var pass in new[] { 1, 2 })
+        var pending = root.GetProperty("content").EnumerateArray().Where(item => !Save(item, links)).ToList();
+        foreach (var item in pending)
         {
-            foreach (var item in items)
-            {
-                Save(item, links, pass == 2);
-            }
+            Save(item, links);
         }
 
         var site = root.GetProperty("site");
@@ -103,31 +100,29 @@ internal sealed class ContentFileLoader(IContentRepository contentRepository, IC
         return Task.CompletedTask;
     }
 
-    private void Save(JsonElement item, Dictionary<string, ContentReference> links, bool resolveReferences)
+    /// <summary>Saves and publishes one item; false when a property points at content not saved yet.</summary>
+    private bool Save(JsonElement item, Dictionary<string, ContentReference> links)
     {
         var key = item.GetProperty("key").GetString();
         var type = contentTypes.Load(item.GetProperty("type").GetString());
         var parent = item.GetProperty("parent").GetString() is { } parentKey ? links[parentKey] : ContentReference.RootPage;
-        var language = System.Globalization.CultureInfo.GetCultureInfo(item.GetProperty("language").GetString());
         var content = (ContentData)contentRepository.GetDefault<IContent>(parent, type.ID);
-        content.Language = language;
+        content.Language = System.Globalization.CultureInfo.GetCultureInfo(item.GetProperty("language").GetString());
         content.Name = item.GetProperty("name").GetString();
         if (links.TryGetValue(key, out var existing) && contentRepository.TryGet(existing, out IContent saved))
         {
             content.ContentLink = existing;
             content.ContentGuid = saved.ContentGuid;
             content.MasterLanguage = ((ILocalizable)saved).MasterLanguage;
-            if (!resolveReferences && ((ILocalizable)saved).ExistingLanguages.Contains(language)) return;
-        }
-        else if (resolveReferences)
-        {
-            return;
         }
 
+        var resolved = true;
         foreach (var property in item.GetProperty("properties").EnumerateObject())
         {
-            content.Property[property.Name].Value = property.Value.ValueKind == JsonValueKind.Array
-                ? Area(property.Value, links)
+            var references = property.Value.ValueKind == JsonValueKind.Array ? property.Value.EnumerateArray().Select(k => k.GetString()).ToList() : null;
+            resolved &= references?.All(links.ContainsKey) ?? (content.Property[property.Name] is not PropertyContentReference || links.ContainsKey(property.Value.GetString()));
+            content.Property[property.Name].Value = references != null
+                ? Area(references, links)
                 : content.Property[property.Name] is PropertyContentReference
                     ? links.GetValueOrDefault(property.Value.GetString())
                     : content.Property[property.Name] is PropertyXhtmlString ? new XhtmlString(property.Value.GetString()) : property.Value.GetString();
@@ -135,17 +130,17 @@ internal sealed class ContentFileLoader(IContentRepository contentRepository, IC
 
         var link = contentRepository.Save(content, SaveAction.Publish);
         links.TryAdd(key, link.ToReferenceWithoutVersion());
+        return resolved;
     }
 
-    private static ContentArea Area(JsonElement keys, Dictionary<string, ContentReference> links)
+    private static ContentArea Area(IEnumerable<string> keys, Dictionary<string, ContentReference> links)
     {
         var area = new ContentArea();
-        foreach (var key in keys.EnumerateArray().Select(k => k.GetString()).Where(links.ContainsKey))
+        foreach (var key in keys.Where(links.ContainsKey))
         {
             area.Items.Add(new ContentAreaItem { ContentLink = links[key] });
         }
         return area;
     }
-
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }

@@ -80,6 +80,9 @@ public class HostTests : IClassFixture<HostFixture>
         Assert.True(response.IsSuccessStatusCode && message.Contains("completed", StringComparison.OrdinalIgnoreCase), message);
         var names = await _fixture.NamesAsync("Content", n => n.Distinct().Count() >= 4);
         Assert.All(new[] { "Local site", "News", "Nyheter", "Start" }, name => Assert.Contains(name, names));
+        // The report links the job's journal status page.
+        var status = await _fixture.Http.GetStringAsync(_fixture.HostAddress + System.Text.RegularExpressions.Regex.Match(message, "/(EPiServer/ContentGraph/journal/status\\?jobId=[0-9a-f-]+)").Groups[1].Value);
+        Assert.Contains("Journal/Stream?journalId=", status);
     }
 
     [Fact]
@@ -88,15 +91,15 @@ public class HostTests : IClassFixture<HostFixture>
         var http = _fixture.Http;
         await _fixture.NamesAsync("Content", n => n.Contains("News"));
 
-        var proxied = await (await http.PostAsync(_fixture.HostAddress + "CGProxy/Query", new StringContent("{ ArticlePage { items { Name } } }"))).Content.ReadAsStringAsync();
+        var proxied = await (await http.PostAsync(_fixture.HostAddress + "EPiServer/ContentGraph/CGProxy/Query", new StringContent("{ ArticlePage { items { Name } } }"))).Content.ReadAsStringAsync();
         var synced = await http.PostAsync(_fixture.HostAddress + "stores/contentindexing/SynchronizeContent",
             new StringContent("{\"ID\":11}", System.Text.Encoding.UTF8, "application/json"));
         var syncedBody = await synced.Content.ReadAsStringAsync();
         Assert.True(synced.IsSuccessStatusCode, synced.StatusCode + " " + syncedBody);
         var journalId = JsonDocument.Parse(syncedBody).RootElement.GetProperty("value").GetProperty("journalId").GetString();
-        var journal = await http.GetStringAsync(_fixture.HostAddress + "Journal/Stream?journalId=" + journalId);
+        var journal = await http.GetStringAsync(_fixture.HostAddress + "EPiServer/ContentGraph/Journal/Stream?journalId=" + journalId);
 
-        Assert.StartsWith("{\"data\"", proxied);
+        Assert.Contains("\"Name\":\"News\"", proxied);
         Assert.Contains("\"action\":\"index\"", journal);
     }
 
@@ -106,16 +109,40 @@ public class HostTests : IClassFixture<HostFixture>
         var http = _fixture.Http;
         await http.PostAsync(_fixture.HostAddress + "host/jobs/ContentIndexingJob", null);
         var repository = _fixture.Host.Services.GetRequiredService<EPiServer.IContentRepository>();
-        var start = (EPiServer.Core.PageData)repository.Get<EPiServer.Core.PageData>(new EPiServer.Core.ContentReference(10)).CreateWritableClone();
-        start.Name = "Home";
-        repository.Save(start, EPiServer.Core.SaveAction.Publish);
-        await _fixture.NamesAsync("Content", n => n.Contains("Home"));
+        var teaser = (EPiServer.Core.IContent)repository.Get<EPiServer.Core.BlockData>(new EPiServer.Core.ContentReference(12)).CreateWritableClone();
+        teaser.Name = "Read more";
+        repository.Save(teaser, EPiServer.Core.SaveAction.Publish);
+        await _fixture.NamesAsync("Content", n => n.Contains("Read more"));
         await new Dalnonix.Query.Base.Client(_fixture.GraphAddress, HostFixture.AppKey, HostFixture.Secret).PurgeContentTypeAndDataAsync();
 
         var message = await (await http.PostAsync(_fixture.HostAddress + "host/jobs/DeltaSynchronizationJob", null)).Content.ReadAsStringAsync();
 
         Assert.Contains("completed", message, StringComparison.OrdinalIgnoreCase);
-        Assert.Equal(new[] { "Home" }, (await _fixture.NamesAsync("Content", n => n.Contains("Home"))).Distinct());
+        Assert.Equal(new[] { "Read more" }, (await _fixture.NamesAsync("Content", n => n.Contains("Read more"))).Distinct());
         await http.PostAsync(_fixture.HostAddress + "host/jobs/ContentIndexingJob", null);
+    }
+
+    [Fact]
+    public async Task The_admin_page_opens_and_reset_account_clears_the_graph_data()
+    {
+        var http = _fixture.Http;
+        await _fixture.NamesAsync("Content", n => n.Contains("News"));
+
+        var page = await http.GetStringAsync(_fixture.HostAddress + "EPiServer/ContentGraph/GraphQLAdmin");
+        var reset = await http.SendAsync(new HttpRequestMessage(HttpMethod.Delete, _fixture.HostAddress + "EPiServer/ContentGraph/GraphQLAdmin/ResetAccount"));
+        var names = await _fixture.NamesAsync("Content");
+        await http.PostAsync(_fixture.HostAddress + "host/jobs/ContentIndexingJob", null);
+
+        Assert.Contains("GraphQLAdmin/ResetAccount", page);
+        Assert.True(reset.IsSuccessStatusCode, await reset.Content.ReadAsStringAsync());
+        Assert.Empty(names);
+    }
+
+    [Fact]
+    public async Task The_GraphiQL_page_opens_the_graph_query_explorer_with_the_single_key()
+    {
+        var page = await _fixture.Http.GetStringAsync(_fixture.HostAddress + "EPiServer/ContentGraph/GraphiQL");
+
+        Assert.Contains(_fixture.GraphAddress + "app/graphiql?auth=", page);
     }
 }
