@@ -3,8 +3,9 @@
  * localhost (GraphService:Urls) that checks the client's "epi-single" key or "epi-hmac" signature
  * (401 otherwise) and does the work in memory: stores content types, applies bulk NDJSON
  * index/delete lines to documents keyed by id and language, records journals and indexing job
- * results, clears on account reset, extracts text from media and answers GraphQL queries whose
- * root field names a content type (or "Content" for all) from the stored documents.
+ * results, clears on account reset, extracts text from media, answers GraphQL queries whose
+ * root field names a content type (or "Content" for all) from the stored documents, and keeps a
+ * new account version beside the current one (deploy, use new, use old, abandon mutations).
  */
 using System;
 using System.Collections.Concurrent;
@@ -49,7 +50,7 @@ public static class GraphService
 
         app.MapPost("/contenttype", async (HttpRequest request) =>
         {
-            store.ContentTypes.Enqueue(await new StreamReader(request.Body).ReadToEndAsync());
+            store.Writing.ContentTypes.Enqueue(await new StreamReader(request.Body).ReadToEndAsync());
             return Results.Ok();
         });
         app.MapPost("/_stream", async (HttpRequest request) =>
@@ -63,11 +64,11 @@ public static class GraphService
                 var key = $"{action.Value["_id"]}|{action.Value["language_routing"]}";
                 if (action.Key == "index")
                 {
-                    store.Documents[key] = JsonNode.Parse(lines[++i]);
+                    store.Writing.Documents[key] = JsonNode.Parse(lines[++i]);
                 }
                 else
                 {
-                    store.Documents.TryRemove(key, out _);
+                    store.Writing.Documents.TryRemove(key, out _);
                 }
                 applied.Add(new JsonObject { ["action"] = action.Key, ["id"] = action.Value["_id"]?.ToString() });
             }
@@ -86,13 +87,13 @@ public static class GraphService
             store.Jobs.TryGetValue(id, out var job) ? Results.Text(job.ToJsonString(), "application/json") : Results.NotFound());
         app.MapDelete("/account", (string language_routing) =>
         {
-            foreach (var key in store.Documents.Keys.Where(k => language_routing == null || k.EndsWith("|" + language_routing)))
+            foreach (var key in store.Writing.Documents.Keys.Where(k => language_routing == null || k.EndsWith("|" + language_routing)))
             {
-                store.Documents.TryRemove(key, out _);
+                store.Writing.Documents.TryRemove(key, out _);
             }
             if (language_routing == null)
             {
-                store.ContentTypes.Clear();
+                store.Writing.ContentTypes.Clear();
                 store.Journals.Clear();
                 store.Jobs.Clear();
             }
@@ -116,34 +117,34 @@ public static class GraphService
         });
         app.MapPost("/_doc/{id}", async (string id, string language_routing, HttpRequest request) =>
         {
-            store.Documents[$"{id}|{language_routing}"] = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+            store.Writing.Documents[$"{id}|{language_routing}"] = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
             return Results.Ok();
         });
         app.MapPost("/_mget", async (HttpRequest request) =>
         {
             var ids = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())["ids"]?.AsArray().Select(i => i.ToString()).ToHashSet() ?? [];
             var hashes = new JsonObject();
-            foreach (var (key, document) in store.Documents.Where(d => ids.Contains(d.Key.Split('|')[0])))
+            foreach (var (key, document) in store.Writing.Documents.Where(d => ids.Contains(d.Key.Split('|')[0])))
             {
                 hashes[key.Split('|')[0]] = document["hashVersion"]?.ToString();
             }
             return Results.Text(new JsonObject { ["hashes"] = hashes }.ToJsonString(), "application/json");
         });
-        app.MapGet("/api/content/v3/sources", () => store.Documents.IsEmpty && store.ContentTypes.IsEmpty ? Results.NotFound() : Results.Ok());
+        app.MapGet("/api/content/v3/sources", () => store.Current.Documents.IsEmpty && store.Current.ContentTypes.IsEmpty ? Results.NotFound() : Results.Ok());
         app.MapDelete("/api/content/v3/sources", () =>
         {
-            store.Documents.Clear();
-            store.ContentTypes.Clear();
+            store.Writing.Documents.Clear();
+            store.Writing.ContentTypes.Clear();
             return Results.Ok();
         });
         app.MapDelete("/api/content/v2/data", () =>
         {
-            store.Documents.Clear();
+            store.Writing.Documents.Clear();
             return Results.Ok();
         });
         app.MapPost("/api/content/v3/types", async (HttpRequest request) =>
         {
-            store.ContentTypes.Enqueue(await new StreamReader(request.Body).ReadToEndAsync());
+            store.Writing.ContentTypes.Enqueue(await new StreamReader(request.Body).ReadToEndAsync());
             return Results.Ok();
         });
         app.MapPost("/extract", async (HttpRequest request) =>
@@ -163,9 +164,12 @@ public static class GraphService
             try { document = GraphQLParser.Parser.Parse(query ?? ""); }
             catch (Exception ex) { return Results.BadRequest(new { errors = new[] { new { message = ex.Message } } }); }
             var data = new JsonObject();
-            foreach (var field in document.Definitions.OfType<GraphQLOperationDefinition>().SelectMany(o => o.SelectionSet.Selections).OfType<GraphQLField>())
+            foreach (var operation in document.Definitions.OfType<GraphQLOperationDefinition>())
             {
-                data[field.Name.StringValue] = store.Answer(field);
+                foreach (var field in operation.SelectionSet.Selections.OfType<GraphQLField>())
+                {
+                    data[field.Name.StringValue] = operation.Operation == OperationType.Mutation ? store.Mutate(field.Name.StringValue) : store.Answer(field);
+                }
             }
             return Results.Text(new JsonObject { ["data"] = data }.ToJsonString(), "application/json");
         });
@@ -190,19 +194,46 @@ public static class GraphService
             .Sign(message, timestamp, parts[2]) == parts[3];
     }
 
-    private sealed class Store
+    /// <summary>One deployment of the account: its content types and documents.</summary>
+    private sealed class Slot
     {
         public ConcurrentQueue<string> ContentTypes { get; } = new();
         public ConcurrentDictionary<string, JsonNode> Documents { get; } = new();
+    }
+
+    private sealed class Store
+    {
+        /// <summary>Queries read the current deployment; while a new one is deployed, writes go to it until it is used or abandoned.</summary>
+        public Slot Current { get; private set; } = new();
+        public Slot New { get; private set; }
+        public Slot Old { get; private set; }
+        public Slot Writing => New ?? Current;
         public ConcurrentDictionary<string, JsonObject> Journals { get; } = new();
         public ConcurrentDictionary<string, JsonNode> Jobs { get; } = new();
         public ConcurrentQueue<string> Logs { get; } = new();
+
+        /// <summary>The account version mutations; each answers "Done", or null when there is no version to switch to.</summary>
+        public JsonNode Mutate(string name)
+        {
+            lock (this)
+            {
+                switch (name)
+                {
+                    case "deployNewAccountVersion": New = new Slot(); break;
+                    case "useNewAccountVersion" when New != null: (Old, Current, New) = (Current, New, null); break;
+                    case "useOldAccountVersion" when Old != null: (Current, Old) = (Old, null); break;
+                    case "abandonSlot": New = null; break;
+                    default: return null;
+                }
+                return "Done";
+            }
+        }
 
         /// <summary>The root field selects the documents of that content type, "items" their fields and "total" their count.</summary>
         public JsonObject Answer(GraphQLField field)
         {
             var typeName = field.Name.StringValue;
-            var documents = Documents.Values.Where(d => typeName == "Content" || ((d["ContentType"] ?? d["ContentType___searchable"]) as JsonArray)?.Any(t => t?.ToString() == typeName) == true).ToList();
+            var documents = Current.Documents.Values.Where(d => typeName == "Content" || ((d["ContentType"] ?? d["ContentType___searchable"]) as JsonArray)?.Any(t => t?.ToString() == typeName) == true).ToList();
             var result = new JsonObject();
             foreach (var part in field.SelectionSet?.Selections.OfType<GraphQLField>() ?? Enumerable.Empty<GraphQLField>())
             {

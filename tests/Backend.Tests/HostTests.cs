@@ -145,4 +145,27 @@ public class HostTests : IClassFixture<HostFixture>
 
         Assert.Contains(_fixture.GraphAddress + "app/graphiql?auth=", page);
     }
+
+    [Fact]
+    public async Task The_smooth_rebuild_syncs_into_a_new_deployment_that_queries_use_after_commit()
+    {
+        var http = _fixture.Http;
+        var rebuild = _fixture.HostAddress + "EPiServer/ContentGraph/SmoothRebuild/";
+        await http.PostAsync(_fixture.HostAddress + "host/jobs/ContentIndexingJob", null);
+        await new Dalnonix.Query.Base.Client(_fixture.GraphAddress, HostFixture.AppKey, HostFixture.Secret).PurgeContentTypeAndDataAsync();
+
+        var state = await (await http.PostAsync(rebuild + "Start", null)).Content.ReadAsStringAsync();
+        for (var attempt = 0; attempt < 50 && state.Contains("SYNCINPROGRESS"); attempt++)
+        {
+            await Task.Delay(200);
+            state = await http.GetStringAsync(rebuild + "State");
+        }
+        var beforeCommit = await _fixture.NamesAsync("Content");
+        var committed = await (await http.PostAsync(rebuild + "Commit", null)).Content.ReadAsStringAsync();
+
+        Assert.Contains("SYNCDELTA", state);
+        Assert.Empty(beforeCommit);
+        Assert.Contains("COMMITED", committed);
+        Assert.Contains("News", await _fixture.NamesAsync("Content"));
+    }
 }
