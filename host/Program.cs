@@ -34,6 +34,16 @@ public static class HostProgram
             options.AddPolicy("CGProxyAuthPolicy", policy => policy.RequireAssertion(_ => true));
         });
         builder.Services.AddHostedService<ContentFileLoader>();
+        // The site's part of preview: URLs generated in preview mode carry a preview token for the content.
+        builder.Services.AddOptions<QueryOptions>().Configure<IServiceProvider>((options, services) => options.Events.OnGeneratingPreviewUrl = context =>
+        {
+            if (services.GetRequiredService<EPiServer.Security.IPreviewTokenService>().TryCreateToken(context.ContentReference, TimeSpan.FromMinutes(20), out var token))
+            {
+                var url = context.Url.ToString();
+                context.UpdateUrl(new Uri(url + (url.Contains('?') ? "&" : "?") + "preview_token=" + token, UriKind.RelativeOrAbsolute));
+            }
+            return Task.CompletedTask;
+        });
 
         var app = builder.Build();
         app.UseAuthorization();

@@ -14,7 +14,7 @@ namespace Backend.Tests;
 public sealed class HostFixture : IAsyncLifetime
 {
     public const string AppKey = "local-app";
-    public const string Secret = "bG9jYWwtc2VjcmV0LWtleQ==";
+    public const string Secret = "bG9jYWwtc2VjcmV0LWtleS1vZi10aGlzLW1hY2hpbmU=";
 
     public WebApplication Graph { get; private set; }
     public WebApplication Host { get; private set; }
@@ -167,5 +167,18 @@ public class HostTests : IClassFixture<HostFixture>
         Assert.Empty(beforeCommit);
         Assert.Contains("COMMITED", committed);
         Assert.Contains("News", await _fixture.NamesAsync("Content"));
+    }
+
+    [Fact]
+    public void A_preview_url_carries_a_preview_token_for_the_content()
+    {
+        var services = _fixture.Host.Services;
+        var news = new EPiServer.Core.ContentReference(11);
+
+        var url = services.GetRequiredService<EPiServer.Web.Routing.IUrlResolver>().GetUrl(news, "en", new EPiServer.Web.Routing.UrlResolverArguments { ContextMode = EPiServer.Web.ContextMode.Preview });
+
+        var token = System.Text.RegularExpressions.Regex.Match(url, "preview_token=([^&]+)").Groups[1].Value;
+        Assert.True(services.GetRequiredService<EPiServer.Security.IPreviewTokenService>().TryValidateToken(token, out var previewToken), url);
+        Assert.Equal(news.ID, previewToken.ContentReference.ID);
     }
 }
