@@ -22,13 +22,30 @@ internal sealed class InMemoryContentStore(IActivityRepository activityRepositor
     EPiServer.Core.Routing.IContentUrlGeneratorEvents
 {
     private readonly object _lock = new();
-    private readonly List<ContentData> _versions = [];
-    private readonly List<ContentType> _contentTypes = [];
+    // The system content every site has: the root page, the recycle bin and the global block folder.
+    private readonly List<ContentData> _versions =
+    [
+        SystemContent<PageData>(ContentReference.RootPage, "Root"),
+        SystemContent<PageData>(ContentReference.WasteBasket, "Recycle Bin"),
+        SystemContent<ContentFolder>(ContentReference.GlobalBlockFolder, "For All Sites")
+    ];
+    private readonly List<ContentType> _contentTypes =
+    [
+        new PageType { ID = 1, Name = "SysRoot", ModelType = typeof(PageData) },
+        new PageType { ID = 2, Name = "SysRecycleBin", ModelType = typeof(PageData) },
+        new ContentType { ID = 3, Name = "SysContentFolder", ModelType = typeof(ContentFolder) }
+    ];
     private readonly List<LanguageBranch> _languages = [];
     private readonly List<SiteDefinition> _sites = [];
     private readonly Dictionary<int, ContentAccessControlList> _acls = new();
     private int _nextId = 10;
-    private int _nextWorkId = 1;
+    private int _nextWorkId = 4;
+
+    private static T SystemContent<T>(ContentReference link, string name) where T : ContentData, new() => new()
+    {
+        ContentLink = new(link.ID, link.ID), ParentLink = link == ContentReference.RootPage ? ContentReference.EmptyReference : ContentReference.RootPage,
+        Name = name, ContentTypeID = link.ID, ContentGuid = Guid.NewGuid(), Status = VersionStatus.Published, MasterLanguage = CultureInfo.InvariantCulture
+    };
 
     // ---- loading ----
 
@@ -42,7 +59,7 @@ internal sealed class InMemoryContentStore(IActivityRepository activityRepositor
             if (current.Count == 0) current = all.GroupBy(v => v.LanguageBranch).Select(g => g.Last()).ToList();
             return language == null || Equals(language, CultureInfo.InvariantCulture)
                 ? current.FirstOrDefault(v => Equals(v.Language, v.MasterLanguage)) ?? current.FirstOrDefault()
-                : current.FirstOrDefault(v => v.Language.Name == language.Name);
+                : current.FirstOrDefault(v => v.Language.Name == language.Name) ?? current.FirstOrDefault(v => Equals(v.Language, CultureInfo.InvariantCulture));
         }
     }
 
@@ -296,8 +313,10 @@ internal sealed class InMemoryContentStore(IActivityRepository activityRepositor
 
     // ---- versions ----
 
-    private static ContentVersion ToVersion(ContentData v) =>
-        new(v.ContentLink, v.Name, v.Status, v.Saved, v.ChangedBy, v.ChangedBy, v.ContentLink.WorkID, v.LanguageBranch, Equals(v.Language, v.MasterLanguage), v.Status is VersionStatus.CheckedOut or VersionStatus.CheckedIn);
+    /// <summary>The common draft of a language is the version editors see: its latest one that was not replaced by a later publish.</summary>
+    private ContentVersion ToVersion(ContentData v) =>
+        new(v.ContentLink, v.Name, v.Status, v.Saved, v.ChangedBy, v.ChangedBy, v.ContentLink.WorkID, v.LanguageBranch, Equals(v.Language, v.MasterLanguage),
+            _versions.LastOrDefault(o => o.ContentLink.ID == v.ContentLink.ID && o.LanguageBranch == v.LanguageBranch && o.Status != VersionStatus.PreviouslyPublished) == v);
 
     private List<ContentVersion> Versions(Func<ContentData, bool> filter)
     {
@@ -435,7 +454,7 @@ internal sealed class InMemoryContentStore(IActivityRepository activityRepositor
             ContentLink = content.ContentLink,
             Language = (content as ILocalizable)?.Language ?? culture,
             ContextMode = urlResolverArguments?.ContextMode ?? ContextMode.Default,
-            Url = new Url($"/{(content as ILocalizable)?.Language?.Name ?? language}/" + string.Concat(segments.Select(s => s + "/"))),
+            Url = new Url("/" + string.Concat(segments.Prepend((content as ILocalizable)?.Language?.Name is { Length: > 0 } name ? name : language).Where(s => !string.IsNullOrEmpty(s)).Select(s => s + "/"))),
             Host = site.Hosts.FirstOrDefault() is { } host ? new HostDefinition { Name = host.Name, Type = host.Type, Language = host.Language, Site = site } : null
         };
         GeneratedUrl?.Invoke(this, new EPiServer.Core.Routing.UrlGeneratorEventArgs(context));

@@ -40,6 +40,9 @@ public static class CmsHostServiceCollectionExtensions
 {
     public static IServiceCollection AddCmsHost(this IServiceCollection services, params Assembly[] moduleAssemblies)
     {
+        // What the module registered itself is kept; the [ServiceConfiguration] scan adds the rest,
+        // every implementation of a service it finds.
+        var registered = services.Select(d => d.ServiceType).ToHashSet();
         services.AddSingleton<ActivityLog>().Forward<ActivityLog, IActivityQueryService>().Forward<ActivityLog, IActivityRepository>();
         services.AddSingleton<InMemoryContentStore>();
         foreach (var contract in typeof(InMemoryContentStore).GetInterfaces())
@@ -92,7 +95,15 @@ public static class CmsHostServiceCollectionExtensions
                     ServiceInstanceScope.Scoped => ServiceLifetime.Scoped,
                     _ => ServiceLifetime.Transient
                 };
-                services.TryAdd(new ServiceDescriptor(configuration.ServiceType ?? type, type, lifetime));
+                var serviceType = configuration.ServiceType ?? type;
+                if (serviceType == type)
+                {
+                    services.TryAdd(new ServiceDescriptor(type, type, lifetime));
+                }
+                else if (!registered.Contains(serviceType))
+                {
+                    services.TryAddEnumerable(new ServiceDescriptor(serviceType, type, lifetime));
+                }
             }
 
             if (type.GetCustomAttribute<OptionsAttribute>() != null)
