@@ -1,8 +1,9 @@
-// Stand-in for the CMS host program: what the CMS registers in the container before a module's
+// Stand-in for the CMS host program: what the CMS registers in the container beside a module's
 // own services, and the start that runs the initialization modules. AddCmsHost registers the
 // in-memory content database and the CMS services, the classes marked [ServiceConfiguration] and
-// [Options] in the given assemblies, a ServiceAccessor for each one their constructors ask for,
-// and a scheduled job for each [ScheduledPlugIn] class.
+// [Options] in the given assemblies, the edit interface's [SearchProvider] classes, a
+// ServiceAccessor for each one their constructors ask for, and a scheduled job for each
+// [ScheduledPlugIn] class.
 using System.Reflection;
 using EPiServer.Cms.Shell;
 using EPiServer.Cms.Shell.UI.Internal;
@@ -104,6 +105,11 @@ public static class CmsHostServiceCollectionExtensions
                 {
                     services.TryAddEnumerable(new ServiceDescriptor(serviceType, type, lifetime));
                 }
+            }
+
+            if (type.GetCustomAttribute<EPiServer.Shell.Search.SearchProviderAttribute>() != null)
+            {
+                services.AddTransient(typeof(EPiServer.Shell.Search.ISearchProvider), type);
             }
 
             if (type.GetCustomAttribute<OptionsAttribute>() != null)

@@ -9,6 +9,7 @@
  */
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
@@ -159,7 +160,8 @@ public static class GraphService
         });
         app.MapPost("/content/v2", async (HttpRequest request) =>
         {
-            var query = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())["query"]?.GetValue<string>();
+            var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
+            var query = body["query"]?.GetValue<string>();
             GraphQLDocument document;
             try { document = GraphQLParser.Parser.Parse(query ?? ""); }
             catch (Exception ex) { return Results.BadRequest(new { errors = new[] { new { message = ex.Message } } }); }
@@ -168,7 +170,7 @@ public static class GraphService
             {
                 foreach (var field in operation.SelectionSet.Selections.OfType<GraphQLField>())
                 {
-                    data[field.Name.StringValue] = operation.Operation == OperationType.Mutation ? store.Mutate(field.Name.StringValue) : store.Answer(field);
+                    data[field.Name.StringValue] = operation.Operation == OperationType.Mutation ? store.Mutate(field.Name.StringValue) : store.Answer(field, body["variables"] as JsonObject);
                 }
             }
             return Results.Text(new JsonObject { ["data"] = data }.ToJsonString(), "application/json");
@@ -230,10 +232,12 @@ public static class GraphService
         }
 
         /// <summary>The root field selects the documents of that content type, "items" their fields and "total" their count.</summary>
-        public JsonObject Answer(GraphQLField field)
+        public JsonObject Answer(GraphQLField field, JsonObject variables)
         {
             var typeName = field.Name.StringValue;
-            var documents = Current.Documents.Values.Where(d => typeName == "Content" || ((d["ContentType"] ?? d["ContentType___searchable"]) as JsonArray)?.Any(t => t?.ToString() == typeName) == true).ToList();
+            var where = field.Arguments?.FirstOrDefault(a => a.Name.StringValue == "where")?.Value as GraphQLObjectValue;
+            var documents = Current.Documents.Values.Where(d => typeName == "Content" || ((d["ContentType"] ?? d["ContentType___searchable"]) as JsonArray)?.Any(t => t?.ToString() == typeName) == true)
+                .Where(d => where == null || Matches(d, where, variables) != false).ToList();
             var result = new JsonObject();
             foreach (var part in field.SelectionSet?.Selections.OfType<GraphQLField>() ?? Enumerable.Empty<GraphQLField>())
             {
@@ -243,6 +247,70 @@ public static class GraphService
             }
             return result;
         }
+
+        /// <summary>
+        /// The "where" filter: every condition of an object must hold, "_or" needs one of its
+        /// objects and "_and" all of them; a field's operators are eq, in, contains, startsWith,
+        /// like (% and _) and exist, tested on any item of a list; "_fulltext" tests every text of
+        /// the document. Conditions whose value is null, and other operators (boost, synonyms), are
+        /// left out: the result is null when nothing was tested.
+        /// </summary>
+        private static bool? Matches(JsonNode value, GraphQLObjectValue where, JsonObject variables)
+        {
+            bool? result = null;
+            foreach (var condition in where.Fields ?? [])
+            {
+                var name = condition.Name.StringValue;
+                var operand = Literal(condition.Value, variables);
+                var tested = name switch
+                {
+                    "_or" or "_and" => (condition.Value as GraphQLListValue)?.Values?.OfType<GraphQLObjectValue>().Select(w => Matches(value, w, variables)).Where(r => r != null).ToList() is { Count: > 0 } results
+                        ? name == "_or" ? results.Any(r => r == true) : results.All(r => r == true)
+                        : null,
+                    "_fulltext" => condition.Value is GraphQLObjectValue text ? Matches(new JsonArray(Texts(value).Select(t => (JsonNode)t).ToArray()), text, variables) : null,
+                    "exist" when operand != null => (value != null) == operand.GetValue<bool>(),
+                    "eq" or "in" or "contains" or "startsWith" or "like" => operand == null ? null : Test(value, name, operand),
+                    "boost" or "synonyms" or "fuzzy" => null,
+                    _ => condition.Value is GraphQLObjectValue nested ? Matches((value as JsonObject)?[name] ?? (value as JsonObject)?[name + "___searchable"], nested, variables) : null
+                };
+                if (tested == false) return false;
+                result = tested ?? result;
+            }
+            return result;
+        }
+
+        private static bool Test(JsonNode value, string name, JsonNode operand)
+        {
+            if (value is JsonArray items) return items.Any(item => Test(item, name, operand));
+            var text = value?.ToString();
+            return text != null && name switch
+            {
+                "eq" => string.Equals(text, operand.ToString(), StringComparison.OrdinalIgnoreCase),
+                "in" => operand is JsonArray list && list.Any(o => o?.ToString() == text),
+                "contains" => text.Contains(operand.ToString(), StringComparison.OrdinalIgnoreCase),
+                "startsWith" => text.StartsWith(operand.ToString(), StringComparison.OrdinalIgnoreCase),
+                _ => System.Text.RegularExpressions.Regex.IsMatch(text, "^" + System.Text.RegularExpressions.Regex.Escape(operand.ToString()).Replace("%", ".*").Replace("_", ".") + "$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)
+            };
+        }
+
+        private static IEnumerable<string> Texts(JsonNode node) => node switch
+        {
+            JsonObject fields => fields.SelectMany(f => Texts(f.Value)),
+            JsonArray items => items.SelectMany(Texts),
+            JsonValue leaf when leaf.TryGetValue(out string text) => [text],
+            _ => []
+        };
+
+        private static JsonNode Literal(GraphQLValue value, JsonObject variables) => value switch
+        {
+            GraphQLVariable variable => variables?[variable.Name.StringValue]?.DeepClone(),
+            GraphQLStringValue text => JsonValue.Create(text.Value.ToString()),
+            GraphQLIntValue number => JsonValue.Create(long.Parse(number.Value.Span)),
+            GraphQLBooleanValue flag => JsonValue.Create(flag.BoolValue),
+            GraphQLEnumValue name => JsonValue.Create(name.Name.StringValue),
+            GraphQLListValue list => new JsonArray((list.Values ?? []).Select(v => Literal(v, variables)).ToArray()),
+            _ => null
+        };
 
         private static JsonNode Select(JsonNode document, GraphQLField field)
         {

@@ -181,4 +181,17 @@ public class HostTests : IClassFixture<HostFixture>
         Assert.True(services.GetRequiredService<EPiServer.Security.IPreviewTokenService>().TryValidateToken(token, out var previewToken), url);
         Assert.Equal(news.ID, previewToken.ContentReference.ID);
     }
+
+    [Fact]
+    public async Task The_edit_interface_search_is_answered_from_the_graph()
+    {
+        await _fixture.NamesAsync("Content", n => n.Contains("Nyheter"));
+        var providers = _fixture.Host.Services.GetServices<EPiServer.Shell.Search.ISearchProvider>().ToList();
+
+        var pages = providers.Single(p => p.GetType().Name == "PageSearchProvider").Search(new EPiServer.Shell.Search.Query("Nyheter"));
+        var blocks = providers.Single(p => p.GetType().Name == "BlockSearchProvider").Search(new EPiServer.Shell.Search.Query("Teaser"));
+
+        Assert.Equal(new[] { "Nyheter" }, pages.Select(r => r.Title));
+        Assert.Equal(new[] { "Teaser" }, blocks.Select(r => r.Title));
+    }
 }
