@@ -1,7 +1,7 @@
 // Stand-in for the CMS host program: what the CMS registers in the container beside a module's
 // own services, and the start that runs the initialization modules. AddCmsHost registers the
 // in-memory content database and the CMS services, the classes marked [ServiceConfiguration] and
-// [Options] in the given assemblies, the edit interface's [SearchProvider] classes, a
+// [Options] in the given assemblies, the edit interface's [SearchProvider] and [MenuProvider] classes, a
 // ServiceAccessor for each one their constructors ask for, and a scheduled job for each
 // [ScheduledPlugIn] class.
 using System.Reflection;
@@ -110,6 +110,11 @@ public static class CmsHostServiceCollectionExtensions
             if (type.GetCustomAttribute<EPiServer.Shell.Search.SearchProviderAttribute>() != null)
             {
                 services.AddTransient(typeof(EPiServer.Shell.Search.ISearchProvider), type);
+            }
+
+            if (type.GetCustomAttribute<EPiServer.Shell.Navigation.MenuProviderAttribute>() != null)
+            {
+                services.AddTransient(typeof(EPiServer.Shell.Navigation.IMenuProvider), type);
             }
 
             if (type.GetCustomAttribute<OptionsAttribute>() != null)

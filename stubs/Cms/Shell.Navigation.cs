@@ -22,7 +22,10 @@ public class MenuItem
     public Func<HttpContext, bool> IsAvailable { get; set; } = _ => true;
 }
 public class MenuProviderAttribute : Attribute { }
-public interface IMenuProvider { }
+public interface IMenuProvider
+{
+    IEnumerable<MenuItem> GetMenuItems();
+}
 public interface IEPiProductMenuProvider { }
 
 public class SectionMenuItem : MenuItem

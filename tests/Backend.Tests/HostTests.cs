@@ -194,4 +194,19 @@ public class HostTests : IClassFixture<HostFixture>
         Assert.Equal(new[] { "Nyheter" }, pages.Select(r => r.Title));
         Assert.Equal(new[] { "Teaser" }, blocks.Select(r => r.Title));
     }
+
+    [Fact]
+    public async Task The_menu_links_the_module_pages_and_the_synchronization_job()
+    {
+        var items = _fixture.Host.Services.GetServices<EPiServer.Shell.Navigation.IMenuProvider>().SelectMany(p => p.GetMenuItems()).ToList();
+        var job = _fixture.Host.Services.GetRequiredService<EPiServer.DataAbstraction.IScheduledJobRepository>().List().Single(j => j.TypeName.EndsWith(".ContentIndexingJob"));
+
+        Assert.Contains(items, i => i.Url?.EndsWith("/ScheduledJobs/detailScheduledJob/" + job.ID) == true);
+        var pages = items.Where(i => i.Path.EndsWith("/GraphiQL") || i.Path.EndsWith("/GraphQLAdmin")).ToList();
+        Assert.Equal(2, pages.Count);
+        foreach (var page in pages)
+        {
+            Assert.True((await _fixture.Http.GetAsync(_fixture.HostAddress + page.Url.TrimStart('/'))).IsSuccessStatusCode, page.Url);
+        }
+    }
 }
