@@ -150,8 +150,13 @@ public static class GraphService
         });
         app.MapPost("/extract", async (HttpRequest request) =>
         {
-            var data = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync())["Data"]?.GetValue<string>();
-            return data == null ? Results.BadRequest("no data") : Results.Text(new JsonObject { ["Content"] = Encoding.UTF8.GetString(Convert.FromBase64String(data)) }.ToJsonString(), "application/json");
+            // The file itself (octet-stream), or base64 in a JSON "Data" field; its text is what is extracted.
+            using var body = new MemoryStream();
+            await request.Body.CopyToAsync(body);
+            var data = request.ContentType == "application/octet-stream"
+                ? body.ToArray()
+                : JsonNode.Parse(body.ToArray())["Data"]?.GetValue<string>() is { } encoded ? Convert.FromBase64String(encoded) : null;
+            return data == null ? Results.BadRequest("no data") : Results.Text(new JsonObject { ["Content"] = Encoding.UTF8.GetString(data) }.ToJsonString(), "application/json");
         });
         app.MapPost("/clientlog", async (HttpRequest request) =>
         {

@@ -209,4 +209,27 @@ public class HostTests : IClassFixture<HostFixture>
             Assert.True((await _fixture.Http.GetAsync(_fixture.HostAddress + page.Url.TrimStart('/'))).IsSuccessStatusCode, page.Url);
         }
     }
+
+    [Fact]
+    public void Saving_a_media_file_sends_it_to_extraction_and_caches_the_text()
+    {
+        var services = _fixture.Host.Services;
+        var blobs = services.GetRequiredService<EPiServer.Framework.Blobs.IBlobFactory>();
+        var type = new EPiServer.DataAbstraction.ContentType { Name = "TextFile", ModelType = typeof(EPiServer.Core.MediaData) };
+        services.GetRequiredService<EPiServer.DataAbstraction.IContentTypeRepository>().Save(type);
+        var repository = services.GetRequiredService<EPiServer.IContentRepository>();
+        var file = repository.GetDefault<EPiServer.Core.MediaData>(EPiServer.Core.ContentReference.GlobalBlockFolder, type.ID);
+        file.Name = "figures.txt";
+        file.BinaryData = blobs.CreateBlob(file.BinaryDataContainer, ".txt");
+        using (var stream = file.BinaryData.OpenWrite())
+        {
+            stream.Write("Quarterly figures"u8);
+        }
+
+        repository.Save(file, EPiServer.Core.SaveAction.Publish);
+
+        var cache = blobs.GetBlob(new Uri($"{file.BinaryDataContainer}/ExtractedMediaInformation_{file.BinaryData.ID.Segments.Last()}.json"));
+        using var reader = new System.IO.StreamReader(cache.OpenRead());
+        Assert.Contains("Quarterly figures", reader.ReadToEnd());
+    }
 }
