@@ -232,4 +232,23 @@ public class HostTests : IClassFixture<HostFixture>
         using var reader = new System.IO.StreamReader(cache.OpenRead());
         Assert.Contains("Quarterly figures", reader.ReadToEnd());
     }
+
+    [Fact]
+    public async Task With_content_stats_on_the_content_indexing_job_reports_the_content_it_sent()
+    {
+        var options = _fixture.Host.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<Dalnonix.ContentGraph.Cms.Configuration.QueryOptions>>().Value;
+        var before = System.IO.Directory.GetFiles(".", "syncstats-*.csv");
+        options.EnableContentStats = true;
+        try
+        {
+            await _fixture.Http.PostAsync(_fixture.HostAddress + "host/jobs/ContentIndexingJob", null);
+        }
+        finally
+        {
+            options.EnableContentStats = false;
+        }
+
+        var report = System.IO.File.ReadAllLines(System.IO.Directory.GetFiles(".", "syncstats-*.csv").Except(before).Single());
+        Assert.Contains(report, line => line.Contains(";News;ArticlePage;en;Published;"));
+    }
 }

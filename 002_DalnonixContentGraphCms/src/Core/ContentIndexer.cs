@@ -44,6 +44,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
         private readonly IOptions<QueryOptions> _queryOptions;
         private readonly IContentTypeLoader _contentTypeLoader;
         private readonly IPropertyUtil _propertyUtil;
+        private readonly Injected<Dalnonix.ContentGraph.Cms.Job.ContentSynchronization.IGraphSynchronizationContextAccessor> _synchronizationContextAccessor;
         private static readonly VersionStatus[] _supportedVersionStatus = new[]
         {
             VersionStatus.AwaitingApproval,
@@ -401,6 +402,8 @@ namespace Dalnonix.ContentGraph.Cms.Core
             using (IndexingScope = new ContentIndexingScope(true))
             {
                 var contents = contentReferences.Select(r => _contentRepository.TryGet(r, out IContent content) ? content : null).Where(c => c != null).ToList();
+                // A synchronization job's statistics list every item the run sends.
+                contents.ForEach(content => _synchronizationContextAccessor.Service.Context?.Stats(content.ContentLink));
                 return await IndexAsync(contents, throughEventHub);
             }
         }
