@@ -19,12 +19,23 @@ public sealed class HostFixture : IAsyncLifetime
     public WebApplication Graph { get; private set; }
     public WebApplication Host { get; private set; }
     public HttpClient Http { get; } = new() { Timeout = TimeSpan.FromSeconds(60) };
+    /// <summary>The log entries the module sent to the graph's client log.</summary>
+    public System.Collections.Concurrent.ConcurrentQueue<string> ClientLogs { get; } = new();
     public string GraphAddress => Graph.Urls.First() + "/";
     public string HostAddress => Host.Urls.First() + "/";
 
     public async Task InitializeAsync()
     {
         Graph = global::GraphService.Build(new[] { "--GraphService:Urls=http://127.0.0.1:0", $"--GraphService:AppKey={AppKey}", $"--GraphService:Secret={Secret}" });
+        Graph.Use(async (context, next) =>
+        {
+            if (context.Request.Path == "/clientlog")
+            {
+                ClientLogs.Enqueue(await new System.IO.StreamReader(context.Request.Body, leaveOpen: true).ReadToEndAsync());
+                context.Request.Body.Position = 0;
+            }
+            await next();
+        });
         await Graph.StartAsync();
         Host = HostProgram.Build(new[]
         {
@@ -250,5 +261,24 @@ public class HostTests : IClassFixture<HostFixture>
 
         var report = System.IO.File.ReadAllLines(System.IO.Directory.GetFiles(".", "syncstats-*.csv").Except(before).Single());
         Assert.Contains(report, line => line.Contains(";News;ArticlePage;en;Published;"));
+    }
+
+    [Fact]
+    public async Task Client_logs_reach_the_graph_only_while_sending_them_is_allowed()
+    {
+        var sender = _fixture.Host.Services.GetRequiredService<Dalnonix.ContentGraph.Cms.Core.Internal.ILoggingSender>();
+        var options = _fixture.Host.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<Dalnonix.ContentGraph.Cms.Configuration.QueryOptions>>().Value;
+
+        options.AllowSendingLog = false;
+        sender.Send(Dalnonix.Query.Base.LoggingType.Job, "Held back");
+        options.AllowSendingLog = true;
+        sender.Send(Dalnonix.Query.Base.LoggingType.Job, "Sent on");
+        for (var attempt = 0; attempt < 50 && !_fixture.ClientLogs.Any(log => log.Contains("Sent on")); attempt++)
+        {
+            await Task.Delay(100);
+        }
+
+        Assert.Contains(_fixture.ClientLogs, log => log.Contains("\"title\":\"Sent on\""));
+        Assert.DoesNotContain(_fixture.ClientLogs, log => log.Contains("Held back"));
     }
 }
