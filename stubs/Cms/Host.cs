@@ -146,7 +146,7 @@ public static class CmsHostServiceCollectionExtensions
         services.TryAddSingleton(provider => provider.GetRequiredService<IOptions<T>>().Value);
     }
 
-    /// <summary>Sets the service locator and runs the initialization modules as the host starts, before the other hosted services.</summary>
+    /// <summary>Sets the service locator and the CMS log manager's logger factory, and runs the initialization modules as the host starts, before the other hosted services.</summary>
     private sealed class CmsInitializationService : IHostedService
     {
         private readonly InitializationEngine _engine;
@@ -157,6 +157,7 @@ public static class CmsHostServiceCollectionExtensions
             _engine = engine;
             _serviceProvider = serviceProvider;
             ServiceLocator.SetServiceProvider(serviceProvider);
+            EPiServer.Logging.LogManager.LoggerFactory = serviceProvider.GetRequiredService<Microsoft.Extensions.Logging.ILoggerFactory>();
         }
 
         public Task StartAsync(CancellationToken cancellationToken)

@@ -82,6 +82,31 @@ public class HostTests : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public async Task Moving_and_deleting_content_send_the_change_to_the_graph()
+    {
+        var services = _fixture.Host.Services;
+        var repository = services.GetRequiredService<EPiServer.IContentRepository>();
+        var page = repository.GetDefault<EPiServer.Core.PageData>(new EPiServer.Core.ContentReference(10), services.GetRequiredService<EPiServer.DataAbstraction.IContentTypeRepository>().Load("ArticlePage").ID);
+        page.Name = "Campaign";
+        var link = repository.Save(page, EPiServer.Core.SaveAction.Publish).ToReferenceWithoutVersion();
+        await _fixture.NamesAsync("Content", n => n.Contains("Campaign"));
+
+        repository.Move(link, new EPiServer.Core.ContentReference(11));
+        var parent = "";
+        for (var attempt = 0; attempt < 50 && parent != "11"; attempt++)
+        {
+            await Task.Delay(100);
+            var answer = new Dalnonix.Query.Base.GraphQLClient(_fixture.GraphAddress + "content/v2", HostFixture.AppKey, HostFixture.Secret)
+                .Query("{ ArticlePage(where: { Name: { eq: \"Campaign\" } }) { items { ParentLink { Id } } } }", null);
+            parent = JsonDocument.Parse(answer).RootElement.GetProperty("data").GetProperty("ArticlePage").GetProperty("items")[0].GetProperty("ParentLink").GetProperty("Id").ToString();
+        }
+        repository.Delete(link, true, EPiServer.Security.AccessLevel.NoAccess);
+
+        Assert.Equal("11", parent);
+        Assert.DoesNotContain("Campaign", await _fixture.NamesAsync("Content", n => !n.Contains("Campaign")));
+    }
+
+    [Fact]
     public async Task The_content_indexing_job_sends_the_pages_again_after_the_graph_data_is_purged()
     {
         await new Dalnonix.Query.Base.Client(_fixture.GraphAddress, HostFixture.AppKey, HostFixture.Secret).PurgeContentTypeAndDataAsync();
@@ -174,7 +199,7 @@ public class HostTests : IClassFixture<HostFixture>
         var beforeCommit = await _fixture.NamesAsync("Content");
         var committed = await (await http.PostAsync(rebuild + "Commit", null)).Content.ReadAsStringAsync();
 
-        Assert.Contains("SYNCDELTA", state);
+        Assert.True(state.Contains("SYNCDELTA"), state);
         Assert.Empty(beforeCommit);
         Assert.Contains("COMMITED", committed);
         Assert.Contains("News", await _fixture.NamesAsync("Content"));
@@ -259,7 +284,7 @@ public class HostTests : IClassFixture<HostFixture>
             options.EnableContentStats = false;
         }
 
-        var report = System.IO.File.ReadAllLines(System.IO.Directory.GetFiles(".", "syncstats-*.csv").Except(before).Single());
+        var report = System.IO.File.ReadAllLines(System.IO.Directory.GetFiles(".", "syncstats-*.csv").Except(before).OrderBy(System.IO.File.GetLastWriteTimeUtc).Last());
         Assert.Contains(report, line => line.Contains(";News;ArticlePage;en;Published;"));
     }
 
