@@ -168,7 +168,7 @@ public static class GraphService
             var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
             var query = body["query"]?.GetValue<string>();
             GraphQLDocument document;
-            try { document = GraphQLParser.Parser.Parse(query ?? ""); }
+            try { document = GraphQLParser.Parser.Parse(string.IsNullOrWhiteSpace(query) ? throw new FormatException("The query is empty.") : query); }
             catch (Exception ex) { return Results.BadRequest(new { errors = new[] { new { message = ex.Message } } }); }
             var data = new JsonObject();
             foreach (var operation in document.Definitions.OfType<GraphQLOperationDefinition>())

@@ -128,6 +128,7 @@ public class HostTests : IClassFixture<HostFixture>
         await _fixture.NamesAsync("Content", n => n.Contains("News"));
 
         var proxied = await (await http.PostAsync(_fixture.HostAddress + "EPiServer/ContentGraph/CGProxy/Query", new StringContent("{ ArticlePage { items { Name } } }"))).Content.ReadAsStringAsync();
+        var empty = await (await http.PostAsync(_fixture.HostAddress + "EPiServer/ContentGraph/CGProxy/Query", new StringContent(""))).Content.ReadAsStringAsync();
         var synced = await http.PostAsync(_fixture.HostAddress + "stores/contentindexing/SynchronizeContent",
             new StringContent("{\"ID\":11}", System.Text.Encoding.UTF8, "application/json"));
         var syncedBody = await synced.Content.ReadAsStringAsync();
@@ -136,6 +137,7 @@ public class HostTests : IClassFixture<HostFixture>
         var journal = await http.GetStringAsync(_fixture.HostAddress + "EPiServer/ContentGraph/Journal/Stream?journalId=" + journalId);
 
         Assert.Contains("\"Name\":\"News\"", proxied);
+        Assert.Contains("The query is empty.", empty);
         Assert.Contains("\"action\":\"index\"", journal);
     }
 
