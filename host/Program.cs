@@ -1,10 +1,11 @@
 /*
  * The host: does the CMS's part for the module and no more. It registers the CMS stand-in and the
  * module (AddContentGraph, settings from appsettings.json pointing at the graph-service stand-in),
- * runs the initialization modules, maps the module's controllers under /EPiServer/ContentGraph/ (where its links point), loads content.json into the
- * content repository at start (save and publish, so the module's content events fire), and runs a
- * scheduled job by name at POST /host/jobs/{name}. It has no sign-in of its own: the module's
- * admin and proxy policies are granted to every caller.
+ * runs the initialization modules, maps the module's controllers and views under
+ * /EPiServer/ContentGraph/ (where its links point), loads content.json into the content repository
+ * at start (save and publish, so the module's content events fire), and runs a scheduled job by
+ * name at POST /host/jobs/{name}. As the site, it adds a preview token to preview URLs. It has no
+ * sign-in of its own: the module's admin and proxy policies are granted to every caller.
  */
 using System.Text.Json;
 using Dalnonix.ContentGraph.Cms.Configuration;
@@ -24,7 +25,8 @@ public static class HostProgram
     public static WebApplication Build(string[] args)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { Args = args, ContentRootPath = AppContext.BaseDirectory });
-        // The module's own registrations come first, so IClient is its ClientInternal and not the older FindClient that the scan finds.
+        // The module's own registrations come first, so IClient is its ClientInternal and not the
+        // older FindClient that the CMS's [ServiceConfiguration] scan finds.
         builder.Services.AddContentGraph();
         builder.Services.AddCmsHost(typeof(QueryOptions).Assembly);
         builder.Services.AddControllersWithViews().AddApplicationPart(typeof(QueryOptions).Assembly);
@@ -152,5 +154,6 @@ internal sealed class ContentFileLoader(IContentRepository contentRepository, IC
         }
         return area;
     }
+
     public Task StopAsync(CancellationToken cancellationToken) => Task.CompletedTask;
 }

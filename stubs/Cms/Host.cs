@@ -1,8 +1,8 @@
 // Stand-in for the CMS host program: what the CMS registers in the container beside a module's
 // own services, and the start that runs the initialization modules. AddCmsHost registers the
 // in-memory content database and the CMS services, the classes marked [ServiceConfiguration] and
-// [Options] in the given assemblies, the edit interface's [SearchProvider] and [MenuProvider] classes, a
-// ServiceAccessor for each one their constructors ask for, and a scheduled job for each
+// [Options] in the given assemblies, the edit interface's [SearchProvider] and [MenuProvider]
+// classes, a ServiceAccessor for each one their constructors ask for, and a scheduled job for each
 // [ScheduledPlugIn] class.
 using System.Reflection;
 using EPiServer.Cms.Shell;
