@@ -33,7 +33,7 @@ internal sealed class InMemoryContentStore(IActivityRepository activityRepositor
     [
         new PageType { ID = 1, Name = "SysRoot", ModelType = typeof(PageData) },
         new PageType { ID = 2, Name = "SysRecycleBin", ModelType = typeof(PageData) },
-        new ContentType { ID = 3, Name = "SysContentFolder", ModelType = typeof(ContentFolder) }
+        new ContentType { ID = 3, Name = "SysContentFolder", Base = ContentTypeBase.Folder, ModelType = typeof(ContentFolder) }
     ];
     private readonly List<LanguageBranch> _languages = [];
     private readonly List<SiteDefinition> _sites = [];

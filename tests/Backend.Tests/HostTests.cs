@@ -249,11 +249,11 @@ public class HostTests : IClassFixture<HostFixture>
     }
 
     [Fact]
-    public void Saving_a_media_file_sends_it_to_extraction_and_caches_the_text()
+    public async Task Saving_a_media_file_caches_its_extracted_text_and_the_file_search_finds_it()
     {
         var services = _fixture.Host.Services;
         var blobs = services.GetRequiredService<EPiServer.Framework.Blobs.IBlobFactory>();
-        var type = new EPiServer.DataAbstraction.ContentType { Name = "TextFile", ModelType = typeof(EPiServer.Core.MediaData) };
+        var type = new EPiServer.DataAbstraction.ContentType { Name = "TextFile", Base = EPiServer.DataAbstraction.ContentTypeBase.Media, ModelType = typeof(EPiServer.Core.MediaData) };
         services.GetRequiredService<EPiServer.DataAbstraction.IContentTypeRepository>().Save(type);
         var repository = services.GetRequiredService<EPiServer.IContentRepository>();
         var file = repository.GetDefault<EPiServer.Core.MediaData>(EPiServer.Core.ContentReference.GlobalBlockFolder, type.ID);
@@ -269,6 +269,9 @@ public class HostTests : IClassFixture<HostFixture>
         var cache = blobs.GetBlob(new Uri($"{file.BinaryDataContainer}/ExtractedMediaInformation_{file.BinaryData.ID.Segments.Last()}.json"));
         using var reader = new System.IO.StreamReader(cache.OpenRead());
         Assert.Contains("Quarterly figures", reader.ReadToEnd());
+        await _fixture.NamesAsync("Content", n => n.Contains("figures.txt"));
+        var files = services.GetServices<EPiServer.Shell.Search.ISearchProvider>().Single(p => p.GetType().Name == "MediaSearchProvider").Search(new EPiServer.Shell.Search.Query("figures"));
+        Assert.Equal(new[] { "figures.txt" }, files.Select(r => r.Title));
     }
 
     [Fact]
