@@ -87,9 +87,6 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core
             _cgConverterContextFactory = cgConverterContextFactory;
         }
         /// <summary>
-        /// Extracts expanded content from a <see cref="PropertyContentArea"/>
-        /// </summary>
-        /// <summary>
         /// The form the property converter builds: the services for expanding through the Content
         /// Graph converter context factory. Access is checked with the host's principal accessor
         /// and access evaluator, as the other constructors do.
@@ -121,6 +118,9 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core
             Value = GetValue(propertyContentArea.Value as ContentArea);
         }
 
+        /// <summary>
+        /// Extracts expanded content from a <see cref="PropertyContentArea"/>
+        /// </summary>
         protected override IEnumerable<ContentApiModel> ExtractExpandedValue(CultureInfo language)
         {
             // Only a Content Graph context within its allowed depth expands; each item gets a
