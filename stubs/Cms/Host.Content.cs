@@ -334,7 +334,7 @@ internal sealed class InMemoryContentStore(IActivityRepository activityRepositor
         return all.Skip(startIndex).Take(maxRows).ToList();
     }
     public ContentVersion Load(ContentReference contentLink) => Versions(v => v.ContentLink.ID == contentLink.ID && (contentLink.WorkID == 0 ? v.Status == VersionStatus.Published : v.ContentLink.WorkID == contentLink.WorkID)).FirstOrDefault();
-    public ContentVersion LoadCommonDraft(ContentReference contentLink, string languageBranch) => List(contentLink, languageBranch).LastOrDefault(v => v.Status != VersionStatus.PreviouslyPublished);
+    public ContentVersion LoadCommonDraft(ContentReference contentLink, string languageBranch) => List(contentLink, languageBranch).FirstOrDefault(v => v.IsCommonDraft);
     public ContentVersion LoadPublished(ContentReference contentLink, string languageBranch) => List(contentLink, languageBranch).FirstOrDefault(v => v.Status == VersionStatus.Published);
 
     // ---- providers and published state ----
