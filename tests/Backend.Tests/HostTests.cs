@@ -21,6 +21,8 @@ public sealed class HostFixture : IAsyncLifetime
     public HttpClient Http { get; } = new() { Timeout = TimeSpan.FromSeconds(60) };
     /// <summary>The log entries the module sent to the graph's client log.</summary>
     public System.Collections.Concurrent.ConcurrentQueue<string> ClientLogs { get; } = new();
+    /// <summary>The content types the module posted to the graph.</summary>
+    public System.Collections.Concurrent.ConcurrentQueue<string> ContentTypes { get; } = new();
     public string GraphAddress => Graph.Urls.First() + "/";
     public string HostAddress => Host.Urls.First() + "/";
 
@@ -29,9 +31,9 @@ public sealed class HostFixture : IAsyncLifetime
         Graph = global::GraphService.Build(new[] { "--GraphService:Urls=http://127.0.0.1:0", $"--GraphService:AppKey={AppKey}", $"--GraphService:Secret={Secret}" });
         Graph.Use(async (context, next) =>
         {
-            if (context.Request.Path == "/clientlog")
+            if (context.Request.Path == "/clientlog" || context.Request.Path == "/contenttype")
             {
-                ClientLogs.Enqueue(await new System.IO.StreamReader(context.Request.Body, leaveOpen: true).ReadToEndAsync());
+                (context.Request.Path == "/clientlog" ? ClientLogs : ContentTypes).Enqueue(await new System.IO.StreamReader(context.Request.Body, leaveOpen: true).ReadToEndAsync());
                 context.Request.Body.Position = 0;
             }
             await next();
@@ -119,6 +121,16 @@ public class HostTests : IClassFixture<HostFixture>
         // The report links the job's journal status page.
         var status = await _fixture.Http.GetStringAsync(_fixture.HostAddress + System.Text.RegularExpressions.Regex.Match(message, "/(EPiServer/ContentGraph/journal/status\\?jobId=[0-9a-f-]+)").Groups[1].Value);
         Assert.Contains("Journal/Stream?journalId=", status);
+    }
+
+    [Fact]
+    public async Task The_content_type_indexing_job_sends_the_content_types_to_the_graph()
+    {
+        var before = _fixture.ContentTypes.Count;
+        var response = await _fixture.Http.PostAsync(_fixture.HostAddress + "host/jobs/ContentTypeIndexingJob", null);
+
+        Assert.Equal("Content type indexing job run completely!", await response.Content.ReadAsStringAsync());
+        Assert.Contains(_fixture.ContentTypes.Skip(before), posted => posted.Contains("\"ArticlePage\""));
     }
 
     [Fact]

@@ -1,9 +1,9 @@
-using Dalnonix.ContentGraph.Core.Api.Responses;
+using Dalnonix.Query.Base.Api.Responses;
 
 namespace Dalnonix.ContentGraph.Cms.Services
 {
     public interface IContentTypeIndexingJobService
     {
-        Response Start();
+        Response Start(CancellationToken cancellationToken = default);
     }
 }

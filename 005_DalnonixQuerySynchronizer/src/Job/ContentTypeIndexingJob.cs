@@ -2,7 +2,7 @@ using EPiServer.DataAbstraction;
 using EPiServer.PlugIn;
 using EPiServer.Scheduler;
 using EPiServer.ServiceLocation;
-using Dalnonix.Query.Synchronizer.Services;
+using Dalnonix.ContentGraph.Cms.Services;
 
 namespace Dalnonix.Query.Synchronizer.Job
 {

@@ -284,24 +284,4 @@ namespace Dalnonix.ContentGraph.Cms.Services.Internal {
                 .SelectMany(m => m);
         }
     }
-
-    [ServiceConfiguration(typeof(IContentTypeIndexingJobService), Lifecycle = ServiceInstanceScope.Transient)]
-    public class ContentTypeIndexingJobService : IContentTypeIndexingJobService
-    {
-        private static readonly ILog _logger = LogManager.GetLogger(typeof(ContentTypeIndexingJobService));
-
-        private IContentTypeIndexer _contentTypeIndexer;
-
-        public ContentTypeIndexingJobService(IContentTypeIndexer contentTypeIndexer)
-        {
-            _contentTypeIndexer = contentTypeIndexer;
-        }
-
-        public Response Start(CancellationToken cancellationToken = default)
-        {
-            // Blocks on the async indexer because this interface is synchronous; the calling
-            // thread is held until content types are sent.
-            return _contentTypeIndexer.IndexAsync(cancellationToken).GetAwaiter().GetResult();
-        }
-    }
 }

@@ -15,6 +15,8 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using EPiServer.Core;
+using EPiServer.Logging.Compatibility;
+using EPiServer.ServiceLocation;
 using Microsoft.Extensions.Logging;
 using Microsoft.Extensions.Options;
 using Newtonsoft.Json;
@@ -481,4 +483,24 @@ namespace Dalnonix.ContentGraph.Cms.Services.Internal
 			return errorResult;
 		}
 	}
+
+    [ServiceConfiguration(typeof(IContentTypeIndexingJobService), Lifecycle = ServiceInstanceScope.Transient)]
+    public class ContentTypeIndexingJobService : IContentTypeIndexingJobService
+    {
+        private static readonly ILog _logger = LogManager.GetLogger(typeof(ContentTypeIndexingJobService));
+
+        private IContentTypeIndexer _contentTypeIndexer;
+
+        public ContentTypeIndexingJobService(IContentTypeIndexer contentTypeIndexer)
+        {
+            _contentTypeIndexer = contentTypeIndexer;
+        }
+
+        public Response Start(CancellationToken cancellationToken = default)
+        {
+            // Blocks on the async indexer because this interface is synchronous; the calling
+            // thread is held until content types are sent.
+            return _contentTypeIndexer.IndexAsync(cancellationToken).GetAwaiter().GetResult();
+        }
+    }
 }
