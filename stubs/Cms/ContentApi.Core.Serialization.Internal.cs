@@ -109,7 +109,7 @@ public class ContentTypeResolver
     }
 }
 
-/// <summary>Converts content to its API model: the standard fields, then each property through its converter.</summary>
+/// <summary>Converts content to its API model: the standard fields, then each property through its converter (flattened when the options say so).</summary>
 public class DefaultContentConverter : IContentConverter
 {
     private readonly IContentTypeRepository _contentTypeRepository;
@@ -133,6 +133,13 @@ public class DefaultContentConverter : IContentConverter
     {
         var model = CreateDefaultModel(content);
         model.Properties = ExtractCustomProperties(content, converterContext);
+        if (converterContext.Options?.FlattenPropertyModel == true)
+        {
+            foreach (var key in model.Properties.Keys.ToList())
+            {
+                if (model.Properties[key] is IFlattenableProperty flattenable) model.Properties[key] = flattenable.Flatten();
+            }
+        }
         return model;
     }
 
@@ -193,12 +200,13 @@ public class DefaultContentConverter : IContentConverter
     private static ContentLanguageModel Language(CultureInfo culture) => culture == null ? null : new ContentLanguageModel { Name = culture.Name, DisplayName = culture.NativeName };
 }
 
-/// <summary>The stand-in's own property converter: a plain model holding the property's value.</summary>
+/// <summary>The stand-in's own property converter: a plain model holding the property's value; rich text holds its HTML.</summary>
 internal sealed class DefaultPropertyConverter : IPropertyConverter, IPropertyConverterProvider
 {
     public int SortOrder => 0;
     public IPropertyConverter Resolve(PropertyData propertyData) => this;
-    public IPropertyModel Convert(PropertyData propertyData, ConverterContext contentMappingContext) => new ValuePropertyModel(propertyData);
+    public IPropertyModel Convert(PropertyData propertyData, ConverterContext contentMappingContext) =>
+        propertyData is PropertyXhtmlString xhtml ? new XhtmlPropertyModel(xhtml, contentMappingContext) : new ValuePropertyModel(propertyData);
 
     private sealed class ValuePropertyModel : PropertyModel<object, PropertyData>
     {

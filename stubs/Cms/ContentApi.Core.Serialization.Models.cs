@@ -80,6 +80,7 @@ public class PropertyModel<TValue, TType> : PropertyModel where TType : Property
         if (propertyData?.Value is TValue value) Value = value;
     }
 
+    [Newtonsoft.Json.JsonIgnore]
     public TType PropertyDataProperty { get; }
     protected ConverterContext ConverterContext { get; }
     public TValue Value { get; set; }
@@ -234,6 +235,7 @@ public class BlockPropertyModel : PropertyModel<IDictionary<string, object>, Pro
 
     public IDictionary<string, object> Properties { get; set; }
     public string PropertyItemType => PropertyDataProperty?.BlockType.Name;
+    public override object Flatten() => Properties.ToDictionary(p => p.Key, p => p.Value is IFlattenableProperty flattenable ? flattenable.Flatten() : p.Value);
 }
 
 public class GenericListPropertyModel<T> : PropertyModel

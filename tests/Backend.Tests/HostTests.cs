@@ -134,6 +134,19 @@ public class HostTests : IClassFixture<HostFixture>
     }
 
     [Fact]
+    public async Task Property_values_arrive_in_the_graph_as_plain_values_and_content_areas_expanded()
+    {
+        await _fixture.NamesAsync("StartPage", n => n.Length > 0);
+        var answer = await (await _fixture.Http.PostAsync(_fixture.HostAddress + "EPiServer/ContentGraph/CGProxy/Query",
+            new StringContent("{ StartPage(where: { Status: { eq: \"Published\" } }) { items { Heading MainBody MainContentArea } } }"))).Content.ReadAsStringAsync();
+        var start = JsonDocument.Parse(answer).RootElement.GetProperty("data").GetProperty("StartPage").GetProperty("items")[0];
+
+        Assert.Equal("Welcome", start.GetProperty("Heading").GetString());
+        Assert.Equal("<p>Hello</p>", start.GetProperty("MainBody").GetString());
+        Assert.Equal("Read the news", start.GetProperty("MainContentArea")[0].GetProperty("Heading").GetString());
+    }
+
+    [Fact]
     public async Task Store_sync_journal_stream_and_proxy_query_go_through_the_module_controllers()
     {
         var http = _fixture.Http;
