@@ -1,11 +1,12 @@
 /*
  * Stand-in for the remote graph service (no package serves it). A minimal ASP.NET Core program on
  * localhost (GraphService:Urls) that checks the client's "epi-single" key or "epi-hmac" signature
- * (401 otherwise) and does the work in memory: stores content types, applies bulk NDJSON
+ * (401 otherwise; queries also take the "epi-single" SingleKey) and does the work in memory: stores content types, applies bulk NDJSON
  * index/delete lines to documents keyed by id and language, records journals and indexing job
  * results, clears on account reset, extracts text from media, answers GraphQL queries whose
  * root field names a content type (or "Content" for all) from the stored documents, and keeps a
- * new account version beside the current one (deploy, use new, use old, abandon mutations).
+ * new account version beside the current one (deploy, use new, use old, abandon mutations). It
+ * serves a plain query explorer page at app/graphiql, which posts queries with the key in its address.
  */
 using System;
 using System.Collections.Concurrent;
@@ -41,7 +42,8 @@ public static class GraphService
             using var body = new MemoryStream();
             await context.Request.Body.CopyToAsync(body);
             context.Request.Body.Position = 0;
-            if (!Authorized(context.Request, body.ToArray(), settings["AppKey"], settings["Secret"]))
+            if (!(context.Request.Method == "GET" && context.Request.Path == "/app/graphiql")
+                && !Authorized(context.Request, body.ToArray(), settings["AppKey"], settings["Secret"], settings["SingleKey"]))
             {
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
@@ -163,6 +165,25 @@ public static class GraphService
             store.Logs.Enqueue(await new StreamReader(request.Body).ReadToEndAsync());
             return Results.Ok();
         });
+        app.MapGet("/app/graphiql", () => Results.Content("""
+            <!DOCTYPE html>
+            <html>
+            <head><title>GraphiQL</title></head>
+            <body>
+                <textarea id="query" rows="12" cols="80">{ Content { total items { Name } } }</textarea><br>
+                <button onclick="run()">Run</button>
+                <pre id="answer"></pre>
+                <script>
+                    async function run() {
+                        const response = await fetch('../content/v2', { method: 'POST', headers: { 'Content-Type': 'application/json',
+                            'Authorization': 'epi-single ' + new URLSearchParams(location.search).get('auth') },
+                            body: JSON.stringify({ query: document.getElementById('query').value }) });
+                        document.getElementById('answer').textContent = await response.text();
+                    }
+                </script>
+            </body>
+            </html>
+            """, "text/html"));
         app.MapPost("/content/v2", async (HttpRequest request) =>
         {
             var body = JsonNode.Parse(await new StreamReader(request.Body).ReadToEndAsync());
@@ -183,10 +204,10 @@ public static class GraphService
         return app;
     }
 
-    private static bool Authorized(HttpRequest request, byte[] body, string appKey, string secret)
+    private static bool Authorized(HttpRequest request, byte[] body, string appKey, string secret, string singleKey)
     {
         var header = request.Headers.Authorization.ToString();
-        if (header == $"epi-single {appKey}")
+        if (header == $"epi-single {appKey}" || request.Path == "/content/v2" && !string.IsNullOrEmpty(singleKey) && header == $"epi-single {singleKey}")
         {
             return true;
         }

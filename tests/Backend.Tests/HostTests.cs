@@ -15,6 +15,7 @@ public sealed class HostFixture : IAsyncLifetime
 {
     public const string AppKey = "local-app";
     public const string Secret = "bG9jYWwtc2VjcmV0LWtleS1vZi10aGlzLW1hY2hpbmU=";
+    public const string SingleKey = "local-single-key";
 
     public WebApplication Graph { get; private set; }
     public WebApplication Host { get; private set; }
@@ -28,7 +29,7 @@ public sealed class HostFixture : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
-        Graph = global::GraphService.Build(new[] { "--GraphService:Urls=http://127.0.0.1:0", $"--GraphService:AppKey={AppKey}", $"--GraphService:Secret={Secret}" });
+        Graph = global::GraphService.Build(new[] { "--GraphService:Urls=http://127.0.0.1:0", $"--GraphService:AppKey={AppKey}", $"--GraphService:Secret={Secret}", $"--GraphService:SingleKey={SingleKey}" });
         Graph.Use(async (context, next) =>
         {
             if (context.Request.Path == "/clientlog" || context.Request.Path == "/contenttype")
@@ -42,7 +43,7 @@ public sealed class HostFixture : IAsyncLifetime
         Host = HostProgram.Build(new[]
         {
             "--Urls=http://127.0.0.1:0", $"--Dalnonix:ContentGraph:GatewayAddress={GraphAddress}",
-            $"--Dalnonix:ContentGraph:AppKey={AppKey}", $"--Dalnonix:ContentGraph:Secret={Secret}"
+            $"--Dalnonix:ContentGraph:AppKey={AppKey}", $"--Dalnonix:ContentGraph:Secret={Secret}", $"--Dalnonix:ContentGraph:SingleKey={SingleKey}"
         });
         await Host.StartAsync();
     }
@@ -204,9 +205,22 @@ public class HostTests : IClassFixture<HostFixture>
     [Fact]
     public async Task The_GraphiQL_page_opens_the_graph_query_explorer_with_the_single_key()
     {
+        await _fixture.NamesAsync("Content", n => n.Contains("News"));
         var page = await _fixture.Http.GetStringAsync(_fixture.HostAddress + "EPiServer/ContentGraph/GraphiQL");
+        var explorer = System.Text.RegularExpressions.Regex.Match(page, "src=\"([^\"]+)\"").Groups[1].Value;
+        var opened = await _fixture.Http.GetAsync(explorer);
+        async Task<HttpResponseMessage> QueryAsync(string key)
+        {
+            var request = new HttpRequestMessage(HttpMethod.Post, _fixture.GraphAddress + "content/v2") { Content = new StringContent("{\"query\":\"{ Content { total } }\"}") };
+            request.Headers.TryAddWithoutValidation("Authorization", "epi-single " + key);
+            return await _fixture.Http.SendAsync(request);
+        }
+        var answer = await (await QueryAsync(explorer[(explorer.IndexOf("auth=") + 5)..])).Content.ReadAsStringAsync();
 
-        Assert.Contains(_fixture.GraphAddress + "app/graphiql?auth=", page);
+        Assert.Equal(_fixture.GraphAddress + "app/graphiql?auth=" + HostFixture.SingleKey, explorer);
+        Assert.Equal(System.Net.HttpStatusCode.OK, opened.StatusCode);
+        Assert.True(JsonDocument.Parse(answer).RootElement.GetProperty("data").GetProperty("Content").GetProperty("total").GetInt32() > 0, answer);
+        Assert.Equal(System.Net.HttpStatusCode.Unauthorized, (await QueryAsync("wrong-key")).StatusCode);
     }
 
     [Fact]
