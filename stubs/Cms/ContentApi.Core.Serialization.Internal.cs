@@ -133,13 +133,7 @@ public class DefaultContentConverter : IContentConverter
     {
         var model = CreateDefaultModel(content);
         model.Properties = ExtractCustomProperties(content, converterContext);
-        if (converterContext.Options?.FlattenPropertyModel == true)
-        {
-            foreach (var key in model.Properties.Keys.ToList())
-            {
-                if (model.Properties[key] is IFlattenableProperty flattenable) model.Properties[key] = flattenable.Flatten();
-            }
-        }
+        if (converterContext.Options?.FlattenPropertyModel == true) model.FlattenProperties();
         return model;
     }
 

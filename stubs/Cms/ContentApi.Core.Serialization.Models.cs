@@ -41,6 +41,15 @@ public class ContentApiModel : IContentApiModel
     public DateTime? Saved { get; set; }
     public string Status { get; set; }
     public IDictionary<string, object> Properties { get; set; } = new Dictionary<string, object>();
+
+    /// <summary>Replaces each property model in the map by its flattened value.</summary>
+    internal void FlattenProperties()
+    {
+        foreach (var key in Properties.Keys.ToList())
+        {
+            if (Properties[key] is IFlattenableProperty flattenable) Properties[key] = flattenable.Flatten();
+        }
+    }
 }
 
 public class ContentModelReference
@@ -123,10 +132,7 @@ public class InlineBlockPropertyModel : ContentApiModel
 
     public InlineBlockPropertyModel Flatten()
     {
-        foreach (var key in Properties.Keys.ToList())
-        {
-            if (Properties[key] is IFlattenableProperty flattenable) Properties[key] = flattenable.Flatten();
-        }
+        FlattenProperties();
         return this;
     }
 
