@@ -1,12 +1,13 @@
 /*
  * Stand-in for the remote graph service (no package serves it). A minimal ASP.NET Core program on
  * localhost (GraphService:Urls) that checks the client's "epi-single" key or "epi-hmac" signature
- * (401 otherwise; queries also take the "epi-single" SingleKey) and does the work in memory: stores content types, applies bulk NDJSON
- * index/delete lines to documents keyed by id and language, records journals and indexing job
- * results, clears on account reset, extracts text from media, answers GraphQL queries whose
- * root field names a content type (or "Content" for all) from the stored documents, and keeps a
- * new account version beside the current one (deploy, use new, use old, abandon mutations). It
- * serves a plain query explorer page at app/graphiql, which posts queries with the key in its address.
+ * (401 otherwise; queries also take the "epi-single" SingleKey) and does the work in memory:
+ * stores content types, applies bulk NDJSON index/delete lines to documents keyed by id and
+ * language, records journals and indexing job results, clears on account reset, extracts text
+ * from media, answers GraphQL queries whose root field names a content type (or "Content" for
+ * all) from the stored documents, and keeps a new account version beside the current one
+ * (deploy, use new, use old, abandon mutations). It serves a plain query explorer page at
+ * app/graphiql, which posts queries with the key in its address.
  */
 using System;
 using System.Collections.Concurrent;
@@ -42,8 +43,7 @@ public static class GraphService
             using var body = new MemoryStream();
             await context.Request.Body.CopyToAsync(body);
             context.Request.Body.Position = 0;
-            if (!(context.Request.Method == "GET" && context.Request.Path == "/app/graphiql")
-                && !Authorized(context.Request, body.ToArray(), settings["AppKey"], settings["Secret"], settings["SingleKey"]))
+            if (!Authorized(context.Request, body.ToArray(), settings["AppKey"], settings["Secret"], settings["SingleKey"]))
             {
                 context.Response.StatusCode = StatusCodes.Status401Unauthorized;
                 return;
@@ -207,7 +207,8 @@ public static class GraphService
     private static bool Authorized(HttpRequest request, byte[] body, string appKey, string secret, string singleKey)
     {
         var header = request.Headers.Authorization.ToString();
-        if (header == $"epi-single {appKey}" || request.Path == "/content/v2" && !string.IsNullOrEmpty(singleKey) && header == $"epi-single {singleKey}")
+        if (request.Method == "GET" && request.Path == "/app/graphiql"
+            || header == $"epi-single {appKey}" || request.Path == "/content/v2" && !string.IsNullOrEmpty(singleKey) && header == $"epi-single {singleKey}")
         {
             return true;
         }
