@@ -263,8 +263,10 @@ namespace Dalnonix.Query.Base
             var request = new HttpRequestMessage(HttpMethod.Get, $"{JounalServiceEndpoint}/indexing/{indexingJobId}");
 
             var responseMessage = await HttpClient.SendAsync(request, cancellationToken);
-            // Deserialization runs before, and regardless of, the status check.
-            var result = await Serializer.DeserializeAsync<IndexingJobResultModel>(await responseMessage.Content.ReadAsStreamAsync(), cancellationToken);
+            // Deserialization runs only when the status does not map to Result.Error.
+            var result = responseMessage.ToFindResult(Result.Ok) != Result.Error
+                ? await Serializer.DeserializeAsync<IndexingJobResultModel>(await responseMessage.Content.ReadAsStreamAsync(), cancellationToken)
+                : default;
 
             return new ValueResponse<IndexingJobResultModel>
             {
