@@ -68,7 +68,7 @@ namespace Dalnonix.Query.Base
                 using var responseStream = httpResponse.GetResponseStream();
                 return new StreamReader(responseStream, Encoding.UTF8).ReadToEnd();
             }
-            catch (WebException e)
+            catch (WebException e) when (e.Response != null)
             {
                 using var responseStream = e.Response.GetResponseStream();
                 return new StreamReader(responseStream, encoding).ReadToEnd();
