@@ -1,7 +1,7 @@
 /*
  * Exposes a value under the property name UsersWithReadAccess by building a
  * RolesWithReadAccessContentApiModelProperty over the same injected security repository and
- * calling its GetValue with SecurityEntityType.Role.
+ * calling its GetValue with SecurityEntityType.User.
  */
 using EPiServer.ContentApi.Core.Serialization.Models;
 using EPiServer.DataAbstraction;
@@ -30,7 +30,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.ContentApiModelProperties.Internal
         {
             // A new helper instance is created on every call; it shares only the injected
             // repository with this class.
-            return new RolesWithReadAccessContentApiModelProperty(_contentSecurityRepository).GetValue(contentApiModel, SecurityEntityType.Role);
+            return new RolesWithReadAccessContentApiModelProperty(_contentSecurityRepository).GetValue(contentApiModel, SecurityEntityType.User);
         }
     }
 }
