@@ -481,7 +481,8 @@ namespace Dalnonix.ContentGraph.Cms.Core
                 {
                     return contentClone;
                 }
-                var extractResult = await _client.ExtractAsync(mediaContent.BinaryData.OpenRead());
+                using var binaryStream = mediaContent.BinaryData.OpenRead();
+                var extractResult = await _client.ExtractAsync(binaryStream);
                 if (extractResult.Result == Result.Fail)
                 {
                     if (!string.IsNullOrEmpty(extractResult.Error?.Message))
@@ -520,7 +521,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
                 return children.Concat(children.SelectMany(item => GetChildContents(item.ContentLink, maxLevels)));
             }
 
-            return references;
+            return children;
         }
 
         private IEnumerable<ReferenceInformation> GetContentReferences(ContentReference contentReference, int maxLevels)
@@ -558,7 +559,8 @@ namespace Dalnonix.ContentGraph.Cms.Core
                     return _contentVersionRepository
                         .List(contentLink)
                         .Where(v => v != null && !ContentReference.IsNullOrEmpty(v.ContentLink) && _supportedVersionStatus.Contains(v.Status))
-                        .Select(v => _contentRepository.Get<IContent>(v.ContentLink));
+                        .Select(v => _contentRepository.Get<IContent>(v.ContentLink))
+                        .ToList();
                 }
                 else if (!ContentReference.IsNullOrEmpty(contentLink))
                 {
@@ -574,7 +576,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
                 var exceptionMessage = $"Get content references for content: {contentLink.ID}. Exception: {ex.Message}";
                 _logger.Error(exceptionMessage);
                 _loggingSender.Send(LoggingType.Sync, exceptionMessage ?? "", ex.StackTrace);
-                return null;
+                return new List<IContent>();
             }
         }
     }
