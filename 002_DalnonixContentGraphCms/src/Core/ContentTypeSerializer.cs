@@ -430,7 +430,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
                 {
                     propertyValueTypeMetadata.Type = name + blockPropertyModel.PropertyDataProperty.PropertyValueType.Name;
                     metaData.Properties.Add(propertyValueTypeMetadata);
-                    dependencies.Add(property.Key);
+                    dependencies.Add(propertyValueTypeMetadata.Type);
 
                     AddBlockType(propertyValueTypeMetadata.Type, blockPropertyModel, specialTypesCache, contentTypeSerializeResult);
                 }
@@ -550,15 +550,16 @@ namespace Dalnonix.ContentGraph.Cms.Core
 
             for(var i = 0; i < items.Length; i++)
             {
+                var placed = new HashSet<CustomPropertyTypeModel> { items[i] };
                 for(var j = i + 1; j < items.Length; j++)
                 {
-                    if(items[i].Dependencies.Contains(items[j].Name) || items[i].Dependencies.Contains("[" + items[j].Name + "]"))
+                    if((items[i].Dependencies.Contains(items[j].Name) || items[i].Dependencies.Contains("[" + items[j].Name + "]")) && placed.Add(items[j]))
                     {
                         var t = items[i];
                         items[i] = items[j];
                         items[j] = t;
 
-                        j = i + 1;
+                        j = i;
                     }
                 }
             }            
