@@ -197,6 +197,11 @@ namespace Dalnonix.ContentGraph.Cms.Core
             EPiServer.DataAbstraction.ContentTypeRepository.ContentTypeSaved -= ContentTypeRepository_ContentTypeSaved;
             EPiServer.DataAbstraction.ContentTypeRepository.ContentTypeDeleted -= ContentTypeRepository_ContentTypeDeleted;
             EPiServer.DataAbstraction.PropertyDefinitionRepository.PropertyDefinitionSaved -= PropertyDefinitionRepository_PropertyDefinitionSaved;
+
+            _siteDefinitionEvents.Service.SiteCreated -= SiteChange;
+            _siteDefinitionEvents.Service.SiteUpdated -= SiteChange;
+            _siteDefinitionEvents.Service.SiteDeleted -= SiteDeleted;
+            _eventsRegistered = false;
         }
 
         private void RejectedContent(object sender, ContentEventArgs e)
@@ -394,8 +399,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
             }
 
             var items = languageItems.GroupBy(x => x.LanguageBranch())
-                .Select(x => new { Language = x.Key, Guids = x.Select(c => c.ContentGuid), Status = x.Select(e => (e as IVersionable)?.Status), WorkID = x.Select(f => f.ContentLink.WorkID) })
-                .SelectMany(t => t.Guids.Select(guid => new DeleteItemModel(guid, t.WorkID.FirstOrDefault(), t.Language, t.Status?.FirstOrDefault() ?? VersionStatus.Published))).ToList();
+                .SelectMany(x => x.Select(c => new DeleteItemModel(c.ContentGuid, c.ContentLink.WorkID, x.Key, (c as IVersionable)?.Status ?? VersionStatus.Published))).ToList();
 
             if (nullItems.Count > 0)
             {
