@@ -53,7 +53,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
 
             if (!languageBranch.Enabled)
             {
-                _client.CloseIndexByLanguageAsync(languageBranch.LanguageID, new CancellationToken());
+                _client.CloseIndexByLanguageAsync(languageBranch.LanguageID, new CancellationToken()).GetAwaiter().GetResult();
             }
         }
 
