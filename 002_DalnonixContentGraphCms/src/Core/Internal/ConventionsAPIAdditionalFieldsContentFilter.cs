@@ -253,6 +253,10 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
             var blockPropName = blockPropDef.Name;
             var blockProp = ((IDictionary<string, object>)contentApiModel.Properties)[blockPropName];
             _contentLoader.TryGet(contentApiModel, out IContent content);
+            if (content == null)
+            {
+                return;
+            }
             var block = content.Property.Get(blockPropName)?.Value as BlockData;
             AddAdditionaFieldsToBlockProperty(blockProp as Dictionary<string, object>, block);
         }
