@@ -140,7 +140,10 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
             // receive fields.
             var blockGUID = ((BlockPropertyDefinitionType)blockPropDef.Type).BlockType.GUID;
             var blockType = _contentTypeRepository.Load(blockGUID).ModelType;
-            AddAdditionalFieldsForBlockContentType(blockProp as BlockPropertyModel, blockType);
+            if (blockProp is BlockPropertyModel blockPropModel)
+            {
+                AddAdditionalFieldsForBlockContentType(blockPropModel, blockType);
+            }
         }
 
         private void AddAdditionalFieldsForBlockContentType(BlockPropertyModel cdProperty, Type blockType)
