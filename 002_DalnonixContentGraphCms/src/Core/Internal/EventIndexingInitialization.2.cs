@@ -693,12 +693,11 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
                 }
             }
 
-            // Localized items are grouped by language. Every Guid in a group gets the first work
-            // id and status of that group; a missing status becomes Published.
+            // Localized items are grouped by language. Every Guid in a group keeps its own work
+            // id and status; a missing status becomes Published.
             var itemsToDelete = localContents
                 .GroupBy(x => x.LanguageBranch())
-                .Select(x => new { Key = x.Key, Guids = x.Select(a => a.ContentGuid), Status = x.Select(c => (c as IVersionable)?.Status), WorkIDs = x.Select(e => e.ContentLink.WorkID) })
-                .SelectMany(t => t.Guids.Select(guid => new DeleteItemModel(guid, t.WorkIDs.FirstOrDefault(), t.Key, t.Status.FirstOrDefault() ?? VersionStatus.Published)))
+                .SelectMany(x => x.Select(c => new DeleteItemModel(c.ContentGuid, c.ContentLink.WorkID, x.Key, (c as IVersionable)?.Status ?? VersionStatus.Published)))
                 .ToList();
 
             if (nonLocalContents.Count > 0)
@@ -711,10 +710,10 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
         }
 
         /// <summary>
-        /// This is an async void handler, but it blocks on GetResult, so exceptions from the delete
+        /// This handler blocks on GetResult, so exceptions from the delete
         /// propagate to the caller of the event.
         /// </summary>
-        private async void DeletedContentLanguage(object sender, ContentEventArgs e)
+        private void DeletedContentLanguage(object sender, ContentEventArgs e)
         {
             logger.Info($"{nameof(DeletedContentLanguage)} fired for content {e.ContentLink}");
             RunTask(async () =>
