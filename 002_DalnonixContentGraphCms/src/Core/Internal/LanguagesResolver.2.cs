@@ -53,10 +53,9 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
                     continue;
                 }
 
-                // Stops scanning as soon as the count of distinct languages reaches the enabled
-                // count; e.g. with 3 enabled languages, the third distinct language found ends the
-                // loop.
-                if (usedLanguages.Add(result.LanguageBranch) && usedLanguages.Count == availableLanguages.Count)
+                // Stops scanning as soon as every enabled language has been found; e.g. with 3
+                // enabled languages, the loop ends once all 3 of them have occurred.
+                if (usedLanguages.Add(result.LanguageBranch) && availableLanguages.IsSubsetOf(usedLanguages))
                 {
                     //if we have added all available languages, we can return.
                     return availableLanguages;
