@@ -31,7 +31,7 @@ public static class TypeExtensions
     public static bool IsSpecialType(this Type valueType)
     {
         valueType = valueType?.ResolveOriginalTypeFromIPropertyModel();
-        if (valueType == null || valueType == valueType.GetType())
+        if (valueType == null || valueType == typeof(object))
         {
             return false;
         }
