@@ -32,8 +32,10 @@ namespace Dalnonix.ContentGraph.Cms.Core
             }
 
             // special type: Dictionary<String, T>
-            if (typeof(IDictionary<string, object>).IsAssignableFrom(valueType) ||
-                typeof(KeyValuePair<string, object>).IsAssignableFrom(valueType))
+            var genericArguments = valueType.GetGenericArguments();
+            if (genericArguments.Length == 2 && genericArguments[0] == typeof(string) &&
+                (typeof(IDictionary<,>).MakeGenericType(genericArguments).IsAssignableFrom(valueType) ||
+                 valueType.GetGenericTypeDefinition() == typeof(KeyValuePair<,>)))
             {
                 return IsSpecialType(valueType.GetGenericArguments()[1]);
             }
