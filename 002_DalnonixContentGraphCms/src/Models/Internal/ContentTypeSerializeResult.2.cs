@@ -42,10 +42,11 @@ namespace Dalnonix.ContentGraph.Cms.Models.Internal
 
             for (int i = 0; i < array.Length; i++)
             {
+                var placed = new HashSet<CustomPropertyTypeModel> { array[i] };
                 for (int j = i + 1; j < array.Length; j++)
                 {
                     // Only first-level dependency is checked. (One of) deeper-lying dependencies will be evaluated later.
-                    if (array[i].Dependencies.Contains(array[j].Name) || array[i].Dependencies.Contains($"[{array[j].Name}]"))
+                    if ((array[i].Dependencies.Contains(array[j].Name) || array[i].Dependencies.Contains($"[{array[j].Name}]")) && placed.Add(array[j]))
                     {
                         var temp = array[i];
                         array[i] = array[j];
@@ -53,7 +54,7 @@ namespace Dalnonix.ContentGraph.Cms.Models.Internal
 
                         // Restarting j means the type just moved into position i is checked
                         // against the later entries.
-                        j = i + 1;
+                        j = i;
                     }
                 }
             }
