@@ -39,7 +39,7 @@ namespace Dalnonix.ContentGraph.Cms.Models.Internal
         /// <summary>
         /// Swaps a pair when the earlier type lists the later one's name, plain or in [Name] form,
         /// among its dependencies, then restarts the inner scan; e.g. for [A needing B, B], i=0 and
-        /// j=1 swap to [B, A], then j resets to 1 and steps to 2, which leaves B first.
+        /// j=1 swap to [B, A], then j resets to 0 and steps to 1, which leaves B first.
         /// </summary>
         public void SortCustomTypes()
         {
@@ -47,16 +47,17 @@ namespace Dalnonix.ContentGraph.Cms.Models.Internal
 
             for (var i = 0; i < types.Count; i++)
             {
+                var placed = new HashSet<CustomPropertyTypeModel> { types[i] };
                 for (var j = i + 1; j < types.Count; j++)
                 {
                     var type1 = types[i];
                     var type2 = types[j];
 
-                    if (type1.Dependencies.Contains(type2.Name) ||
-                        type1.Dependencies.Contains($"[{type2.Name}]"))
+                    if ((type1.Dependencies.Contains(type2.Name) ||
+                        type1.Dependencies.Contains($"[{type2.Name}]")) && placed.Add(type2))
                     {
                         Swap(types, i, j);
-                        j = i + 1;
+                        j = i;
                     }
                 }
             }
