@@ -45,14 +45,22 @@ namespace Dalnonix.ContentGraph.Cms.Models.Internal
         }
 
         /// <summary>
-        /// Two models are equal when the combined hash of the GUID, work id, language and
-        /// hard-deleted flag matches.
+        /// Two models are equal when the GUID, work id, language and hard-deleted flag all
+        /// match.
         /// </summary>
         public bool Equals(DeleteByPathModel other)
         {
             if (other == null) return false;
 
-            return this.CalculateHash() == other?.CalculateHash();
+            return this.ContentGuid == other.ContentGuid
+                && this.WorkId == other.WorkId
+                && string.Equals(this.Language, other.Language)
+                && this.HardDeleted == other.HardDeleted;
+        }
+
+        public override int GetHashCode()
+        {
+            return this.CalculateHash();
         }
 
         private int CalculateHash()
