@@ -675,8 +675,8 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Client
         }
 
         /// <summary>
-        /// Fetches a stored indexing job result by id; the body is deserialized before the status
-        /// is examined, and on Error the body is read again as text for the message.
+        /// Fetches a stored indexing job result by id; the body is deserialized only when the
+        /// result is not Error, and on Error the body is read as text for the message.
         /// </summary>
         public async Task<ValueResponse<IndexingJobResultModel>> GetIndexingJobResult(Id indexingJobId, CancellationToken cancellationToken = default)
         {
@@ -687,7 +687,9 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Client
             {
                 var responseMessage = await client.SendAsync(request, cancellationToken);
 
-                var responseObject = await _serializer.DeserializeAsync<IndexingJobResultModel>(
+                var responseObject = responseMessage.ToGraphResult() == Result.Error
+                    ? null
+                    : await _serializer.DeserializeAsync<IndexingJobResultModel>(
                         await responseMessage.Content.ReadAsStreamAsync(cancellationToken),
                         cancellationToken);
 
