@@ -172,6 +172,12 @@ internal class ContentStatsReportBuilder : IContentStatsReportBuilder
         return _contentTypeRepo.Load(content.ContentTypeID)?.Name ?? "";
     }
 
+    private static string EscapeCsvField(string value)
+    {
+        if (value == null || value.IndexOfAny(new[] { ';', '"', '\r', '\n' }) < 0) return value;
+        return "\"" + value.Replace("\"", "\"\"") + "\"";
+    }
+
     /// <summary>
     /// Saves job runs stats to CSV file
     /// </summary>
@@ -198,7 +204,7 @@ internal class ContentStatsReportBuilder : IContentStatsReportBuilder
             // UniqueID joins Id and WorkId with an underscore, so Id 42 with WorkId 7 gives 42_7
             // and separate versions of one content item get separate keys.
             file.WriteLine(
-                $"{stats.Id}_{stats.WorkId};{stats.Id};{stats.WorkId};{stats.Name};{stats.ContentType};{stats.Language};{stats.Status};{stats.NumberOfReferencesToContent};{stats.NumberOfLinksFromThisContent};{stats.JsonSize};{stats.SerializationTime}");
+                $"{stats.Id}_{stats.WorkId};{stats.Id};{stats.WorkId};{EscapeCsvField(stats.Name)};{stats.ContentType};{stats.Language};{stats.Status};{stats.NumberOfReferencesToContent};{stats.NumberOfLinksFromThisContent};{stats.JsonSize};{stats.SerializationTime}");
         }
     }
 }
