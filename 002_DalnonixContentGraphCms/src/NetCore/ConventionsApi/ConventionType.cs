@@ -167,10 +167,9 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.ConventionsApi
             bool isString = !customProperty && elementType == typeof(string);
             bool isDateTime = !customProperty && elementType == typeof(DateTime);
 
-            // The primitive test uses returnType, while the string and DateTime tests use the
-            // element type. A string member passes through isString, and an int member passes as a
-            // primitive.
-            if (!returnType.IsPrimitive && !isString && !isDateTime)
+            // The primitive, string and DateTime tests all use the element type. A string member
+            // passes through isString, and an int member passes as a primitive.
+            if (!elementType.IsPrimitive && !isString && !isDateTime)
             {
                 throw new ArgumentException(string.Format(CultureInfo.InvariantCulture, message, fieldPath));
             }
