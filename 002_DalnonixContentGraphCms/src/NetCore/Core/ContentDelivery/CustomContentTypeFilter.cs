@@ -11,6 +11,7 @@ using EPiServer.ContentApi.Core.Serialization;
 using EPiServer.ContentApi.Core.Serialization.Models;
 using EPiServer.Core;
 using EPiServer.DataAbstraction;
+using EPiServer.Logging;
 using EPiServer.ServiceLocation;
 using Microsoft.Extensions.Options;
 using Dalnonix.ContentGraph.Cms.Configuration;
@@ -31,6 +32,7 @@ public class CustomContentTypeFilter : IContentApiModelFilter
     private readonly IContentLoader _contentLoader;
     private readonly ConventionRepository _conventionRepository;
     private readonly IOptions<QueryOptions> _queryOptions;
+    private static readonly ILogger _logger = LogManager.GetLogger(typeof(CustomContentTypeFilter));
 
     public CustomContentTypeFilter(IContentTypeRepository contentTypeRepository, IContentLoader contentLoader, IOptions<QueryOptions> queryOptions, ConventionRepository conventionRepository)
     {
@@ -46,7 +48,7 @@ public class CustomContentTypeFilter : IContentApiModelFilter
     /// </summary>
     public void Filter(ContentApiModel contentApiModel, ConverterContext converterContext)
     {
-        // Any failure is written to the console instead of being thrown. Because the model is
+        // Any failure is written to the log instead of being thrown. Because the model is
         // changed only by the final insert, it stays unmodified when an earlier step fails.
         try
         {
@@ -76,7 +78,7 @@ public class CustomContentTypeFilter : IContentApiModelFilter
         }
         catch (Exception ex)
         {
-            Console.WriteLine(ex.Message);
+            _logger.Error(ex.Message, ex);
         }
     }
 
