@@ -140,7 +140,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
 					var ctx = _propertyTransformer.CreateContext(context, PropertyContainerType.POCO, null, null, key);
 					// Entries whose value converts to null are skipped, so dropped or too-deep
 					// values leave no key behind.
-					var propValue = ConvertPropertyToDictionary(scope, context, item.Value, depth + 1);
+					var propValue = ConvertPropertyToDictionary(scope, ctx, item.Value, depth + 1);
 
 					_propertyTransformer.Transform(ctx, ref key, propValue);
 					if (propValue != null)
