@@ -52,6 +52,12 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
 
         public IContent CreateDummy(ContentType contentType)
         {
+            return CreateDummy(contentType, new HashSet<int>());
+        }
+
+        private IContent CreateDummy(ContentType contentType, HashSet<int> visiting)
+        {
+            visiting.Add(contentType.ID);
             var dummy = _contentRepository.GetDefault<IContent>(ContentReference.RootPage, contentType.ID);
             // A fixed link and name give the dummy a non-empty identity without storing anything.
             dummy.ContentLink = new ContentReference(1);
@@ -83,8 +89,9 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
                     }
 
                     // Recursive; a block type that contains itself, directly or through a list,
-                    // would recurse without limit.
-                    var blockContent = CreateDummy(ct);
+                    // is skipped here, leaving the property unset.
+                    if (visiting.Contains(ct.ID)) continue;
+                    var blockContent = CreateDummy(ct, visiting);
 
                     var genericList = typeof(List<>).MakeGenericType(blockType);
                     var list = Activator.CreateInstance(genericList) as IList;
@@ -110,7 +117,8 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
                         : _contentTypeRepository.Load(property.PropertyType.Name);
                     // There is some cases where a BlockData property inside a block could be null, so we need to 
                     // create a dummy block value instead
-                     propertyTypeInstance = CreateDummy(blockCt);
+                    if (visiting.Contains(blockCt.ID)) continue;
+                     propertyTypeInstance = CreateDummy(blockCt, visiting);
                 }
                 else
                 {
@@ -134,6 +142,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
                 }
             }
 
+            visiting.Remove(contentType.ID);
             return dummy;
         }
 
