@@ -1,7 +1,7 @@
 /*
  * Reduces rich text to a single line of plain text, taking either an HTML string or a JSON
- * structure tree. FromHtml decodes HTML entities, then StripHtmlTags drops tags and collapses
- * whitespace. FromStructureJson walks the parsed JSON with ExtractFromElement, gathering strings
+ * structure tree. FromHtml has StripHtmlTags drop tags and collapse whitespace, then decodes
+ * HTML entities. FromStructureJson walks the parsed JSON with ExtractFromElement, gathering strings
  * through AppendWithSeparator, and sends the joined text through the same decode and strip steps.
  * Null or empty input, and JSON that fails to parse, yield an empty string.
  */
@@ -24,7 +24,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
             {
                 return string.Empty;
             }
-            return StripHtmlTags(System.Net.WebUtility.HtmlDecode(html));
+            return System.Net.WebUtility.HtmlDecode(StripHtmlTags(html));
         }
 
         /// <summary>
