@@ -72,19 +72,19 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
 
         /// <summary>
         /// With C deriving from B and B from A, the list is [C, B, A] and Compare(C, A) is 0 - 2 =
-        /// -2, so more derived types sort first. A null or a type outside the chain gives -1.
+        /// -2, so more derived types sort first. Nulls sort first, then types outside the chain.
         /// </summary>
         public int Compare(Type x, Type y)
         {
             if (x == null && y == null) return 0;
             if (x == null) return -1;
-            if (y == null) return -1;
+            if (y == null) return 1;
 
             var xIndex = _hierarchy.IndexOf(x);
-            if (xIndex == -1) return -1;
-
             var yIndex = _hierarchy.IndexOf(y);
-            if (yIndex == -1) return -1;
+            if (xIndex == -1 && yIndex == -1) return 0;
+            if (xIndex == -1) return -1;
+            if (yIndex == -1) return 1;
 
             return xIndex - yIndex;
         }
