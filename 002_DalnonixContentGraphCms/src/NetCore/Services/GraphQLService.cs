@@ -95,7 +95,7 @@ internal class GraphQLService
     {
         // Invalid JSON throws here, before the try, so it escapes as a JSON exception rather than
         // the service exception below.
-        var result = JsonDocument.Parse(response);
+        using var result = JsonDocument.Parse(response);
         try
         {
             // A missing field, a non-string or null value, or any text other than Done (compared
