@@ -178,7 +178,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Services
             // ResetAt untouched.
             if (response.Error?.Status != 404 && response.Result == Dalnonix.Query.Base.Api.Responses.Result.Failure)
             {
-                return (true, response.Error?.Message ?? "Unspecified error occured");   
+                return (false, response.Error?.Message ?? "Unspecified error occured");   
             }
 
             state.ResetBy = PrincipalInfo.CurrentPrincipal.Identity?.Name ?? "Unknown";
