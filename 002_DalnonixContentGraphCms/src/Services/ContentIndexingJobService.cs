@@ -225,7 +225,7 @@ namespace Dalnonix.ContentGraph.Cms.Services
                     {
                         var errorMessage =
                             $"An exception occurred while filtering content: {content.ContentLink}. {ex.Message}.";
-                        _logger.Error(string.Format(errorMessage, ex.Message, string.Empty), ex);
+                        _logger.Error(errorMessage, ex);
                         _loggingSender.Send(LoggingType.Job, errorMessage, ex.StackTrace);
                         responseList.Add(new Response
                         {
