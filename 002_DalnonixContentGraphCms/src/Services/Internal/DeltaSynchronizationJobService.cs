@@ -339,9 +339,9 @@ namespace Dalnonix.ContentGraph.Cms.Services.Internal
                     }
                 }
 
-                // Later pages are filtered to ContentActivity instances.
+                // Later pages hold every activity kind, as the first page does.
                 query.FromActivity = lastProcessedActivityId + 1;
-                currentActivities = (await _changeLogQueryService.ListActivitiesAsync(query)).OfType<ContentActivity>();
+                currentActivities = await _changeLogQueryService.ListActivitiesAsync(query);
             }
 
             // LastProcessedActivityId becomes 0 when no start id was given and no activity was
