@@ -206,8 +206,7 @@ namespace Dalnonix.ContentGraph.Cms.Services.Internal
                             }
                             else
                             {
-                                result.Value.Error = lastErrorMessage;
-                                return result.Value;
+                                return new IndexingJobStatusModel { Status = IndexingJobStatus.NotRead, Error = lastErrorMessage };
                             }
 
                             // Returns to the top of the polling loop so the next status request
