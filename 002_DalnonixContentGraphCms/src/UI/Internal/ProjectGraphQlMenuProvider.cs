@@ -74,7 +74,7 @@ namespace Dalnonix.ContentGraph.Cms.UI.Internal
                 ?.FirstOrDefault(j => j.TypeName == typeof(ContentIndexingJob).FullName);
 
             // Deep-links into the admin UI's scheduled job detail view by the job's numeric ID.
-            var jobMenuItem = $"/{rootPath}/EPiServer.Cms.UI.Admin/default#/ScheduledJobs/detailScheduledJob/{contentIndexingJob.ID}";
+            var jobMenuItem = $"/{rootPath}/EPiServer.Cms.UI.Admin/default#/ScheduledJobs/detailScheduledJob/{contentIndexingJob?.ID}";
             var synchronizeJob = new UrlMenuItem(_localizationService.GetString($"{MenuLocalizationPath}/synchronizeJob"), $"{MainMenuPath}/Synchronize", jobMenuItem)
             {
                 SortIndex = 400,
