@@ -191,6 +191,8 @@ namespace Dalnonix.Query.Synchronizer.Core
             ContentTypeRepository.ContentTypeSaved -= ContentTypeRepository_ContentTypeSaved;
             ContentTypeRepository.ContentTypeDeleted -= ContentTypeRepository_ContentTypeDeleted;
             PropertyDefinitionRepository.PropertyDefinitionDeleted -= PropertyDefinitionRepository_PropertyDefinitionDeleted;
+            _contentEvents.Service.CreatedContentLanguage -= ContentLanguageCreatedOrDeleted;
+            _contentEvents.Service.DeletedContentLanguage -= ContentLanguageCreatedOrDeleted;
         }
 
         /// <summary>
@@ -236,7 +238,7 @@ namespace Dalnonix.Query.Synchronizer.Core
         /// </summary>
         private void DeletingContentLanguage(object sender, ContentEventArgs e)
         {
-            _ = Task.Run(() =>
+            Task.Run(() =>
             {
                 logger.Info($"{nameof(DeletingContentLanguage)} fired for content {e.ContentLink}");
 
@@ -249,7 +251,7 @@ namespace Dalnonix.Query.Synchronizer.Core
                 {
                     e.Items[IndexIdsToDeleteKey] = new List<DeleteItemModel>() { new DeleteItemModel(e.Content.ContentGuid, contentLanguageEventArgs.Language.Name, item) };
                 }
-            });
+            }).Wait();
         }
 
         private void DeletedContentLanguage(object sender, ContentEventArgs e)
@@ -271,7 +273,7 @@ namespace Dalnonix.Query.Synchronizer.Core
         /// </summary>
         private void DeletingContent(object sender, DeleteContentEventArgs e)
         {
-            _ = Task.Run(() =>
+            Task.Run(() =>
              {
                  logger.Info($"{nameof(DeletingContent)} fired for content {e.ContentLink}");
 
@@ -294,7 +296,7 @@ namespace Dalnonix.Query.Synchronizer.Core
                  }
                  // add to eventargs.items to use in the DeletedContent function - there is no access to the content when that function is called
                  e.Items[IndexIdsToDeleteKey] = GetItemsToDelete(contents).ToList();
-             });
+             }).Wait();
         }
 
         private void DeletedContent(object sender, DeleteContentEventArgs e)
