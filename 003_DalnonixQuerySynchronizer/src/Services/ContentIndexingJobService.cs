@@ -239,7 +239,7 @@ namespace Dalnonix.Query.Synchronizer.Services
                     catch (Exception ex)
                     {
                         var error = string.Format("An exception occurred while filtering content: {0}. {1}.", content.ContentLink, ex.Message);
-                        _logger.Error(string.Format(error, ex.Message, string.Empty), ex);
+                        _logger.Error(error, ex);
                         
                         _loggingSender.Send(LoggingType.Error, error ?? "", ex.StackTrace, LoggingLevel.Critical);
 
