@@ -18,6 +18,7 @@ using Dalnonix.ContentGraph.Core.Api.Responses;
 using System;
 using System.Collections.Generic;
 using System.Globalization;
+using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading.Tasks;
@@ -53,7 +54,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
 
 		private readonly QueryOptions _options;
 
-		private static VersionStatus[] _supportedVersionStatus;
+		private static VersionStatus[] _supportedVersionStatus = { VersionStatus.Published, VersionStatus.CheckedOut, VersionStatus.CheckedIn, VersionStatus.AwaitingApproval, VersionStatus.Rejected, VersionStatus.PreviouslyPublished };
 
 		public ContentIndexer(IClient client, ContentSerializer contentSerializer, LoggingSender loggingSender, IContentSecurityRepository contentSecurityRepository, IContentTypeRepository contentTypeRepository, IContentRepository contentRepository, IContentTypeLoader contentTypeLoader, ILanguageBranchRepository languageBranchRepository, IContentVersionRepository contentVersionRepository, IContentModelReferenceConverter contentReferenceConverter, IUrlResolver urlResolver, QueryOptions options)
 		{
@@ -336,13 +337,13 @@ namespace Dalnonix.ContentGraph.Cms.Core
 
 		private IEnumerable<string> GetNamesWithReadAccess(IContentSecurityDescriptor contentSecurityDescriptor, SecurityEntityType securityEntityType)
 		{
-			return from x in ((IEditableSecurityDescriptor)contentSecurityDescriptor).Entries.Where((AccessControlEntry x) => x.EntityType == securityEntityType && x.Access.HasFlag(AccessLevel.Read))
+			return from x in (((IEditableSecurityDescriptor)contentSecurityDescriptor)?.Entries ?? Enumerable.Empty<AccessControlEntry>()).Where((AccessControlEntry x) => x.EntityType == securityEntityType && x.Access.HasFlag(AccessLevel.Read))
 			select x.Name;
 		}
 
 		private IEnumerable<string> BuildContentRbac(IContentSecurityDescriptor contentSecurityDescriptor)
 		{
-			return (from t in ((IEditableSecurityDescriptor)contentSecurityDescriptor).Entries.Where((AccessControlEntry x) => x.EntityType == SecurityEntityType.User || x.EntityType == SecurityEntityType.Role)
+			return (from t in (((IEditableSecurityDescriptor)contentSecurityDescriptor)?.Entries ?? Enumerable.Empty<AccessControlEntry>()).Where((AccessControlEntry x) => x.EntityType == SecurityEntityType.User || x.EntityType == SecurityEntityType.Role)
 				select t).SelectMany(delegate(AccessControlEntry t)
 			{
 				string arg = ((t.EntityType == SecurityEntityType.User) ? "u" : "r");
@@ -432,7 +433,11 @@ namespace Dalnonix.ContentGraph.Cms.Core
 				{
 					return newContent;
 				}
-				ValueResponse<Extract> extractContent = await _client.ExtractAsync(mediaContent.BinaryData.OpenRead(), null);
+				ValueResponse<Extract> extractContent;
+				using (Stream binaryStream = mediaContent.BinaryData.OpenRead())
+				{
+					extractContent = await _client.ExtractAsync(binaryStream, null);
+				}
 				if (extractContent.Result == Result.Error && !string.IsNullOrEmpty(extractContent.Error?.Message))
 				{
 					string stringResult = $"Extracting failed for content: {mediaContent.ContentGuid}. Response message: {extractContent.Error?.Message}";
@@ -486,7 +491,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
 			{
 				return contentChildren.Concat(contentChildren.SelectMany((IContent item) => GetChildContents(item.ContentLink, maxLevels)));
 			}
-			return children;
+			return contentChildren;
 		}
 
 		private IEnumerable<IContent> GetContentVersions(ReferenceInformation referenceInformation)
@@ -500,9 +505,9 @@ namespace Dalnonix.ContentGraph.Cms.Core
 			{
 				if (_options.AllowSyncDraftContent)
 				{
-					return from v in _contentVersionRepository.List(contentLink)
+					return (from v in _contentVersionRepository.List(contentLink)
 						where v != null && !ContentReference.IsNullOrEmpty(v.ContentLink) && _supportedVersionStatus.Contains(v.Status)
-						select _contentRepository.Get<IContent>(v.ContentLink);
+						select _contentRepository.Get<IContent>(v.ContentLink)).ToList();
 				}
 				if (!ContentReference.IsNullOrEmpty(contentLink))
 				{
@@ -518,7 +523,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
 				string errorMessage = $"Get content references for content: {contentLink.ID}. Exception: {ex.Message}";
 				_logger.Error(errorMessage);
 				_loggingSender.Send(LoggingType.Index, errorMessage, ex.StackTrace);
-				return null;
+				return new List<IContent>();
 			}
 		}
 
