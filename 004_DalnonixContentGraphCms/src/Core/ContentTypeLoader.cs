@@ -14,7 +14,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
     {
         protected static readonly ILogger _logger = LogManager.GetLogger(typeof(ContentTypeLoader));
 
-        public static Regex SupportedContentTypeNamesRegex = new Regex(@"^[^0-9][a-zA-Z0-9]+\z");
+        public static Regex SupportedContentTypeNamesRegex = new Regex(@"^[_a-zA-Z][_a-zA-Z0-9]*\z");
 
 
         private readonly IContentTypeRepository _contentTypeRepository;
