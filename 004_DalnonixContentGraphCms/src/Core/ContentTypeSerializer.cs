@@ -382,7 +382,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
                 {
                     propertyValue.Type = name + valuePropertyModel.PropertyDataProperty.PropertyValueType.Name;
                     propertyTypeMetadata.Properties.Add(propertyValue);
-                    dependencies.Add(property.Key);
+                    dependencies.Add(propertyValue.Type);
 
                     AddBlockType(propertyValue.Type, valuePropertyModel, specialTypesCache, contentTypeSerializeResult);
                 }
@@ -493,14 +493,16 @@ namespace Dalnonix.ContentGraph.Cms.Core
 
             for (var i = 0; i < sortableCustomProperties.Length; i++)
             {
+                var placed = new HashSet<CustomPropertyTypeModel> { sortableCustomProperties[i] };
                 for (var k = i + 1; k < sortableCustomProperties.Length; k++)
                 {
-                    if (sortableCustomProperties[i].Dependencies.Contains(sortableCustomProperties[k].Name) || sortableCustomProperties[i].Dependencies.Contains("[" + sortableCustomProperties[k].Name + "]"))
+                    if ((sortableCustomProperties[i].Dependencies.Contains(sortableCustomProperties[k].Name) || sortableCustomProperties[i].Dependencies.Contains("[" + sortableCustomProperties[k].Name + "]"))
+                        && placed.Add(sortableCustomProperties[k]))
                     {
                         var buffer = sortableCustomProperties[i];
                         sortableCustomProperties[i] = sortableCustomProperties[k];
                         sortableCustomProperties[k] = buffer;
-                        k = i + 1;
+                        k = i;
                     }
                 }
             }
