@@ -44,7 +44,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
         private bool _eventsRegistered = false;
 
         protected static readonly ILog logger = LogManager.GetLogger(typeof(EventIndexingInitialization));
-        private static VersionStatus[] _supportedVersionStatus;
+        private static VersionStatus[] _supportedVersionStatus = { VersionStatus.Published, VersionStatus.CheckedOut, VersionStatus.CheckedIn, VersionStatus.AwaitingApproval, VersionStatus.Rejected, VersionStatus.PreviouslyPublished };
         private const string IndexIdsToDeleteKey = "indexIdsToDelete";
         private const string IsSyncedContent = "IsSyncedContent";
 
@@ -182,6 +182,10 @@ namespace Dalnonix.ContentGraph.Cms.Core
             ContentTypeRepository.ContentTypeSaved -= ContentTypeRepository_ContentTypeSaved;
             ContentTypeRepository.ContentTypeDeleted -= ContentTypeRepository_ContentTypeDeleted;
             PropertyDefinitionRepository.PropertyDefinitionDeleted -= PropertyDefinitionRepository_PropertyDefinitionDeleted;
+
+            _siteDefinitionEvents.Service.SiteCreated -= SiteChange;
+            _siteDefinitionEvents.Service.SiteUpdated -= SiteChange;
+            _siteDefinitionEvents.Service.SiteDeleted -= SiteDeleted;
         }
 
         private void RejectedContent(object sender, ContentEventArgs e)
@@ -401,7 +405,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
                     Status = x.Select(e => (e as IVersionable)?.Status),
                     WorkID = x.Select(f => f.ContentLink.WorkID)
                 })
-                .SelectMany(t => t.Guids.Select(guid => new DeleteItemModel(guid, t.WorkID.FirstOrDefault(), t.Language, t.Status?.FirstOrDefault() ?? VersionStatus.Published)))
+                .SelectMany(t => t.Guids.Zip(t.WorkID, (guid, workId) => new { guid, workId }).Zip(t.Status, (g, status) => new DeleteItemModel(g.guid, g.workId, t.Language, status ?? VersionStatus.Published)))
                 .ToList();
 
             if (otherContents.Count > 0)
