@@ -276,9 +276,9 @@ namespace Dalnonix.Query.Synchronizer.Core
 
         private object CreateSearchableDictionary(bool searchable, object value, List<object> usedValues)
         {
-            // usedValues is shared across one walk, so a value met a second time becomes null.
+            // usedValues is shared across one walk, so the same object met a second time becomes null.
             // This stops reference cycles and keeps repeated objects from being serialized twice.
-            if (value == null || usedValues.Contains(value))
+            if (value == null || (!(value is string) && !value.GetType().IsValueType && usedValues.Any(x => ReferenceEquals(x, value))))
             {
                 return null;
             }
@@ -439,7 +439,8 @@ namespace Dalnonix.Query.Synchronizer.Core
             {
                 _logger.Information($"Extract content: {content.ContentGuid}");
                 var mediaContent = (IContentMedia)content;
-                var extractResponse = await _client.ExtractAsync(mediaContent.BinaryData.OpenRead());
+                using var binaryStream = mediaContent.BinaryData.OpenRead();
+                var extractResponse = await _client.ExtractAsync(binaryStream);
                 // Only an error that carries a message skips the item. An error without a message
                 // continues, and Content and DetectedLanguage are then set from a null value.
                 if (extractResponse.Result == Result.Error && !string.IsNullOrEmpty(extractResponse.Error?.Message))
