@@ -431,9 +431,9 @@ namespace Dalnonix.Query.Synchronizer.Core
                     blockPropertyTypeModel.Type = $"{name}{((PropertyData)blockModel.PropertyDataProperty).PropertyValueType.Name}";
 
                     propertyTypeModel.Properties.Add(blockPropertyTypeModel);
-                    // The dependency recorded is the property key, not the generated type name, so
-                    // SortCustomTypes matches it only when they coincide.
-                    dependencies.Add(blockProperty.Key);
+                    // The dependency recorded is the generated type name, which SortCustomTypes
+                    // matches.
+                    dependencies.Add(blockPropertyTypeModel.Type);
 
                     AddBlockType(blockPropertyTypeModel.Type, blockModel, specialTypesCache, contentTypeSerializeResult);
                 }
@@ -580,20 +580,21 @@ namespace Dalnonix.Query.Synchronizer.Core
             var arr = customProperties.ToArray();
             for (var i = 0; i < arr.Length; i++)
             {
+                var placed = new HashSet<CustomPropertyTypeModel> { arr[i] };
                 for (var j = i + 1; j < arr.Length; j++)
                 {
                     // Swapping moves the dependency ahead of the item that needs it, and resetting
                     // j rescans everything after position i, so each type ends up after the types
                     // it depends on. Both a plain name and its list form "[Name]" count as a
-                    // dependency. A cycle between two types would keep swapping them forever.
-                    if (arr[i].Dependencies.Contains(arr[j].Name) || arr[i].Dependencies.Contains($"[{arr[j].Name}]"))
+                    // dependency. A type is moved into position i only once, so a cycle ends.
+                    if ((arr[i].Dependencies.Contains(arr[j].Name) || arr[i].Dependencies.Contains($"[{arr[j].Name}]")) && placed.Add(arr[j]))
                     {
                         var x = arr[i];
                         arr[i] = arr[j];
                         arr[j] = x;
                         // The loop increment runs after this reset, so the rescan starts at i + 1
                         // again.
-                        j = i + 1;
+                        j = i;
                     }
                 }
             }
