@@ -109,7 +109,7 @@ namespace Dalnonix.Query.Synchronizer.Core
             ContentTypeRepository.ContentTypeDeleted += ContentTypeRepository_ContentTypeDeleted;
             PropertyDefinitionRepository.PropertyDefinitionSaved += PropertyDefinitionRepository_PropertyDefinitionSaved;
 
-            // These two language handlers are not removed in UnRegisterEventHandlersForIndexing.
+            // These two language handlers are removed in UnRegisterEventHandlersForIndexing.
             _contentEvents.Service.CreatedContentLanguage += ContentLanguageCreatedOrDeleted;
             _contentEvents.Service.DeletedContentLanguage += ContentLanguageCreatedOrDeleted;
 
@@ -163,6 +163,9 @@ namespace Dalnonix.Query.Synchronizer.Core
             ContentTypeRepository.ContentTypeSaved -= ContentTypeRepository_ContentTypeSaved;
             ContentTypeRepository.ContentTypeDeleted -= ContentTypeRepository_ContentTypeDeleted;
             PropertyDefinitionRepository.PropertyDefinitionSaved -= PropertyDefinitionRepository_PropertyDefinitionSaved;
+
+            _contentEvents.Service.CreatedContentLanguage -= ContentLanguageCreatedOrDeleted;
+            _contentEvents.Service.DeletedContentLanguage -= ContentLanguageCreatedOrDeleted;
         }
 
         /// <summary>
