@@ -269,7 +269,7 @@ namespace Dalnonix.Query.Synchronizer.Services
                     catch (Exception ex)
                     {
                         var message = $"An exception occurred while filtering content: {content.ContentLink}. {ex.Message}.";
-                        _logger.Error(string.Format(message, ex.Message, string.Empty), ex);
+                        _logger.Error(message, ex);
 
                         _loggingSender.Send(Base.LoggingType.Error, message, ex.StackTrace, Base.LoggingLevel.Error);
 
