@@ -995,9 +995,9 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
                     if (AddCustomBlockPropertyType(serializationContext, propertyValueMetadata.Type, blockModel, isSkipped, context))
                     {
                         propertyTypeMetadata.Properties.Add(propertyValueMetadata);
-                        // For nested blocks, the property name, not the type name, is recorded as
-                        // the dependency.
-                        dependencies.Add(p.Key);
+                        // For nested blocks, the nested block's type name is recorded as the
+                        // dependency.
+                        dependencies.Add(propertyValueMetadata.Type);
                     }
 
                     continue;
@@ -1021,7 +1021,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
                     if (AddCustomBlockPropertyType(serializationContext, listItemTypeName, firstBlock, isSkipped, context))
                     {
                         propertyTypeMetadata.Properties.Add(propertyValueMetadata);
-                        dependencies.Add(p.Key);
+                        dependencies.Add(propertyValueMetadata.Type);
                     }
                     continue;
                 }
