@@ -33,7 +33,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
         {
             valueType = ResolveOriginalTypeFromIPropertyModel(valueType);
             if (valueType == null) return false;
-            if (valueType == valueType.GetType()) return false;
+            if (valueType == typeof(object)) return false;
             if (!valueType.IsGenericType) return !valueType.IsPrimitive && valueType != typeof(string) && valueType != typeof(Guid) && valueType != typeof(DateTime);
 
             if (IsSupportedDictionary(valueType))
