@@ -55,13 +55,22 @@ namespace Dalnonix.ContentGraph.Cms.Models.Internal
         }
 
         /// <summary>
-        /// Two models are equal when their combined hashes match. HardDeleted counts here although
-        /// it is not written, while the collision flag changes the output but not equality.
+        /// Two models are equal when the GUID, work id, language and hard-deleted flag all match.
+        /// HardDeleted counts here although it is not written, while the collision flag changes
+        /// the output but not equality.
         /// </summary>
         public bool Equals(DeleteByPathModel other)
         {
             if (other == null) return false;
-            return this.CalculateHash() == other.CalculateHash();
+            return ContentGuid == other.ContentGuid
+                && WorkId == other.WorkId
+                && string.Equals(Language, other.Language)
+                && HardDeleted == other.HardDeleted;
+        }
+
+        public override int GetHashCode()
+        {
+            return CalculateHash();
         }
 
         private int CalculateHash()
