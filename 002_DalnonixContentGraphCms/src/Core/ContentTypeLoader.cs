@@ -14,7 +14,7 @@ namespace Dalnonix.ContentGraph.Cms.Core
         private readonly IContentTypeRepository _contentTypeRepository;
         private readonly IContentSerializer _contentSerializer;
         private readonly ILoggingSender _loggingSender;
-        private static readonly Regex supportedContentTypeNamesRegex = new Regex(@"^[^0-9][a-zA-Z0-9]+\z");
+        private static readonly Regex supportedContentTypeNamesRegex = new Regex(@"^[_a-zA-Z][_a-zA-Z0-9]*\z");
 
         // SysRoot and SysRecycleBin are default Episerver system content types that are not synchronized.
         private readonly string[] systemContentTypes = new[] { "SysRoot", "SysRecycleBin" };

@@ -21,7 +21,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
         private readonly string[] systemContentTypes = new[] { "SysRoot", "SysRecycleBin" };
 
         //This is based on naming convention of GraphQL: https://spec.graphql.org/June2018/#sec-Names
-        private static readonly Regex supportedContentTypeNamesRegex = new Regex(@"^[^0-9][a-zA-Z0-9]+\z");
+        private static readonly Regex supportedContentTypeNamesRegex = new Regex(@"^[_a-zA-Z][_a-zA-Z0-9]*\z");
 
         public ContentTypeLoader(IContentTypeRepository contentTypeRepository, IContentSerializer contentSerializer, ILoggingSender loggingSender)
         {

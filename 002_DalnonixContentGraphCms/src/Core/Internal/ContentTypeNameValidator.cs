@@ -13,10 +13,10 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal;
 internal sealed class ContentTypeNameValidator : IContentTypeNameValidator
 {
     /// <summary>
-    /// The pattern requires a first character that is not a digit, followed by one or more ASCII
-    /// letters or digits, so "A" fails and "_Page" passes.
+    /// The pattern is a GraphQL name: an ASCII letter or underscore, then any ASCII letters, digits
+    /// or underscores, so "A" and "_Page" pass and "1Page" fails.
     /// </summary>
-    private readonly Regex _supportedContentTypeNamesRegex = new("^[^0-9][a-zA-Z0-9]+\\z", RegexOptions.Compiled);
+    private readonly Regex _supportedContentTypeNamesRegex = new("^[_a-zA-Z][_a-zA-Z0-9]*\\z", RegexOptions.Compiled);
     private readonly ConcurrentDictionary<string, bool> _cache = new();
 
     public bool IsContentTypeNameValid(string contentTypeName)
