@@ -183,6 +183,20 @@ public class HostTests : IClassFixture<HostFixture>
 
         Assert.Contains("completed", message, StringComparison.OrdinalIgnoreCase);
         Assert.Equal(new[] { "Read more" }, (await _fixture.NamesAsync("Content", n => n.Contains("Read more"))).Distinct());
+
+        // A change after two pages of content type saves is still found.
+        var contentTypes = _fixture.Host.Services.GetRequiredService<EPiServer.DataAbstraction.IContentTypeRepository>();
+        for (var i = 0; i < 200; i++)
+        {
+            contentTypes.Save(contentTypes.Load("TeaserBlock"));
+        }
+        teaser.Name = "Read on";
+        repository.Save(teaser, EPiServer.Core.SaveAction.Publish);
+        await _fixture.NamesAsync("Content", n => n.Contains("Read on"));
+        await new Dalnonix.Query.Base.Client(_fixture.GraphAddress, HostFixture.AppKey, HostFixture.Secret).PurgeContentTypeAndDataAsync();
+        await http.PostAsync(_fixture.HostAddress + "host/jobs/DeltaSynchronizationJob", null);
+
+        Assert.Equal(new[] { "Read on" }, (await _fixture.NamesAsync("Content", n => n.Contains("Read on"))).Distinct());
         await http.PostAsync(_fixture.HostAddress + "host/jobs/ContentIndexingJob", null);
     }
 
