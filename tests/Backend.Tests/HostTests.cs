@@ -128,10 +128,13 @@ public class HostTests : IClassFixture<HostFixture>
     public async Task The_content_type_indexing_job_sends_the_content_types_to_the_graph()
     {
         var before = _fixture.ContentTypes.Count;
+        // A GraphQL name with an underscore is a supported content type name.
+        _fixture.Host.Services.GetRequiredService<EPiServer.DataAbstraction.IContentTypeRepository>()
+            .Save(new EPiServer.DataAbstraction.BlockType { ModelType = typeof(EPiServer.Core.BlockData), Name = "Promo_Block" });
         var response = await _fixture.Http.PostAsync(_fixture.HostAddress + "host/jobs/ContentTypeIndexingJob", null);
 
         Assert.Equal("Content type indexing job run completely!", await response.Content.ReadAsStringAsync());
-        Assert.Contains(_fixture.ContentTypes.Skip(before), posted => posted.Contains("\"ArticlePage\""));
+        Assert.Contains(_fixture.ContentTypes.Skip(before), posted => posted.Contains("\"ArticlePage\"") && posted.Contains("\"Promo_Block\""));
     }
 
     [Fact]
