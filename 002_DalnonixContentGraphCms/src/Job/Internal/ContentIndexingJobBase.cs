@@ -164,18 +164,17 @@ namespace Dalnonix.ContentGraph.Cms.Job.Internal
                     foreach (var journal in journals.Value)
                     {
                         var itemCount = 0;
-                        var successCount = 0;
+                        var skippedCount = 0;
                         var failCount = 0;
 
                         foreach (var item in journal.Items ?? Array.Empty<IndexingJournalItemModel>())
                         {
                             itemCount++;
-                            // An item with no index status counts as a success, a status of 400 or
-                            // above as a failure, and one below 400 only in the item total, so
-                            // success plus fail can be less than the total.
+                            // An item with no index status counts as skipped, a status of 400 or
+                            // above as a failure, and one below 400 only in the item total.
                             if (item.Index?.Status == null)
                             {
-                                successCount++;
+                                skippedCount++;
                             }
                             else if (item.Index.Status >= 400)
                             {
@@ -183,7 +182,7 @@ namespace Dalnonix.ContentGraph.Cms.Job.Internal
                             }
                         }
 
-                        journalModels.Add(new CollectingContentJournalsStepModel(journal.JournalId, itemCount, successCount, failCount));
+                        journalModels.Add(new CollectingContentJournalsStepModel(journal.JournalId, itemCount, skippedCount, failCount));
                     }
                 }
             }
