@@ -84,11 +84,11 @@ public static class TypeExtensions
 
     public static string GetPropertyDataTypeName(this Type? valueType, QueryOptions queryOptions)
     {
-        bool flag = !queryOptions.FailContentTypeSerializationAtPropertyTypeIssue;
+        bool fallBackToString = !queryOptions.FailContentTypeSerializationAtPropertyTypeIssue;
         valueType = valueType?.ResolveOriginalTypeFromIPropertyModel();
-        if ((object)valueType == null)
+        if (valueType == null)
         {
-            if (flag)
+            if (fallBackToString)
             {
                 return "String";
             }
@@ -116,31 +116,30 @@ public static class TypeExtensions
                 return "[" + propertyModelGenericValueType.GetPropertyDataTypeName(queryOptions) + "]";
             }
 
-            string? text = type.GetMappedTypeName(queryOptions);
-            text = (string.IsNullOrEmpty(text) ? type.Name : text);
-            return "[" + text + "]";
+            string? typeName = type.GetMappedTypeName(queryOptions);
+            typeName = string.IsNullOrEmpty(typeName) ? type.Name : typeName;
+            return "[" + typeName + "]";
         }
 
-        string? text2 = valueType.GetMappedTypeName(queryOptions);
-        string text3 = (string.IsNullOrEmpty(text2) ? valueType.Name : text2);
-        return text3 ?? "";
+        string? mappedTypeName = valueType.GetMappedTypeName(queryOptions);
+        return string.IsNullOrEmpty(mappedTypeName) ? valueType.Name : mappedTypeName;
     }
 
     public static string GetPropertyDataTypeNameWithoutBracket(this Type? valueType, QueryOptions options)
     {
         string propertyDataTypeName = valueType.GetPropertyDataTypeName(options);
-        int num = propertyDataTypeName.Count((char c) => c == '[' || c == ']');
+        int bracketCount = propertyDataTypeName.Count((char c) => c == '[' || c == ']');
 
-        var result = num == 0 ? propertyDataTypeName : string.Create(
-        propertyDataTypeName.Length - num,
+        var result = bracketCount == 0 ? propertyDataTypeName : string.Create(
+        propertyDataTypeName.Length - bracketCount,
         propertyDataTypeName, static (Span<char> span, string src) =>
         {
-            int num2 = 0;
+            int length = 0;
             for (int i = 0; i < src.Length; i++)
             {
                 if (src[i] != '[' && src[i] != ']')
                 {
-                    span[num2++] = src[i];
+                    span[length++] = src[i];
                 }
             }
         });
@@ -241,10 +240,10 @@ public static class TypeExtensions
 
     private static string? GetMappedTypeName(this Type? valueType, QueryOptions queryOptions)
     {
-        bool flag = !queryOptions.FailContentTypeSerializationAtPropertyTypeIssue;
-        if ((object)valueType == null)
+        bool fallBackToString = !queryOptions.FailContentTypeSerializationAtPropertyTypeIssue;
+        if (valueType == null)
         {
-            if (flag)
+            if (fallBackToString)
             {
                 return "String";
             }
@@ -345,8 +344,8 @@ public static class TypeExtensions
 
     internal static System.Collections.IList? CreateIList(this Type elementType, object? firstElement)
     {
-        var obj = Activator.CreateInstance(typeof(List<>).MakeGenericType(elementType)) as System.Collections.IList;
-        obj?.Add(firstElement);
-        return obj;
+        var list = Activator.CreateInstance(typeof(List<>).MakeGenericType(elementType)) as System.Collections.IList;
+        list?.Add(firstElement);
+        return list;
     }
 }
