@@ -102,12 +102,12 @@ public class ContentApiModelTransformer
 		if (type.IsSupportedDictionary())
 		{
 			Dictionary<string, object?> properties = scope.GetDictionary();
-			foreach (dynamic childValue1 in (IEnumerable)value)
+			foreach (dynamic entry in (IEnumerable)value)
 			{
-				var childValue = childValue1.Value;
+				var childValue = entry.Value;
 
 				// A key that is not a string becomes null here.
-				string key = childValue1.Key as string;
+				string key = entry.Key as string;
 
 				var childContext = _propertyTransformer.CreateContext(context, PropertyContainerType.POCO, null, null, key);
 				if (_conventionRepository.IsPropertyExcluded(childContext.ContentType, key))
@@ -115,13 +115,13 @@ public class ContentApiModelTransformer
 					continue;
 				}
 
-				var value1 = ConvertPropertyToDictionary(scope, childContext, childValue, depth + 1, contentModelReferences);
-				_propertyTransformer.Transform(childContext, ref key, value1);
+				var convertedValue = ConvertPropertyToDictionary(scope, childContext, childValue, depth + 1, contentModelReferences);
+				_propertyTransformer.Transform(childContext, ref key, convertedValue);
 				// Unlike the list branch, entries whose converted value is null are left out of
 				// the dictionary.
-				if (value1 != null)
+				if (convertedValue != null)
 				{
-					properties.Add(key, value1);
+					properties.Add(key, convertedValue);
 				}
 			}
 			return properties;
@@ -144,12 +144,12 @@ public class ContentApiModelTransformer
 			// The model's content type is matched by name against the last entry of its
 			// ContentType list. If nothing matches, Transform gets null and returns an unfilled
 			// dictionary.
-			var type1 = _contentTypeLoader.GetContentTypes(false).FirstOrDefault(m => m.Name == childModel.ContentType.Last());
-			return Transform(scope, null, type1, childModel, depth + 1, contentModelReferences);
+			var childContentType = _contentTypeLoader.GetContentTypes(false).FirstOrDefault(m => m.Name == childModel.ContentType.Last());
+			return Transform(scope, null, childContentType, childModel, depth + 1, contentModelReferences);
 		}
 
 		// transform using reflection
-		var properties1 = scope.GetDictionary();
+		var reflectedProperties = scope.GetDictionary();
 		// An inline block's Properties member is left out of the reflection walk.
 		var excludedProperties = value is InlineBlockPropertyModel inlineBlockModel ? new[] { nameof(inlineBlockModel.Properties) } : Array.Empty<string>();
 
@@ -165,13 +165,13 @@ public class ContentApiModelTransformer
 			}
 
 			var childContext = _propertyTransformer.CreateContext(context, PropertyContainerType.POCO, null, new PropertyType(property.PropertyType), property.Name);
-			var (key, value1) = CreatePropertyKeyPair(scope, childContext, property.Name, childValue, depth, contentModelReferences);
+			var (key, propertyValue) = CreatePropertyKeyPair(scope, childContext, property.Name, childValue, depth, contentModelReferences);
 			// Assigning through the indexer means a later property overwrites an earlier one if
 			// they end up with the same key.
-			properties1[key] = value1;
+			reflectedProperties[key] = propertyValue;
 		}, excludedProperties);
 
-		return properties1;
+		return reflectedProperties;
 	}
 
 	private Dictionary<string, object?> Transform(ContentIndexingScope scope, PropertyTransformerContext context, ContentType contentType, ContentApiModel contentApiModel, int depth, Stack<ContentReference> contentModelReferences)
