@@ -32,7 +32,7 @@ namespace Dalnonix.Query.Base
     {
         private const string ContentTypeEndpoint = "contenttype";
         private static readonly string ExtractServiceEndpoint = "extract";
-        private const string JounalServiceEndpoint = "journal";
+        private const string JournalServiceEndpoint = "journal";
         private const string AccountEndpoint = "account";
         private const string LoggingEndpoint = "clientlog";
         private const string StreamingServiceEndpoint = "_stream";
@@ -214,7 +214,7 @@ namespace Dalnonix.Query.Base
         {
             // Value holds the raw body whatever the status, so callers must check Result before
             // using it. Error is filled only when the status maps to Result.Error.
-            var request = new HttpRequestMessage(HttpMethod.Get, $"{JounalServiceEndpoint}/stream/{journalId}");
+            var request = new HttpRequestMessage(HttpMethod.Get, $"{JournalServiceEndpoint}/stream/{journalId}");
             var responseMessage = await HttpClient.SendAsync(request, cancellationToken);
             var json = await responseMessage.Content.ReadAsStringAsync();
 
@@ -260,7 +260,7 @@ namespace Dalnonix.Query.Base
 
         public async Task<ValueResponse<IndexingJobResultModel>> GetIndexingJobResult(Id indexingJobId, CancellationToken cancellationToken = default)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, $"{JounalServiceEndpoint}/indexing/{indexingJobId}");
+            var request = new HttpRequestMessage(HttpMethod.Get, $"{JournalServiceEndpoint}/indexing/{indexingJobId}");
 
             var responseMessage = await HttpClient.SendAsync(request, cancellationToken);
             // Deserialization runs only when the status does not map to Result.Error.
@@ -282,7 +282,7 @@ namespace Dalnonix.Query.Base
 
         public async Task<ValueResponse<IndexingJobStatusModel>> GetIndexingJobStatusAsync(Id indexingJobId, CancellationToken cancellationToken = default)
         {
-            var request = new HttpRequestMessage(HttpMethod.Get, $"{JounalServiceEndpoint}/indexing/{indexingJobId}/status");
+            var request = new HttpRequestMessage(HttpMethod.Get, $"{JournalServiceEndpoint}/indexing/{indexingJobId}/status");
 
             var responseMessage = await HttpClient.SendAsync(request, cancellationToken);
             var result = responseMessage.ToFindResult(Result.Ok);
