@@ -263,16 +263,17 @@ namespace Dalnonix.Query.Base
             var request = new HttpRequestMessage(HttpMethod.Get, $"{JournalServiceEndpoint}/indexing/{indexingJobId}");
 
             var responseMessage = await HttpClient.SendAsync(request, cancellationToken);
+            var status = responseMessage.ToFindResult(Result.Ok);
             // Deserialization runs only when the status does not map to Result.Error.
-            var result = responseMessage.ToFindResult(Result.Ok) != Result.Error
+            var result = status != Result.Error
                 ? await Serializer.DeserializeAsync<IndexingJobResultModel>(await responseMessage.Content.ReadAsStreamAsync(), cancellationToken)
                 : default;
 
             return new ValueResponse<IndexingJobResultModel>
             {
-                Result = responseMessage.ToFindResult(Result.Ok),
+                Result = status,
                 Value = result,
-                Error = responseMessage.ToFindResult(Result.Ok) != Result.Error ? null : new ResponseError
+                Error = status != Result.Error ? null : new ResponseError
                 {
                     Status = (int)responseMessage.StatusCode,
                     Message = await responseMessage.Content.ReadAsStringAsync()

@@ -687,7 +687,8 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Client
             {
                 var responseMessage = await client.SendAsync(request, cancellationToken);
 
-                var responseObject = responseMessage.ToGraphResult() == Result.Error
+                var result = responseMessage.ToGraphResult();
+                var responseObject = result == Result.Error
                     ? null
                     : await _serializer.DeserializeAsync<IndexingJobResultModel>(
                         await responseMessage.Content.ReadAsStreamAsync(cancellationToken),
@@ -695,9 +696,9 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Client
 
                 var apiResponse = new ValueResponse<IndexingJobResultModel>
                 {
-                    Result = responseMessage.ToGraphResult(),
+                    Result = result,
                     Value = responseObject,
-                    Error = responseMessage.ToGraphResult() != Result.Error
+                    Error = result != Result.Error
                         ? null
                         : new ResponseError
                         {
