@@ -180,7 +180,8 @@ public class HostTests : IClassFixture<HostFixture>
         teaser.Name = "Read more";
         repository.Save(teaser, EPiServer.Core.SaveAction.Publish);
         await _fixture.NamesAsync("Content", n => n.Contains("Read more"));
-        await new Dalnonix.Query.Base.Client(_fixture.GraphAddress, HostFixture.AppKey, HostFixture.Secret).PurgeContentTypeAndDataAsync();
+        var graph = new Dalnonix.Query.Base.Client(_fixture.GraphAddress, HostFixture.AppKey, HostFixture.Secret);
+        await graph.PurgeContentTypeAndDataAsync();
 
         var message = await (await http.PostAsync(_fixture.HostAddress + "host/jobs/DeltaSynchronizationJob", null)).Content.ReadAsStringAsync();
 
@@ -196,7 +197,7 @@ public class HostTests : IClassFixture<HostFixture>
         teaser.Name = "Read on";
         repository.Save(teaser, EPiServer.Core.SaveAction.Publish);
         await _fixture.NamesAsync("Content", n => n.Contains("Read on"));
-        await new Dalnonix.Query.Base.Client(_fixture.GraphAddress, HostFixture.AppKey, HostFixture.Secret).PurgeContentTypeAndDataAsync();
+        await graph.PurgeContentTypeAndDataAsync();
         await http.PostAsync(_fixture.HostAddress + "host/jobs/DeltaSynchronizationJob", null);
 
         Assert.Equal(new[] { "Read on" }, (await _fixture.NamesAsync("Content", n => n.Contains("Read on"))).Distinct());
