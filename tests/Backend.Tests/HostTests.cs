@@ -336,6 +336,31 @@ public class HostTests : IClassFixture<HostFixture>
     {
         var options = _fixture.Host.Services.GetRequiredService<Microsoft.Extensions.Options.IOptions<Dalnonix.ContentGraph.Cms.Configuration.QueryOptions>>().Value;
         var before = System.IO.Directory.GetFiles(".", "syncstats-*.csv");
+        // Target's referrers three levels out: Referrer and Referrer too point at it, Referrer too also points at
+        // Referrer (so it is met there first, one level deeper), and two levels chain off Referrer too.
+        var repository = _fixture.Host.Services.GetRequiredService<EPiServer.IContentRepository>();
+        var types = _fixture.Host.Services.GetRequiredService<EPiServer.DataAbstraction.IContentTypeRepository>();
+        var names = new[] { "Target", "Referrer", "Referrer too", "Level two", "Level three" };
+        var added = new System.Collections.Generic.List<EPiServer.Core.ContentReference>();
+        foreach (var name in names)
+        {
+            var content = name == "Referrer too"
+                ? repository.GetDefault<EPiServer.Core.PageData>(new EPiServer.Core.ContentReference(10), types.Load("StartPage").ID)
+                : (EPiServer.Core.IContent)repository.GetDefault<EPiServer.Core.BlockData>(EPiServer.Core.ContentReference.GlobalBlockFolder, types.Load("TeaserBlock").ID);
+            content.Name = name;
+            if (name == "Referrer too")
+            {
+                var area = new EPiServer.Core.ContentArea();
+                area.Items.Add(new EPiServer.Core.ContentAreaItem { ContentLink = added[1] });
+                area.Items.Add(new EPiServer.Core.ContentAreaItem { ContentLink = added[0] });
+                ((EPiServer.Core.IContentData)content).Property["MainContentArea"].Value = area;
+            }
+            else
+            {
+                ((EPiServer.Core.IContentData)content).Property["Link"].Value = added.LastOrDefault();
+            }
+            added.Add(repository.Save(content, EPiServer.Core.SaveAction.Publish).ToReferenceWithoutVersion());
+        }
         options.EnableContentStats = true;
         try
         {
@@ -344,10 +369,13 @@ public class HostTests : IClassFixture<HostFixture>
         finally
         {
             options.EnableContentStats = false;
+            added.ForEach(link => repository.Delete(link, true, EPiServer.Security.AccessLevel.NoAccess));
+            await _fixture.NamesAsync("Content", n => !n.Intersect(names).Any());
         }
 
         var report = System.IO.File.ReadAllLines(System.IO.Directory.GetFiles(".", "syncstats-*.csv").Except(before).OrderBy(System.IO.File.GetLastWriteTimeUtc).Last());
         Assert.Contains(report, line => line.Contains(";News;ArticlePage;en;Published;"));
+        Assert.Contains(report, line => line.Contains(";Target;TeaserBlock;en;Published;4;"));
     }
 
     [Fact]

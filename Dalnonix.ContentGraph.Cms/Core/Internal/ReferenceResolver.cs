@@ -57,7 +57,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
             }
             // duplicate first entry to recursive loop simple
             references.Add(contentLink);
-            GetReferencingRecursively(contentLink, maxLevels, fetchForAllTypes, references);
+            GetReferencingRecursively(contentLink, maxLevels, fetchForAllTypes, references, new Dictionary<ContentReference, int> { [contentLink] = maxLevels });
 
             // The start item is removed again, so it never appears in the result, even when a
             // reference cycle leads back to it.
@@ -67,7 +67,7 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
         }
 
 
-        private void GetReferencingRecursively(ContentReference contentLink, int maxLevels, bool fetchForAllTypes, HashSet<ContentReference> references)
+        private void GetReferencingRecursively(ContentReference contentLink, int maxLevels, bool fetchForAllTypes, HashSet<ContentReference> references, Dictionary<ContentReference, int> expandedLevels)
         {
             // Levels are counted down before this level's lookup. With maxLevels 1, only direct
             // referrers are collected. With 2, their referrers are resolved as well. A value of 0
@@ -76,12 +76,14 @@ namespace Dalnonix.ContentGraph.Cms.Core.Internal
 
             foreach (var item in ResolveReferences(contentLink, fetchForAllTypes))
             {
-                // Add returns false for an item already in the set, so each item is expanded at
-                // most once and cycles end. An item first reached at a deeper level is not
-                // expanded again when met at a shallower one.
-                if (references.Add(item) && maxLevels > 0)
+                // An item is expanded again only when met with more levels left than before, so
+                // one first reached at a deeper level is expanded again when met at a shallower
+                // one, and cycles end.
+                references.Add(item);
+                if (maxLevels > 0 && (!expandedLevels.TryGetValue(item, out var levels) || levels < maxLevels))
                 {
-                    GetReferencingRecursively(item, maxLevels, fetchForAllTypes, references);
+                    expandedLevels[item] = maxLevels;
+                    GetReferencingRecursively(item, maxLevels, fetchForAllTypes, references, expandedLevels);
                 }
             }
         }
