@@ -39,13 +39,13 @@ public class RolesWithReadAccessContentApiModelProperty : IContentApiModelProper
             return Enumerable.Empty<string>();
         }
 
-        var contentSecurityDescriptor = _contentSecurityRepository.Get(contentApiModel.ContentLink.ToContentReference());
-        // With no security descriptor, the content is reported as readable by the Everyone role.
-        if (contentSecurityDescriptor == null)
-            return new List<string> { "Everyone" };
-
         try
         {
+            var contentSecurityDescriptor = _contentSecurityRepository.Get(contentApiModel.ContentLink.ToContentReference());
+            // With no security descriptor, the content is reported as readable by the Everyone role.
+            if (contentSecurityDescriptor == null)
+                return new List<string> { "Everyone" };
+
             return GetNamesWithReadAccess(contentSecurityDescriptor, securityEntityType);
         }
         catch (ContentNotFoundException)
