@@ -36,11 +36,10 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
 
         public object Value
         {
-            // A null value throws here, because GetType is called before any check.
             set
             { 
                 //If new setting is PropertyData and it is null, just stop
-                if ( typeof(PropertyData).IsAssignableFrom(value.GetType()) && ((PropertyData) value).IsNull )
+                if ( value is PropertyData && ((PropertyData) value).IsNull )
                 {
                     return;
                 }
@@ -89,7 +88,7 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
             if (PropertyData.Value?.GetType().IsIEnumerable() == true
                 && value != null && !(value.GetType().IsIEnumerable()))
             {
-                var propertyType = PropertyData.Value?.GetType();
+                var propertyType = PropertyData.Value?.GetType().WithoutGeneric();
                 var listInstance =
                     typeof(System.Collections.Generic.List<>).MakeGenericType(new[] {propertyType});
                 var modObject = Activator.CreateInstance(listInstance) as System.Collections.IList;

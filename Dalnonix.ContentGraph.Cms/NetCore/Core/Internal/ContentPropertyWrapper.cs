@@ -125,13 +125,13 @@ public class ContentPropertyWrapper
     private void SetPropertyDataValue(object value)
     {
         // Example: the existing value is a List<int> and the incoming value is 5. The 5 is handed
-        // to CreateIList on List<int>, and its result is stored instead of the bare value. Null
+        // to CreateIList on int, and its result is stored instead of the bare value. Null
         // values, enumerable values, or a null current value are assigned as they are.
         if (PropertyData.Value?.GetType().IsIEnumerable() == true &&
             value != null &&
             !value.GetType().IsIEnumerable())
         {
-            var arr = PropertyData.Value?.GetType().CreateIList(value);
+            var arr = PropertyData.Value?.GetType().WithoutGenericNorArray().CreateIList(value);
             PropertyData.Value = arr;
         }
         else
