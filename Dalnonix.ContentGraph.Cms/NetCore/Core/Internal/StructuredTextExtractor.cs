@@ -2,7 +2,7 @@
  * Reduces rich text to a single line of plain text, taking either an HTML string or a JSON
  * structure tree. FromHtml has StripHtmlTags drop tags and collapse whitespace, then decodes
  * HTML entities. FromStructureJson walks the parsed JSON with ExtractFromElement, gathering strings
- * through AppendWithSeparator, and sends the joined text through the same decode and strip steps.
+ * through AppendWithSeparator, and decodes the joined text, which is plain text, not markup.
  * Null or empty input, and JSON that fails to parse, yield an empty string.
  */
 using System;
@@ -66,9 +66,9 @@ namespace Dalnonix.ContentGraph.Cms.NetCore.Core.Internal
                 using var doc = System.Text.Json.JsonDocument.Parse(structureJson);
                 var sb = new StringBuilder();
                 ExtractFromElement(doc.RootElement, sb);
-                // The gathered text can itself hold entities or markup, so it is decoded and
-                // stripped in the same way as HTML input.
-                return StripHtmlTags(System.Net.WebUtility.HtmlDecode(Regex.Replace(sb.ToString(), @"\s+", " ").Trim()));
+                // The gathered text can itself hold entities, so it is decoded. Its text nodes are
+                // plain text, not tags, so a '<' in them is kept.
+                return System.Net.WebUtility.HtmlDecode(Regex.Replace(sb.ToString(), @"\s+", " ").Trim());
             }
             catch (System.Text.Json.JsonException)
             {
